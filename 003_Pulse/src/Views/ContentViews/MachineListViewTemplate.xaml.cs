@@ -1,0 +1,18 @@
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+using Pulse.ViewModels.Machines;
+using Pulse.ViewModels;
+using Pulse.Views.Pages;
+using Pulse.Models;
+
+namespace Pulse.Views.ContentViews
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class MachineListViewTemplate : ContentView
+    {
+        public MachineListViewTemplate()
+        {
+            InitializeComponent();
+        }
+    }
+}
