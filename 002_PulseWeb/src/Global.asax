@@ -1,0 +1,1 @@
+<%@ Application Inherits="Pulse.Web.MvcApplication" Language="C#" %>

@@ -1,0 +1,25 @@
+using System.Web;
+using System.Web.Mvc;
+using System.Web.Routing;
+using Pulse.Data;
+
+namespace Pulse.Web
+{
+    /// <summary>The start: routes, the database (created from the schema on first open, then checked) and the trial clock.</summary>
+    public class MvcApplication : HttpApplication
+    {
+        protected void Application_Start()
+        {
+            var routes = RouteTable.Routes;
+            routes.IgnoreRoute("{resource}.axd/{*pathInfo}");
+            // Share links: /s/{slug} opens the shared dashboard; the share pages and their API calls sit below it.
+            routes.MapRoute("Share", "s/{slug}/{controller}/{action}/{id}",
+                new { controller = "Share", action = "Dashboard", id = UrlParameter.Optional });
+            routes.MapRoute("Default", "{controller}/{action}/{id}",
+                new { controller = "Home", action = "Index", id = UrlParameter.Optional });
+
+            Db.Initialize();
+            if (SettingsRepository.Get("License.TrialStart", "") == "") SettingsRepository.Set("License.TrialStart", Db.Now());
+        }
+    }
+}
