@@ -37,6 +37,12 @@ namespace Pulse.Web
         public static event EventHandler AuthorisationExpired;
 
         /// <summary>
+        /// The connection service that maps an email domain to its server; settable so that a
+        /// stand-in service on this machine can take its place.
+        /// </summary>
+        public static string ConnectionServiceUrl { get; set; } = "https://connection-service.example/api/connection";
+
+        /// <summary>
         /// Looks up the server for the email's domain and points the shared client at it, so it
         /// must run before any relative-path request.
         /// </summary>
@@ -61,7 +67,7 @@ namespace Pulse.Web
             {
                 email_domain = host
             }), System.Text.Encoding.UTF8, "application/json"))
-            using (var response = await client.PostAsync("https://connection-service.example/api/connection", requestBody).ConfigureAwait(false))
+            using (var response = await client.PostAsync(ConnectionServiceUrl, requestBody).ConfigureAwait(false))
             {
                 var responseBody = await response.Content.ReadAsStringAsync();
                 if (response.IsSuccessStatusCode)
@@ -85,7 +91,7 @@ namespace Pulse.Web
                             _client.BaseAddress = uri;
                         }
                     }
-                    catch (JsonSerializationException ex)
+                    catch (JsonException ex)
                     {
                         throw new MalformedApiResponseException(ex.Message, responseBody, ex);
                     }
@@ -111,7 +117,7 @@ namespace Pulse.Web
             {
                 json = JObject.Parse(responseBody);
             }
-            catch (JsonSerializationException ex)
+            catch (JsonException ex)
             {
                 throw new MalformedApiResponseException(ex.Message, responseBody, ex);
             }
@@ -186,7 +192,7 @@ namespace Pulse.Web
                         {
                             return new Result<List<Machine>>(true, response.StatusCode, JsonConvert.DeserializeObject<List<Machine>>(responseBody));
                         }
-                        catch (JsonSerializationException ex)
+                        catch (JsonException ex)
                         {
                             throw new MalformedApiResponseException(ex.Message, responseBody, ex);
                         }
@@ -228,7 +234,7 @@ namespace Pulse.Web
                     {
                         json = JObject.Parse(responseBody);
                     }
-                    catch (JsonSerializationException ex)
+                    catch (JsonException ex)
                     {
                         throw new MalformedApiResponseException(ex.Message, responseBody, ex);
                     }
@@ -258,7 +264,7 @@ namespace Pulse.Web
                     {
                         return JsonConvert.DeserializeObject<List<MachineSpeed>>(responseBody);
                     }
-                    catch (JsonSerializationException ex)
+                    catch (JsonException ex)
                     {
                         throw new MalformedApiResponseException(ex.Message, responseBody, ex);
                     }
@@ -289,7 +295,7 @@ namespace Pulse.Web
                     {
                         json = JObject.Parse(responseBody);
                     }
-                    catch (JsonSerializationException ex)
+                    catch (JsonException ex)
                     {
                         throw new MalformedApiResponseException(ex.Message, responseBody, ex);
                     }

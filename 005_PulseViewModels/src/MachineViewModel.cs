@@ -23,7 +23,7 @@ namespace Pulse.ViewModels
         public MachineViewModel(IMachine machine)
         {
             // HourlySpeeds...
-            HourlySpeeds = new NotifyTaskCompletion<ObservableCollection<MachineSpeed>>(() => GetSpeeds(Machine.Id, GraphScale.Hourly));
+            HourlySpeeds = new NotifyTaskCompletion<ObservableCollection<MachineSpeed>>(() => GetSpeeds(Machine.Id, GraphScale.Hour));
 
             // GraphSpeeds...
             GraphSpeeds = new NotifyTaskCompletion<ObservableCollection<MachineSpeed>>(() => GetSpeeds());
@@ -33,7 +33,7 @@ namespace Pulse.ViewModels
 
             ToggleFavouriteCommand = new Command(async () =>
             {
-                await Api.Machines.UpdateMachine(_machine.Id, favourite: !Favourite);
+                await Api.Machines.UpdateMachine(_machine.Id, is_favourite: !Favourite);
             });
 
             // Machine is set only after the commands and task wrappers exist, because its setter

@@ -48,6 +48,16 @@ namespace Pulse.Web.Tests
 
         public HttpResponseMessage Get(string path) { return Client.GetAsync(path).Result; }
 
+        /// <summary>A client signed in through the Windows sign-in stand-in (stubs/WindowsAuth/accounts.txt), sending X-Pulse: 1.</summary>
+        public HttpClient As(string user, string password)
+        {
+            var c = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { BaseAddress = Client.BaseAddress, Timeout = Client.Timeout };
+            c.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic",
+                Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(user + ":" + password)));
+            c.DefaultRequestHeaders.Add("X-Pulse", "1");
+            return c;
+        }
+
         public void Dispose()
         {
             try { _xsp.Kill(); _xsp.WaitForExit(5000); } catch (InvalidOperationException) { }

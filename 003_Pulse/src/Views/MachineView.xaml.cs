@@ -25,7 +25,7 @@ namespace Pulse.Views
 			BindingContext = _viewModel = machine;
 		}
 
-		private void SfTabView_SelectionChanged(object sender, SelectionChangedEventArgs e)
+		private void SfTabView_SelectionChanged(object sender, Syncfusion.XForms.TabView.SelectionChangedEventArgs e)
 		{
 			try
 			{

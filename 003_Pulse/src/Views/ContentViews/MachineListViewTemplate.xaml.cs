@@ -1,8 +1,6 @@
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using Pulse.ViewModels.Machines;
 using Pulse.ViewModels;
-using Pulse.Views.Pages;
 using Pulse.Models;
 
 namespace Pulse.Views.ContentViews

@@ -13,15 +13,15 @@ namespace Pulse.Views.Converters
             // Enum.ToObject accepts the boxed enum or its underlying integer; a null value throws.
             switch ((GraphScale)Enum.ToObject(typeof(GraphScale), value))
             {
-                case GraphScale.TenMinutes:
+                case GraphScale.Hour:
                     return "10 minute SMA";
-                case GraphScale.FourHours:
+                case GraphScale.Day:
                     return "4 hour SMA";
-                case GraphScale.OneDay:
+                case GraphScale.Week:
                     return "1 day SMA";
-                case GraphScale.SevenDays:
+                case GraphScale.Month:
                     return "7 day SMA";
-                case GraphScale.OneMonth:
+                case GraphScale.Year:
                     return "30 day SMA";
             }
 

@@ -10,15 +10,15 @@ namespace Pulse.Views.Converters
     {
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            // Matches the trigger: only the ten-minute scale hides the average.
+            // Matches the trigger: only the hour scale hides the average.
             switch ((GraphScale)Enum.ToObject(typeof(GraphScale), value))
             {
-                case GraphScale.TenMinutes:
+                case GraphScale.Hour:
                     return false;
-                case GraphScale.FourHours:
-                case GraphScale.OneDay:
-                case GraphScale.SevenDays:
-                case GraphScale.OneMonth:
+                case GraphScale.Day:
+                case GraphScale.Week:
+                case GraphScale.Month:
+                case GraphScale.Year:
                     return true;
             }
 

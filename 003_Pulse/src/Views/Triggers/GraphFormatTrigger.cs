@@ -18,23 +18,23 @@ namespace Pulse.Views.Triggers
          {
             switch (this.Scale)
             {
-                case GraphScale.TenMinutes:
-                    // Ten-minute scale shows the last hour with the average hidden; its period of
+                case GraphScale.Hour:
+                    // Hour scale shows the last hour with the average hidden; its period of
                     // 10 is kept in place for later scales.
                     this.ConfigureGraph(sender, DateTime.Now.AddHours(-1), DateTime.Now, false, 10);
                     break;
-                case GraphScale.FourHours:
+                case GraphScale.Day:
                     // Window is one day plus five minutes before now, e.g. 10:00 today shows from
                     // 09:55 yesterday.
                     this.ConfigureGraph(sender, DateTime.Now.AddMinutes(-5).AddDays(-1), DateTime.Now, true, 84);
                     break;
-                case GraphScale.OneDay:
+                case GraphScale.Week:
                     this.ConfigureGraph(sender, DateTime.Now.AddMinutes(-30).AddDays(-7), DateTime.Now, true, 84);
                     break;
-                case GraphScale.SevenDays:
+                case GraphScale.Month:
                     this.ConfigureGraph(sender, DateTime.Now.AddHours(-2).AddDays(-30), DateTime.Now, true, 84);
                     break;
-                case GraphScale.OneMonth:
+                case GraphScale.Year:
                     // Starts at midnight a year back rather than at the current time of day.
                     this.ConfigureGraph(sender, DateTime.Today.AddDays(-365), DateTime.Now, true, 30);
                     break;

@@ -1,0 +1,19 @@
+using System;
+
+using Xamarin.Forms;
+
+namespace Pulse.Views.Converters
+{
+    internal class NotConverter : IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        {
+            return !(bool)value;
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        {
+            return !(bool)value;
+        }
+    }
+}

@@ -1,0 +1,48 @@
+// Stand-in for the service's SCOM sync: what the service would read from SCOM, a user writes as JSON:
+// {"Table": [{"Column": value, ...}, ...], ...}, with the web app's own table and column names (its schema).
+// Rows are inserted or replaced; objects and arrays are stored as JSON text, booleans as 0/1.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Pulse.Data;
+
+namespace Pulse.Stubs.ScomService
+{
+    public static class ScomInventory
+    {
+        /// <summary>Loads one JSON file, or every *.json file of a folder in name order. Returns the rows written.</summary>
+        public static int LoadPath(string path)
+        {
+            var files = Directory.Exists(path) ? Directory.GetFiles(path, "*.json").OrderBy(f => f, StringComparer.Ordinal).ToArray() : new[] { path };
+            return files.Sum(f => Load(File.ReadAllText(f)));
+        }
+
+        public static int Load(string json)
+        {
+            var tables = PulseJson.Object(json);
+            int rows = 0;
+            using (var cn = Db.Open())
+            using (var tx = cn.BeginTransaction())
+            {
+                foreach (var table in tables)
+                {
+                    var columns = new HashSet<string>(Db.Query(cn, "SELECT name FROM pragma_table_info(?1)", rd => Db.Str(rd, 0), table.Key), StringComparer.OrdinalIgnoreCase);
+                    if (columns.Count == 0) throw new ArgumentException("The schema has no table " + table.Key + ".");
+                    foreach (var row in PulseJson.Array(tables, table.Key).Cast<Dictionary<string, object>>())
+                    {
+                        var unknown = row.Keys.FirstOrDefault(k => !columns.Contains(k));
+                        if (unknown != null) throw new ArgumentException("Table " + table.Key + " has no column " + unknown + ".");
+                        var names = row.Keys.ToList();
+                        var values = names.Select(k => row[k] is Dictionary<string, object> || row[k] is List<object> ? PulseJson.Serialize(row[k]) : row[k]).ToArray();
+                        Db.Execute(cn, "INSERT OR REPLACE INTO " + table.Key + " (" + string.Join(", ", names) + ") VALUES ("
+                            + string.Join(", ", names.Select((n, i) => "?" + (i + 1))) + ")", values);
+                        rows++;
+                    }
+                }
+                tx.Commit();
+            }
+            return rows;
+        }
+    }
+}

@@ -1,0 +1,172 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Pulse.Models;
+using Pulse.ViewModels;
+using Pulse.ViewModels.Graphing;
+using Pulse.ViewModels.Grouping.Comparers;
+using Pulse.ViewModels.Types;
+using Pulse.Web;
+using Pulse.Web.Exceptions;
+using Syncfusion.DataSource.Extensions;
+using Xunit;
+using static Pulse.Client.Tests.LoopbackServer;
+
+namespace Pulse.Client.Tests
+{
+    public class ClientTests
+    {
+        private static async Task<LoginViewModel> LogIn(string email)
+        {
+            var vm = new LoginViewModel { Username = email, Password = "secret" };
+            vm.LoginCommand.Execute(null);
+            await Until(() => !vm.Busy);
+            return vm;
+        }
+
+        [Fact]
+        public async Task Login_stores_the_token_and_reports_success()
+        {
+            Routes(("POST /api/login", 200, "{\"token\":\"t1\"}"));
+            bool loggedIn = false;
+            var vm = new LoginViewModel { Username = "ann@plant.test", Password = "secret" };
+            vm.LoginSuccess += (s, e) => loggedIn = true;
+            vm.LoginCommand.Execute(null);
+            await Until(() => !vm.Busy);
+
+            Assert.True(loggedIn);
+            Assert.False(vm.HasError);
+            Assert.Equal("t1", Settings.Current.CurrentAuthToken);
+            Assert.Equal("{\"email\":\"ann@plant.test\",\"password\":\"secret\"}", LastBody);
+        }
+
+        [Theory]
+        [InlineData(401, "{\"message\":\"Wrong password.\"}", "Wrong password.")]
+        [InlineData(422, "{\"email\":[\"is taken\",\"is odd\"],\"password\":[\"is short\"]}", "Username: is taken|Username: is odd|Password: is short")]
+        [InlineData(500, "{\"error\":\"boom\"}", "{|  \"error\": \"boom\"|}")]
+        public async Task Login_failure_shows_the_servers_message_and_clears_the_token(int status, string body, string message)
+        {
+            Routes(("POST /api/login", status, body));
+            Settings.Current.CurrentAuthToken = "old";
+            var vm = await LogIn("ann@plant.test");
+
+            Assert.Equal(message.Replace("|", Environment.NewLine), vm.ErrorMessage);
+            Assert.Equal(string.Empty, Settings.Current.CurrentAuthToken);
+        }
+
+        [Fact]
+        public async Task Login_rejects_bad_addresses_and_unknown_domains()
+        {
+            Routes(("POST /api/connection", 404, "{}"));
+            Assert.Equal("Invalid email address.", (await LogIn("not an address")).ErrorMessage);
+            Assert.Equal("Invalid email address.", (await LogIn("ann@nowhere.test")).ErrorMessage);
+            Assert.Null(LastPath);
+        }
+
+        [Fact]
+        public async Task A_body_that_is_not_json_is_a_malformed_response()
+        {
+            Routes(("POST /api/login", 502, "<html>Bad gateway</html>"), ("PUT /api/machines/1", 200, ""));
+            var ex = await Assert.ThrowsAsync<MalformedApiResponseException>(() => Api.Login("ann@plant.test", "secret"));
+            Assert.Equal("<html>Bad gateway</html>", ex.ResponseBody);
+            await Assert.ThrowsAsync<MalformedApiResponseException>(() => Api.Machines.UpdateMachine(1, true));
+        }
+
+        [Fact]
+        public async Task Change_password_validates_before_calling_the_server()
+        {
+            Routes(("POST /api/login", 200, "{\"token\":\"t1\"}"), ("POST /api/user/changepassword", 400, "{\"message\":\"Current password is wrong.\"}"));
+            await Api.Login("ann@plant.test", "secret");
+            LastPath = null;
+            var vm = new ChangePasswordViewModel();
+            vm.CurrentPassword.Value = "old";
+            vm.NewPassword.Value = "short";
+            vm.ConfirmPassword.Value = "shorter";
+            vm.ChangePasswordCommand.Execute(null);
+            await Until(() => !vm.Busy);
+
+            Assert.Null(LastPath);
+            Assert.Equal("The length of 'New Password' must be at least 8 characters. You entered 5 characters.", vm.NewPassword.FirstError);
+            Assert.Equal("The passwords do not match.", vm.ConfirmPassword.FirstError);
+            Assert.False(vm.CurrentPassword.HasErrors);
+
+            vm.NewPassword.Value = vm.ConfirmPassword.Value = "long enough";
+            vm.ChangePasswordCommand.Execute(null);
+            await Until(() => !vm.Busy);
+
+            Assert.False(vm.NewPassword.HasErrors || vm.ConfirmPassword.HasErrors);
+            Assert.Equal("{\"current_password\":\"old\",\"new_password\":\"long enough\"}", LastBody);
+            Assert.Equal("Current password is wrong.", vm.ErrorMessage);
+        }
+
+        private static string Machine(int id, string group, int speed, int expected, bool favourite) =>
+            $"{{\"id\":{id},\"name\":\"M{id}\",\"group\":\"{group}\",\"current_speed\":{speed},\"expected_speed\":{expected},\"is_favourite\":{favourite.ToString().ToLower()},\"has_speed\":true}}";
+
+        [Fact]
+        public async Task Refresh_follows_the_servers_machine_list_and_reports_connection_problems()
+        {
+            Routes(("POST /api/login", 200, "{\"token\":\"t1\"}"), ("GET /api/speeds/hour/1", 200, "[]"),
+                ("GET /api/machines", 200, $"[{Machine(1, "A", 50, 100, true)},{Machine(2, "A", 150, 100, false)},{Machine(3, "B", 100, 100, false)}]"));
+            await Api.Login("ann@plant.test", "secret");
+            var vm = new MainViewModel();
+            await vm.Refresh();
+
+            Assert.Equal(new[] { "M1", "M2", "M3" }, vm.Machines.Select(m => m.Name));
+            Assert.Equal("50%", vm.SpeedSummary);
+            vm.SwitchFavouritesCommand.Execute(null);
+            Assert.Equal("100%", vm.SpeedSummary);
+
+            var first = vm.Machines[0];
+            Routes(("GET /api/machines", 200, $"[{Machine(1, "A", 90, 100, true)}]"));
+            await vm.Refresh();
+            Assert.Same(first, Assert.Single(vm.Machines));
+            Assert.Equal("90%", first.Percentage.Text);
+
+            bool expired = false;
+            EventHandler onExpired = (s, e) => expired = true;
+            Api.AuthorisationExpired += onExpired;
+            Routes(("GET /api/machines", 401, "{\"message\":\"Expired\"}"));
+            await vm.Refresh();
+            Api.AuthorisationExpired -= onExpired;
+            Assert.True(expired);
+            Assert.True(vm.HasConnectionProblem);
+            Assert.Single(vm.Machines);
+        }
+
+        [Fact]
+        public void Percentage_is_rounded_down_and_coloured_by_target()
+        {
+            var p = new Percentage();
+            p.SetValues(199, 200);
+            Assert.Equal(("99%", Percentage.BelowTarget), (p.Text, p.Colour));
+            p.SetValues(200, 200);
+            Assert.Equal(("100%", Percentage.OnTarget), (p.Text, p.Colour));
+            p.SetValues(10, 0);
+            Assert.Equal(string.Empty, p.Text);
+        }
+
+        [Fact]
+        public void Moving_average_covers_the_scales_trailing_window()
+        {
+            var start = new DateTime(2026, 1, 1);
+            var speeds = Enumerable.Range(0, 20).Reverse()
+                .Select(i => new MachineSpeed { DateTime = start.AddMinutes(i), AverageSpeed = i * 10 }).ToList();
+            SimpleMovingAverage.Calculate(speeds, GraphScale.Hour);
+            Assert.Equal(105, speeds.Single(s => s.DateTime == start.AddMinutes(15)).MovingAverage);
+            Assert.Equal(0, speeds.Single(s => s.DateTime == start).MovingAverage);
+
+            SimpleMovingAverage.Calculate(speeds, GraphScale.Day);
+            Assert.Equal(75, speeds.Single(s => s.DateTime == start.AddMinutes(15)).MovingAverage);
+        }
+
+        [Fact]
+        public void Groups_are_in_natural_order_with_ungrouped_last()
+        {
+            var groups = new[] { "Line 10", "", "line 2", "Assembly", "Line 2b" }
+                .Select(k => new GroupResult(k, new object[0])).ToList();
+            groups.Sort(new MachineViewGroupComparer());
+            Assert.Equal(new[] { "Assembly", "line 2", "Line 2b", "Line 10", "" }, groups.Select(g => (string)g.Key));
+        }
+    }
+}
