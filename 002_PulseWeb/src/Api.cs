@@ -86,12 +86,15 @@ namespace Pulse.Web
                         else if (_client.BaseAddress != uri)
                         {
                             // Existing default headers, including any bearer token, do not carry
-                            // over to the replacement client.
+                            // over to the replacement client; the Accept header is set again.
                             _client = new HttpClient();
+                            _client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                             _client.BaseAddress = uri;
                         }
                     }
-                    catch (JsonException ex)
+                    // A missing or empty web_app_url gives ArgumentException, one that is not an
+                    // address UriFormatException.
+                    catch (Exception ex) when (ex is JsonException || ex is ArgumentException || ex is UriFormatException)
                     {
                         throw new MalformedApiResponseException(ex.Message, responseBody, ex);
                     }

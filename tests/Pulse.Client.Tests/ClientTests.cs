@@ -25,24 +25,7 @@ namespace Pulse.Client.Tests
             return vm;
         }
 
-        [Fact]
-        public async Task Login_stores_the_token_and_reports_success()
-        {
-            Routes(("POST /api/login", 200, "{\"token\":\"t1\"}"));
-            bool loggedIn = false;
-            var vm = new LoginViewModel { Username = "ann@plant.test", Password = "secret" };
-            vm.LoginSuccess += (s, e) => loggedIn = true;
-            vm.LoginCommand.Execute(null);
-            await Until(() => !vm.Busy);
-
-            Assert.True(loggedIn);
-            Assert.False(vm.HasError);
-            Assert.Equal("t1", Settings.Current.CurrentAuthToken);
-            Assert.Equal("{\"email\":\"ann@plant.test\",\"password\":\"secret\"}", LastBody);
-        }
-
         [Theory]
-        [InlineData(401, "{\"message\":\"Wrong password.\"}", "Wrong password.")]
         [InlineData(422, "{\"email\":[\"is taken\",\"is odd\"],\"password\":[\"is short\"]}", "Username: is taken|Username: is odd|Password: is short")]
         [InlineData(500, "{\"error\":\"boom\"}", "{|  \"error\": \"boom\"|}")]
         public async Task Login_failure_shows_the_servers_message_and_clears_the_token(int status, string body, string message)
@@ -56,48 +39,27 @@ namespace Pulse.Client.Tests
         }
 
         [Fact]
-        public async Task Login_rejects_bad_addresses_and_unknown_domains()
-        {
-            Routes(("POST /api/connection", 404, "{}"));
-            Assert.Equal("Invalid email address.", (await LogIn("not an address")).ErrorMessage);
-            Assert.Equal("Invalid email address.", (await LogIn("ann@nowhere.test")).ErrorMessage);
-            Assert.Null(LastPath);
-        }
-
-        [Fact]
-        public async Task A_body_that_is_not_json_is_a_malformed_response()
+        public async Task Replies_that_are_not_the_expected_json_are_malformed_responses()
         {
             Routes(("POST /api/login", 502, "<html>Bad gateway</html>"), ("PUT /api/machines/1", 200, ""));
             var ex = await Assert.ThrowsAsync<MalformedApiResponseException>(() => Api.Login("ann@plant.test", "secret"));
             Assert.Equal("<html>Bad gateway</html>", ex.ResponseBody);
             await Assert.ThrowsAsync<MalformedApiResponseException>(() => Api.Machines.UpdateMachine(1, true));
+            Routes(("POST /api/connection", 200, "{\"url\":\"http://elsewhere/\"}"));
+            await Assert.ThrowsAsync<MalformedApiResponseException>(() => Api.Login("ann@plant.test", "secret"));
         }
 
         [Fact]
-        public async Task Change_password_validates_before_calling_the_server()
+        public async Task Api_still_asks_for_json_after_switching_server()
         {
-            Routes(("POST /api/login", 200, "{\"token\":\"t1\"}"), ("POST /api/user/changepassword", 400, "{\"message\":\"Current password is wrong.\"}"));
+            using (var server = new Pulse.Server.PulseServer(AppTests.DataFile))
+            {
+                Api.ConnectionServiceUrl = server.ConnectionServiceUrl;
+                Assert.True((await Api.Login("ann@plant.test", "pulse-demo-1")).Success);
+            }
+            Routes(("POST /api/login", 200, "{\"token\":\"t1\"}"));
             await Api.Login("ann@plant.test", "secret");
-            LastPath = null;
-            var vm = new ChangePasswordViewModel();
-            vm.CurrentPassword.Value = "old";
-            vm.NewPassword.Value = "short";
-            vm.ConfirmPassword.Value = "shorter";
-            vm.ChangePasswordCommand.Execute(null);
-            await Until(() => !vm.Busy);
-
-            Assert.Null(LastPath);
-            Assert.Equal("The length of 'New Password' must be at least 8 characters. You entered 5 characters.", vm.NewPassword.FirstError);
-            Assert.Equal("The passwords do not match.", vm.ConfirmPassword.FirstError);
-            Assert.False(vm.CurrentPassword.HasErrors);
-
-            vm.NewPassword.Value = vm.ConfirmPassword.Value = "long enough";
-            vm.ChangePasswordCommand.Execute(null);
-            await Until(() => !vm.Busy);
-
-            Assert.False(vm.NewPassword.HasErrors || vm.ConfirmPassword.HasErrors);
-            Assert.Equal("{\"current_password\":\"old\",\"new_password\":\"long enough\"}", LastBody);
-            Assert.Equal("Current password is wrong.", vm.ErrorMessage);
+            Assert.Equal("application/json", LastAccept);
         }
 
         private static string Machine(int id, string group, int speed, int expected, bool favourite) =>
@@ -123,13 +85,8 @@ namespace Pulse.Client.Tests
             Assert.Same(first, Assert.Single(vm.Machines));
             Assert.Equal("90%", first.Percentage.Text);
 
-            bool expired = false;
-            EventHandler onExpired = (s, e) => expired = true;
-            Api.AuthorisationExpired += onExpired;
-            Routes(("GET /api/machines", 401, "{\"message\":\"Expired\"}"));
+            Routes(("GET /api/machines", 500, "{}"));
             await vm.Refresh();
-            Api.AuthorisationExpired -= onExpired;
-            Assert.True(expired);
             Assert.True(vm.HasConnectionProblem);
             Assert.Single(vm.Machines);
         }

@@ -4,7 +4,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
-using Pulse;
 using Pulse.Web;
 using Xunit;
 
@@ -13,14 +12,14 @@ using Xunit;
 namespace Pulse.Client.Tests
 {
     /// <summary>
-    /// Plays the connection service and the Pulse server on 127.0.0.1 (Api's shared client keeps the
-    /// first server it is given, so there is one per run). Each test sets its routes; the
+    /// Plays the connection service and a Pulse server with set answers on 127.0.0.1, for the error
+    /// paths the stand-in server never takes. Each test sets its routes; the
     /// connection lookup answers with this server unless a route replaces it.
     /// </summary>
     public static class LoopbackServer
     {
         private static (string path, int status, string body)[] _routes = new (string, int, string)[0];
-        public static string LastPath, LastBody;
+        public static string LastPath, LastBody, LastAccept;
         public static readonly string Url;
 
         static LoopbackServer()
@@ -44,33 +43,26 @@ namespace Pulse.Client.Tests
                     {
                         (status, reply) = path == "POST /api/connection" ? (200, "{\"web_app_url\":\"" + Url + "\"}") : (404, "{}");
                     }
-                    if (path != "POST /api/connection") { LastPath = path; LastBody = body; }
+                    if (path != "POST /api/connection") { LastPath = path; LastBody = body; LastAccept = context.Request.Headers["Accept"]; }
                     var bytes = Encoding.UTF8.GetBytes(reply);
                     context.Response.StatusCode = status;
                     context.Response.OutputStream.Write(bytes, 0, bytes.Length);
                     context.Response.Close();
                 }
             });
-            Api.ConnectionServiceUrl = Url + "api/connection";
-            Settings.Store = new MemoryStore();
         }
 
         public static void Routes(params (string path, int status, string body)[] routes)
         {
             _routes = routes;
             LastPath = LastBody = null;
+            // App tests point Api at their own server; this one takes it back.
+            Api.ConnectionServiceUrl = Url + "api/connection";
         }
 
         public static async Task Until(Func<bool> done)
         {
             for (int i = 0; i < 500 && !done(); i++) await Task.Delay(10);
-        }
-
-        private class MemoryStore : ISettingsStore
-        {
-            private readonly System.Collections.Generic.Dictionary<string, string> _values = new System.Collections.Generic.Dictionary<string, string>();
-            public string Get(string key) => _values.TryGetValue(key, out var value) ? value : string.Empty;
-            public void Set(string key, string value) => _values[key] = value;
         }
     }
 }
