@@ -2,6 +2,7 @@ using System.Web;
 using System.Web.Mvc;
 using System.Web.Routing;
 using Pulse.Data;
+using Pulse.Web.Infrastructure;
 
 namespace Pulse.Web
 {
@@ -20,6 +21,12 @@ namespace Pulse.Web
 
             Db.Initialize();
             if (SettingsRepository.Get("License.TrialStart", "") == "") SettingsRepository.Set("License.TrialStart", Db.Now());
+        }
+
+        /// <summary>After Windows authentication: browser sessions, when turned on, decide who the request is.</summary>
+        protected void Application_PostAuthenticateRequest()
+        {
+            SessionAuth.OnPostAuthenticate(Context);
         }
     }
 }

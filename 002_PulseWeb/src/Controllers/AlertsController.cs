@@ -143,7 +143,7 @@ namespace Pulse.Web.Controllers
                 // A saved view's name is already in scope as the title, so the generated title
                 // applies only without a view.
                 if (!scope.ContainsKey("title")) alerts["title"] = "Alerts · " + objName;
-                vm.layout = cells;
+                vm.layout = cells.ToArray();
                 ViewBag.Title = sv != null ? sv.Name : built.Name + " · " + objName;
                 ViewBag.Sub = "Open critical and warning alerts for " + objName + ", ranked by impact.";
                 ViewBag.CanEdit = false;          // scoped overrides don't persist

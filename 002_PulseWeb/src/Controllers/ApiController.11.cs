@@ -9,7 +9,7 @@ using Pulse.Web.Models;
 
 namespace Pulse.Web.Controllers
 {
-    public class ApiController : PulseController
+    public partial class ApiController : PulseController
     {
         /// <summary>
         /// Builds the JSON for one dashboard card from its saved settings. The "type" key picks the
@@ -60,7 +60,7 @@ namespace Pulse.Web.Controllers
                 case "health-tile":
                 {
                     string target = PulseJson.Str(cfg, "target", "");
-                    return JsonOk(HealthTileFor(target, PulseJson.Str(cfg, "label", ""), scope));
+                    return JsonOk(HealthTileFor(target, NullIfEmpty(PulseJson.Str(cfg, "label", "")), scope));
                 }
 
                 case "unhealthy":

@@ -1,5 +1,4 @@
 using Pulse.Data;
-using Pulse.Web.Auth;
 using Pulse.Web.Infrastructure;
 using Pulse.Web.Models;
 using System;

@@ -1,10 +1,6 @@
 using Pulse.Data;
-using Pulse.Web.Builders;
-using Pulse.Web.Captcha;
-using Pulse.Web.Hubs;
 using Pulse.Web.Infrastructure;
 using Pulse.Web.Models;
-using Pulse.Web.Services;
 using System;
 using System.Collections.Generic;
 using System.IO;

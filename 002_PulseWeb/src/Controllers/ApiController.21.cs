@@ -197,7 +197,7 @@ namespace Pulse.Web.Controllers
 
             if (!CurrentUser.CanAct)
                 return plain("Denied: " + CurrentUser.Name + " has no SCOM user role with the Operator profile or better.", 403);
-            var limited = CheckWriteRate(html: true);
+            var limited = CheckWriteRate(countGet: true);
             if (limited != null)
                 return plain("Too many actions in the last minute. Wait a moment and try again.", 429);
 

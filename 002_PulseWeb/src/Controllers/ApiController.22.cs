@@ -28,7 +28,6 @@ namespace Pulse.Web.Controllers
             "DeleteRunAsAccount", "DeleteConnector", "RemoveRunAsAssociation"
         };
 
-        static DateTime _lastExpirySweep = DateTime.MinValue;
         static DateTime _lastPerfNudge = DateTime.MinValue;
 
         static readonly string[] ColumnPages = { "alerts", "objects", "overrides", "workflows" };
@@ -72,7 +71,7 @@ namespace Pulse.Web.Controllers
             // honour refresh; for every other type both are forced to false whatever the body
             // says.
             return FetchOnce(type, objectId, obj.DisplayName, payload,
-                retryAbandoned: type == "FetchMonitorHistory" && PulseJson.Bool(b, "retry", false),
+                retry: type == "FetchMonitorHistory" && PulseJson.Bool(b, "retry", false),
                 refresh: (type == "FetchMonitors" || type == "FetchEffectiveConfig") &&
                          PulseJson.Bool(b, "refresh", false));
         }

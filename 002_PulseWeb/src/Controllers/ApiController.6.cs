@@ -9,7 +9,7 @@ using Pulse.Web.Models;
 namespace Pulse.Web.Controllers
 {
     /// <summary>JSON endpoints consumed by the page script.</summary>
-    public class ApiController : PulseController
+    public partial class ApiController : PulseController
     {
         private static DateTime _lastExpirySweep;
 
@@ -139,9 +139,10 @@ namespace Pulse.Web.Controllers
                 heartbeat = Db.Fmt(svc.Heartbeat),
                 alertLastSync = Db.Fmt(svc.AlertLastSync),
                 objectLastSync = Db.Fmt(svc.ObjectLastSync),
-                openWarnings = counts[2],
-                openErrors = counts[1],
-                openCritical = counts[0],
+                // OpenCounts is keyed by severity (2 critical, 1 warning); SCOM's SDK names severity 2 "Error".
+                openWarnings = counts[1],
+                openErrors = counts[2],
+                openCritical = counts[2],
                 pending = ActionRepository.PendingCount(),
                 myPending = mine.Key,
                 myUnseen = mine.Value,

@@ -329,7 +329,7 @@ namespace Pulse.Web.Controllers
             string description = PulseJson.Str(body, "description").Trim();
             // Both checks run: the creation rules first, then the overrides-pack validation, and
             // the first error found is returned.
-            string? error = OverrideDestinations.CreateMpProblem(name, displayName) ?? SettingsController.ValidateOverridesMp(name);
+            string? error = Pulse.Data.OverrideDestinations.CreateMpProblem(name, displayName) ?? SettingsController.ValidateOverridesMp(name);
             if (error != null) return JsonError(error);
             long jobId = Enqueue("CreateManagementPack", "", name,
                 PulseJson.Serialize(new { name, displayName, @description = description }));
@@ -342,7 +342,7 @@ namespace Pulse.Web.Controllers
         {
             ActionResult denied = RequireAction("CreateManagementPack", "Creating a management pack");
             if (denied != null) return denied;
-            string? family = OverrideDestinations.FamilyOf(source);
+            string? family = Pulse.Data.OverrideDestinations.FamilyOf(source);
             if (string.IsNullOrEmpty(family))
                 return JsonError("Pick a management pack to derive the name from.");
             string prefix = SettingsRepository.Get("Overrides.CompanyPrefix", "").Trim();
@@ -350,19 +350,19 @@ namespace Pulse.Web.Controllers
             string fallbackDisplay = family!.Replace(".", " ") + " Overrides";
             if (prefix.Length > 0)
             {
-                string prefixed = OverrideDestinations.FamilyPackName(prefix, family!);
+                string prefixed = Pulse.Data.OverrideDestinations.FamilyPackName(prefix, family!);
                 // The prefixed name is used only if it is a valid identity; otherwise the
                 // unprefixed name is offered, with a warning and a suggested prefix when one
                 // exists.
-                if (OverrideDestinations.IdentityProblem(prefixed) == null)
+                if (Pulse.Data.OverrideDestinations.IdentityProblem(prefixed) == null)
                     return JsonOk(new
                     {
                         name = prefixed,
-                        displayName = OverrideDestinations.FamilyPackDisplayName(prefix, family!),
+                        displayName = Pulse.Data.OverrideDestinations.FamilyPackDisplayName(prefix, family!),
                         @namespaced = true,
                         warning = (string?)null
                     });
-                string? hint = OverrideDestinations.SuggestIdentity(prefix);
+                string? hint = Pulse.Data.OverrideDestinations.SuggestIdentity(prefix);
                 return JsonOk(new
                 {
                     name = fallbackName,
@@ -372,8 +372,8 @@ namespace Pulse.Web.Controllers
                         (hint != null ? " — set the prefix to '" + hint + "' in Settings → SCOM integration to namespace these packs." : ".")
                 });
             }
-            if (OverrideDestinations.IdentityProblem(fallbackName) != null)
-                return JsonError(OverrideDestinations.IdentityProblem(fallbackName)!);
+            if (Pulse.Data.OverrideDestinations.IdentityProblem(fallbackName) != null)
+                return JsonError(Pulse.Data.OverrideDestinations.IdentityProblem(fallbackName)!);
             return JsonOk(new { name = fallbackName, displayName = fallbackDisplay, @namespaced = false, warning = (string?)null });
         }
 

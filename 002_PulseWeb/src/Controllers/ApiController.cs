@@ -257,6 +257,18 @@ namespace Pulse.Web.Controllers
             return grain == "Daily" ? 3 : grain == "Hourly" ? 2 : grain == "Raw" ? 1 : 0;
         }
 
+        /// <summary>Sort key among a host's series: the display-level _Total instance before any other.</summary>
+        private static int PreferDisplayInstance(PerfSeries s)
+        {
+            return s.InstanceName == "_Total" ? 0 : 1;
+        }
+
+        /// <summary>True when a rendered series is due for a fresh read from SCOM.</summary>
+        private static bool NeedsRefresh(PerfSeries s, DateTime now)
+        {
+            return PerfRepository.IsStale(s, now);
+        }
+
         private static string InstanceLabel(PerfSeries s, Dictionary<string, string> deviceNames, bool allInstances)
         {
             // A real instance name, anything but empty or _Total, is labelled by its display
@@ -352,11 +364,11 @@ namespace Pulse.Web.Controllers
                 // each plan runs as its stitch is enumerated.
                 var results = LocalReadsPlan.Execute(plans, "chart");
                 for (int i = 0; i < plans.Count; i++)
-                    yield return new ChartStitch(plans[i], results[plans[i].Label]);
+                    yield return new ChartStitch { Plan = plans[i], Points = results[plans[i].Label] };
             }
             else
             {
-                foreach (var p in plans) yield return new ChartStitch(p, p.Execute());
+                foreach (var p in plans) yield return new ChartStitch { Plan = p, Points = p.Execute() };
             }
         }
 

@@ -131,7 +131,7 @@ namespace Pulse.Web.Controllers
                 HostObjectId = ObjectRepository.FindComputerId(o.HostComputer), // gates "drill in" on a hosted object
                 // Counted only when the object reads Healthy — the one case where unit
                 // monitors can still hold an object non-healthy; shown for transparency.
-                UnhealthyUnitMonitors = o.HealthState == 0
+                UnhealthyUnitMonitors = o.HealthState == 1
                     ? Pulse.Data.MonitorRepository.UnhealthyUnitCount(o.Id) : 0
             };
             if (o.Kind == "group" || o.Kind == "da")

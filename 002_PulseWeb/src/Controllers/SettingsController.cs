@@ -55,7 +55,7 @@ namespace Pulse.Web.Controllers
             // so an unreadable file does not stop the page from loading.
             try { model.DatabaseBytes = new FileInfo(Db.DatabasePath).Length; } catch { }
             // A database with no -wal file reports 0 bytes of WAL.
-            try { model.WalBytes = File.Exists(Db.DatabasePath + "-wal") ? new FileInfo(Db.DatabasePath + "-wal").Length : 0; } catch { }
+            try { model.WalBytes = System.IO.File.Exists(Db.DatabasePath + "-wal") ? new FileInfo(Db.DatabasePath + "-wal").Length : 0; } catch { }
             try { model.LastGoodBackup = Db.LastKnownGoodBackup(null); } catch { }
             return View(model);
         }

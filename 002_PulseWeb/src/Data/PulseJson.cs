@@ -71,7 +71,7 @@ namespace Pulse.Data
             return o != null && key != null && o.TryGetValue(key, out v) ? v : null;
         }
 
-        public static string Str(IDictionary<string, object> o, string key, string defaultValue = null)
+        public static string Str(IDictionary<string, object> o, string key, string defaultValue = "")
         {
             var v = Value(o, key);
             if (v == null || v is Dictionary<string, object> || v is List<object>) return defaultValue;
@@ -83,13 +83,13 @@ namespace Pulse.Data
         {
             var v = Value(o, key);
             long n;
-            if (v is long) return (long)v;
+            if (v is long || v is int) return Convert.ToInt64(v);
             if (v is double) { var d = (double)v; return d >= long.MinValue && d <= long.MaxValue ? (long)d : defaultValue; }
             if (v is string && long.TryParse((string)v, NumberStyles.Integer, CultureInfo.InvariantCulture, out n)) return n;
             return defaultValue;
         }
 
-        public static int Int(IDictionary<string, object> o, string key, int defaultValue)
+        public static int Int(IDictionary<string, object> o, string key, int defaultValue = 0)
         {
             var n = Lng(o, key, defaultValue);
             return n >= int.MinValue && n <= int.MaxValue ? (int)n : defaultValue;

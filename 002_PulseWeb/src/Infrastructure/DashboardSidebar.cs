@@ -210,6 +210,17 @@ namespace Pulse.Web.Infrastructure
             Order.Add(DashToken(id));
         }
 
+        /// <summary>
+        /// The drag-and-drop order of the top-level dashboards: they take this order within the slots they
+        /// already hold. Ids not at top level are ignored; top-level ones left out follow in their old order.
+        /// </summary>
+        public void SetPinnedOrder(List<long> order)
+        {
+            var now = Pinned;
+            var next = (order ?? new List<long>()).Where(now.Contains).Distinct().Concat(now.Where(id => order == null || !order.Contains(id))).ToList();
+            for (int i = 0, k = 0; i < Order.Count; i++) if (IsDashToken(Order[i])) Order[i] = DashToken(next[k++]);
+        }
+
         public SidebarFolder CreateFolder(string name, string icon = "")
         {
             int n = 0;

@@ -459,7 +459,7 @@ namespace Pulse.Web.Infrastructure
 
             AccountState account;
             string problem;
-            if (AccountCheck.Check(ticket.UserSid, ticket.Issued, out account, out problem) != AccountVerdict.Valid)
+            if (AccountCheck.Check(ticket.UserSid, ticket.Issued, out account, out problem) != AccountVerdict.Ok)
             {
                 // A failed account check also drops any cached token for that SID.
                 TokenCache.Forget(ticket.UserSid);
