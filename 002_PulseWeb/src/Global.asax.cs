@@ -13,7 +13,10 @@ namespace Pulse.Web
         {
             var routes = RouteTable.Routes;
             routes.IgnoreRoute("{resource}.axd/{*pathInfo}");
-            // Share links: /s/{slug} opens the shared dashboard; the share pages and their API calls sit below it.
+            // Share links: /s/{slug} opens the shared dashboard (/s/{slug}/{token} for a link share, whose
+            // token is the route's); the share pages and their API calls sit below it.
+            routes.MapRoute("ShareToken", "s/{slug}/{token}/{controller}/{action}/{id}",
+                new { controller = "Share", action = "Dashboard", id = UrlParameter.Optional }, new { token = "[A-Za-z0-9_-]{32,64}" });
             routes.MapRoute("Share", "s/{slug}/{controller}/{action}/{id}",
                 new { controller = "Share", action = "Dashboard", id = UrlParameter.Optional });
             routes.MapRoute("Default", "{controller}/{action}/{id}",
