@@ -41,9 +41,9 @@ namespace Pulse.Data
         {
             IntegrityFault = null;
             Directory.CreateDirectory(Path.GetDirectoryName(DatabasePath));
-            var asm = typeof(Db).Assembly;
-            var schema = string.Join("\n", asm.GetManifestResourceNames().Where(n => n.StartsWith("Pulse.Data.Schema")).OrderBy(n => n)
-                .Select(n => { using (var r = new StreamReader(asm.GetManifestResourceStream(n))) return r.ReadToEnd(); }));
+            string schema;
+            using (var s = typeof(Db).Assembly.GetManifestResourceStream("Pulse.Data.Schema.sql"))
+            using (var r = new StreamReader(s)) schema = r.ReadToEnd();
             try
             {
                 using (var cn = Open())
