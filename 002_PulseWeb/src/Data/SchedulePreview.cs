@@ -38,9 +38,7 @@ namespace Pulse.Data
             var t = new Timing();
             var notes = new List<string>();
 
-            // The save action writes its clamped duration back into the body as an int.
-            var posted = body.ContainsKey("durationMinutes") ? body["durationMinutes"] : null;
-            t.DurationMinutes = posted is int ? (int)posted : body.ContainsKey("durationMinutes") ? PulseJson.Int(body, "durationMinutes", 0)
+            t.DurationMinutes = body.ContainsKey("durationMinutes") ? PulseJson.Int(body, "durationMinutes", 0)
                 : existing != null ? existing.DurationMinutes : 0;
             if (t.DurationMinutes < 5 || t.DurationMinutes > 43200)
                 throw new InvalidOperationException("A maintenance window lasts from 5 minutes to 30 days (43200 minutes).");
