@@ -276,5 +276,21 @@ namespace Pulse.Web.Tests
             Assert.Null(Pulse.Web.Models.DashboardVm.CleanIcon("pulse:star"));
             Assert.Equal(new string('y', 60), DashboardSidebar.CleanName(new string('y', 70)));
         }
+
+
+        [Fact]
+        public void Host_tables_read_alert_counts_per_host_as_critical_warning_total()
+        {
+            WebHost.FreshDb();
+            ScomInventory.Load(@"{""ScomObject"":[{""Id"":""w1"",""Name"":""web01"",""DisplayName"":""web01"",""Kind"":""computer"",
+                ""ClassName"":""Microsoft.Windows.InternetInformationServices.WebServer"",""Path"":""web01.contoso.local""}],
+                ""Alerts"":[{""Id"":""a1"",""Severity"":2,""ComputerName"":""web01.contoso.local"",""ClassName"":""Microsoft.Windows.InternetInformationServices.WebSite""},
+                {""Id"":""a2"",""Severity"":2,""ComputerName"":""web01.contoso.local"",""ClassName"":""Microsoft.Windows.InternetInformationServices.WebSite""},
+                {""Id"":""a3"",""Severity"":1,""ComputerName"":""web01.contoso.local"",""ClassName"":""Microsoft.Windows.InternetInformationServices.AppPool""}]}");
+            var card = PulseJson.Object(PulseJson.Serialize(ApiController.IisServersCard("", 20, false, false, null, null)));
+            var row = PulseJson.Array(card, "rows").Cast<Dictionary<string, object>>().Single();
+            Assert.Equal(3, PulseJson.Int(row, "alerts"));
+            Assert.Equal(2, PulseJson.Int(row, "critical"));
+        }
     }
 }

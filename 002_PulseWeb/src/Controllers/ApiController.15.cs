@@ -70,7 +70,7 @@ namespace Pulse.Web.Controllers
                 {
                     id = o.Id, name = o.DisplayName, host = o.Path, state = o.HealthState,
                     maintenance = o.InMaintenance, available = o.IsAvailable,
-                    alerts = al == null ? 0 : al[0], critical = al == null ? 0 : al[1],
+                    alerts = al == null ? 0 : al[2], critical = al == null ? 0 : al[0],
                     alertUrl = HostAlertUrl(alertQuery, o.Path),
                     sites = site == null ? null : new { total = site[0], unhealthy = site[1], alerts = site[2] },
                     pools = pool == null ? null : new { total = pool[0], unhealthy = pool[1], alerts = pool[2] },
