@@ -62,6 +62,7 @@ namespace Pulse.Web.Tests
         {
             try { _xsp.Kill(); _xsp.WaitForExit(5000); } catch (InvalidOperationException) { }
             Client.Dispose();
+            foreach (var f in new[] { DatabasePath, DatabasePath + "-wal", DatabasePath + "-shm" }) File.Delete(f);
         }
 
         public static string TempDb()
