@@ -13,17 +13,9 @@ using Xunit;
 namespace Pulse.Web.Tests
 {
     /// <summary>The app over the sample inventory (every file of stubs/ScomService/inventory).</summary>
-    public sealed class DashboardSite : IDisposable
+    public sealed class DashboardSite : PipelineSite
     {
-        public readonly WebHost Web = new WebHost();
-        public DashboardSite()
-        {
-            Db.DatabasePath = Web.DatabasePath;
-            ScomInventory.LoadPath(Path.Combine(WebHost.Root, "stubs/ScomService/inventory"));
-        }
-        public HttpClient Admin => Web.As("CONTOSO\\admin", "admin-pass");
-        public HttpClient Operator => Web.As("CONTOSO\\operator", "operator-pass");
-        public void Dispose() { Web.Dispose(); }
+        public DashboardSite() : base("") { }
 
         public static Dictionary<string, object> Json(HttpResponseMessage r, HttpStatusCode status = HttpStatusCode.OK)
         {

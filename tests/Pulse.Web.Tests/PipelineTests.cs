@@ -14,13 +14,15 @@ using Xunit;
 namespace Pulse.Web.Tests
 {
     /// <summary>The app with the sample SCOM user roles loaded: CONTOSO\SCOM Admins are Administrators, CONTOSO\SCOM Operators Operators.</summary>
-    public sealed class PipelineSite : IDisposable
+    public class PipelineSite : IDisposable
     {
         public readonly WebHost Web = new WebHost();
-        public PipelineSite()
+        public PipelineSite() : this("pipeline.json") { }
+        /// <summary>The app over a file or the folder (empty) of stubs/ScomService/inventory.</summary>
+        protected PipelineSite(string inventory)
         {
             Db.DatabasePath = Web.DatabasePath;
-            ScomInventory.LoadPath(Path.Combine(WebHost.Root, "stubs/ScomService/inventory/pipeline.json"));
+            ScomInventory.LoadPath(Path.Combine(WebHost.Root, "stubs/ScomService/inventory", inventory));
         }
         public HttpClient Admin => Web.As("CONTOSO\\admin", "admin-pass");
         public HttpClient Operator => Web.As("CONTOSO\\operator", "operator-pass");
