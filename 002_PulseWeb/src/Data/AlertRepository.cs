@@ -92,7 +92,7 @@ namespace Pulse.Data
         {
             if (values == null) return;
             // An empty list (every entry was unreadable) matches nothing rather than everything.
-            w.Add(values.Count == 0 ? "0" : column + " IN (" + string.Join(", ", values.Distinct().Select(v => v.ToString(CultureInfo.InvariantCulture))) + ")");
+            w.Add(values.Count == 0 ? "0" : column + " IN (" + string.Join(", ", values.Distinct().Select(v => p(v))) + ")");
         }
 
         /// <summary>Alerts whose object lies in the scope: the objects the alerts name, filtered by the object repository.</summary>

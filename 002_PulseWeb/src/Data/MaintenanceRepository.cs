@@ -37,8 +37,9 @@ namespace Pulse.Data
 
         private static List<MaintenanceWindow> Windows(string where, int limit, params object[] args)
         {
-            return Db.Query("SELECT " + MaintenanceWindow.Columns + " FROM MaintenanceWindow w " + where + " LIMIT " + limit,
-                MaintenanceWindow.Read, args.Length == 0 ? new object[] { Db.Now() } : args);
+            var all = new List<object>(args.Length == 0 ? new object[] { Db.Now() } : args) { limit };
+            return Db.Query("SELECT " + MaintenanceWindow.Columns + " FROM MaintenanceWindow w " + where + " LIMIT ?" + all.Count,
+                MaintenanceWindow.Read, all.ToArray());
         }
 
         public static NativeSchedule GetNative(string id)

@@ -152,7 +152,7 @@ namespace Pulse.Data
             return Db.Query("SELECT a.Id, a.Type, COALESCE(m.Label, a.TargetName), a.Status, a.RequestedBy, a.RequestedUtc, a.CompletedUtc, a.Result FROM Actions a"
                 + " LEFT JOIN MonitorAction m ON m.Id = json_extract(a.Payload, '$.actionId')"
                 + " WHERE a.TargetId = ?1 AND a.Type IN ('RunDiagnostic', 'RunRecovery') AND json_extract(a.Payload, '$.monitorId') = ?2 COLLATE NOCASE"
-                + " ORDER BY a.Id DESC LIMIT " + Math.Max(1, limit),
+                + " ORDER BY a.Id DESC LIMIT ?3",
                 rd =>
                 {
                     var status = Db.Str(rd, 3);
@@ -162,7 +162,7 @@ namespace Pulse.Data
                         Status = status, RequestedBy = Db.Str(rd, 4), RequestedUtc = Db.Parse(Db.Str(rd, 5)), CompletedUtc = Db.Parse(Db.Str(rd, 6)),
                         Output = status == "Failed" ? null : Db.Str(rd, 7), Error = status == "Failed" ? Db.Str(rd, 7) : null
                     };
-                }, objectId ?? "", monitorId ?? "");
+                }, objectId ?? "", monitorId ?? "", Math.Max(1, limit));
         }
 
         // ---------- knowledge ----------

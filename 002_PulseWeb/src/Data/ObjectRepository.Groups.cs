@@ -26,7 +26,7 @@ namespace Pulse.Data
         public static List<ScomObject> Members(string groupId, int limit)
         {
             return Objects("o.IsDeleted = 0 AND o.Id IN (SELECT ObjectId FROM GroupMember WHERE GroupId = ?1) ORDER BY "
-                + OrderBy("health") + " LIMIT " + Math.Max(1, limit), groupId ?? "");
+                + OrderBy("health") + " LIMIT ?2", groupId ?? "", Math.Max(1, limit));
         }
 
         public static long MemberCount(string groupId)
@@ -183,7 +183,7 @@ namespace Pulse.Data
         /// <summary>The object's windows, newest first.</summary>
         public static List<MaintenanceWindow> MaintenanceHistory(string objectId, int limit)
         {
-            return Windows("w.ObjectId = ?1 ORDER BY w.StartUtc DESC LIMIT " + Math.Max(1, limit), objectId ?? "");
+            return Windows("w.ObjectId = ?1 ORDER BY w.StartUtc DESC LIMIT ?2", objectId ?? "", Math.Max(1, limit));
         }
 
         /// <summary>The object's open window, or null.</summary>
@@ -195,13 +195,13 @@ namespace Pulse.Data
         /// <summary>Open windows, newest first.</summary>
         public static List<MaintenanceWindow> ActiveMaintenance(int limit)
         {
-            return Windows("(w.EndUtc IS NULL OR w.EndUtc > ?1) AND w.StartUtc <= ?1 ORDER BY w.StartUtc DESC LIMIT " + Math.Max(1, limit), Db.Now());
+            return Windows("(w.EndUtc IS NULL OR w.EndUtc > ?1) AND w.StartUtc <= ?1 ORDER BY w.StartUtc DESC LIMIT ?2", Db.Now(), Math.Max(1, limit));
         }
 
         /// <summary>Windows overlapping [start, end), oldest first.</summary>
         public static List<MaintenanceWindow> WindowsBetween(DateTime start, DateTime end, int limit)
         {
-            return Windows("w.StartUtc < ?2 AND (w.EndUtc IS NULL OR w.EndUtc > ?1) ORDER BY w.StartUtc LIMIT " + Math.Max(1, limit), start, end);
+            return Windows("w.StartUtc < ?2 AND (w.EndUtc IS NULL OR w.EndUtc > ?1) ORDER BY w.StartUtc LIMIT ?3", start, end, Math.Max(1, limit));
         }
 
         // ---------- state changes ----------
@@ -209,8 +209,8 @@ namespace Pulse.Data
         /// <summary>The object's own health changes (not its monitors'), newest first.</summary>
         public static List<StateChange> StateChanges(string objectId, int limit)
         {
-            return Db.Query("SELECT " + StateChange.Columns + " FROM StateChange c WHERE c.ObjectId = ?1 AND c.MonitorId = '' ORDER BY c.TimeUtc DESC, c.Id DESC LIMIT "
-                + Math.Max(1, limit), StateChange.Read, objectId ?? "");
+            return Db.Query("SELECT " + StateChange.Columns + " FROM StateChange c WHERE c.ObjectId = ?1 AND c.MonitorId = '' ORDER BY c.TimeUtc DESC, c.Id DESC LIMIT ?2",
+                StateChange.Read, objectId ?? "", Math.Max(1, limit));
         }
 
         /// <summary>The newest object health changes in scope; with <paramref name="degradationsOnly"/> only those to a worse state.</summary>
@@ -219,7 +219,7 @@ namespace Pulse.Data
             var args = new List<object>();
             return Db.Query("SELECT " + StateChange.Columns + " FROM StateChange c JOIN ScomObject o ON o.Id = c.ObjectId WHERE c.MonitorId = '' AND o.IsDeleted = 0"
                 + (degradationsOnly ? " AND c.NewState > c.OldState" : "") + " AND " + ScopeSql(scope, "o", args)
-                + " ORDER BY c.TimeUtc DESC, c.Id DESC LIMIT " + Math.Max(1, limit), StateChange.Read, args.ToArray());
+                + " ORDER BY c.TimeUtc DESC, c.Id DESC LIMIT " + P(args, Math.Max(1, limit)), StateChange.Read, args.ToArray());
         }
 
         // ---------- watchers ----------

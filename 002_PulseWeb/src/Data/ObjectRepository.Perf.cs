@@ -50,7 +50,7 @@ namespace Pulse.Data
             var args = new List<object>();
             var dir = asc ? "ASC" : "DESC";
             return Db.Query(CounterCte(q, counter, args) + "SELECT " + RankCols + " FROM (SELECT s.*, ROW_NUMBER() OVER (PARTITION BY s.OwnerId ORDER BY s.LastValue " + dir
-                + ") AS rn FROM s WHERE s.LastValue IS NOT NULL) x JOIN m ON m.Id = x.OwnerId WHERE x.rn = 1 ORDER BY x.LastValue " + dir + " LIMIT " + Math.Max(1, limit),
+                + ") AS rn FROM s WHERE s.LastValue IS NOT NULL) x JOIN m ON m.Id = x.OwnerId WHERE x.rn = 1 ORDER BY x.LastValue " + dir + " LIMIT " + P(args, Math.Max(1, limit)),
                 Rank, args.ToArray());
         }
 
@@ -60,14 +60,14 @@ namespace Pulse.Data
             var args = new List<object>();
             var dir = asc ? "ASC" : "DESC";
             return Db.Query(CounterCte(q, counter, args) + "SELECT " + RankCols + " FROM s x JOIN m ON m.Id = x.OwnerId WHERE x.LastValue IS NOT NULL ORDER BY x.LastValue "
-                + dir + " LIMIT " + Math.Max(1, limit), Rank, args.ToArray());
+                + dir + " LIMIT " + P(args, Math.Max(1, limit)), Rank, args.ToArray());
         }
 
         /// <summary>Series of the counter on the matched objects that have never been sampled (the service reads touched ones).</summary>
         public static List<long> UnfetchedSeriesIds(ObjectQuery q, string counter, int limit)
         {
             var args = new List<object>();
-            return Db.Query(CounterCte(q, counter, args) + "SELECT SeriesId FROM s WHERE LastSampleUtc IS NULL LIMIT " + Math.Max(1, limit), rd => rd.GetInt64(0), args.ToArray());
+            return Db.Query(CounterCte(q, counter, args) + "SELECT SeriesId FROM s WHERE LastSampleUtc IS NULL LIMIT " + P(args, Math.Max(1, limit)), rd => rd.GetInt64(0), args.ToArray());
         }
 
         /// <summary>How many objects the query matches, how many of them have a sampled series of the counter, and how many such series there are.</summary>
@@ -84,7 +84,7 @@ namespace Pulse.Data
         {
             var args = new List<object>();
             return Db.Query(CounterCte(q, counter, args) + "SELECT m.Id FROM m WHERE m.Id NOT IN (SELECT OwnerId FROM s WHERE LastSampleUtc IS NOT NULL) ORDER BY m.DisplayName COLLATE NOCASE LIMIT "
-                + Math.Max(1, limit), rd => Db.Str(rd, 0), args.ToArray());
+                + P(args, Math.Max(1, limit)), rd => Db.Str(rd, 0), args.ToArray());
         }
 
         /// <summary>The counters ("Object\Counter") the matched objects, or what runs on matched computers, carry, by name.</summary>
@@ -94,7 +94,7 @@ namespace Pulse.Data
             return Db.Query("WITH m AS (SELECT o.Id, o.Name, o.Kind FROM ScomObject o WHERE " + Where(q, args) + ") "
                 + "SELECT DISTINCT CASE WHEN ps.ObjectName = '' THEN ps.CounterName ELSE ps.ObjectName || '\\' || ps.CounterName END AS n FROM PerfSeries ps "
                 + "WHERE ps.ObjectId IN (SELECT Id FROM m) OR ps.ObjectId IN (SELECT h.Id FROM m JOIN ScomObject h ON h.HostComputer = m.Name AND m.Kind IN " + Computers
-                + " AND h.IsDeleted = 0) ORDER BY n COLLATE NOCASE LIMIT " + Math.Max(1, limit), rd => Db.Str(rd, 0), args.ToArray());
+                + " AND h.IsDeleted = 0) ORDER BY n COLLATE NOCASE LIMIT " + P(args, Math.Max(1, limit)), rd => Db.Str(rd, 0), args.ToArray());
         }
 
         // ---------- discovered properties (ObjectDetail.PropertiesJson) ----------
@@ -123,7 +123,7 @@ namespace Pulse.Data
             var where = Where(q, args);
             var v = PropPath(args, prop);
             return Db.Query("SELECT o.Id, o.DisplayName, o.HealthState, o.IsAvailable, CAST(" + v + " AS TEXT), d.FetchedUtc FROM ScomObject o JOIN ObjectDetail d ON d.ObjectId = o.Id WHERE "
-                + where + " AND " + PropCondition(v, op, value, args) + " ORDER BY o.DisplayName COLLATE NOCASE LIMIT " + Math.Max(1, limit),
+                + where + " AND " + PropCondition(v, op, value, args) + " ORDER BY o.DisplayName COLLATE NOCASE LIMIT " + P(args, Math.Max(1, limit)),
                 rd => new PropRow
                 {
                     ObjectId = Db.Str(rd, 0), Name = Db.Str(rd, 1), HealthState = Convert.ToInt32(rd.GetValue(2)), IsAvailable = ScomObject.Flag(rd, 3),
@@ -159,7 +159,7 @@ namespace Pulse.Data
             var v = "COALESCE(CAST(" + PropPath(args, prop) + " AS TEXT), '')";
             if (!string.IsNullOrEmpty(prop2)) v = v + " || ' · ' || COALESCE(CAST(" + PropPath(args, prop2) + " AS TEXT), '')";
             return Db.Query("SELECT " + v + " AS v, COUNT(*) FROM ScomObject o JOIN ObjectDetail d ON d.ObjectId = o.Id WHERE " + where
-                + " GROUP BY v ORDER BY COUNT(*) DESC, v LIMIT " + Math.Max(1, limit), rd => new ValueCount { Value = Db.Str(rd, 0), Count = rd.GetInt64(1) }, args.ToArray());
+                + " GROUP BY v ORDER BY COUNT(*) DESC, v LIMIT " + P(args, Math.Max(1, limit)), rd => new ValueCount { Value = Db.Str(rd, 0), Count = rd.GetInt64(1) }, args.ToArray());
         }
 
         /// <summary>Every discovered property of each object, as text.</summary>

@@ -210,7 +210,7 @@ namespace Pulse.Data
             var where = Where(q, args);
             total = Db.ScalarLong("SELECT COUNT(*) FROM ScomObject o WHERE " + where, args.ToArray());
             int limit = q.Limit <= 0 ? 200 : Math.Min(q.Limit, 5000);
-            return Objects(where + " ORDER BY " + OrderBy(q.Sort) + " LIMIT " + limit + " OFFSET " + Math.Max(0, q.Offset), args.ToArray());
+            return Objects(where + " ORDER BY " + OrderBy(q.Sort) + " LIMIT " + P(args, limit) + " OFFSET " + P(args, Math.Max(0, q.Offset)), args.ToArray());
         }
 
         public static long Count()
@@ -321,7 +321,7 @@ namespace Pulse.Data
         {
             if (string.IsNullOrEmpty(hostName)) return new List<ScomObject>();
             return Objects("o.IsDeleted = 0 AND o.HostComputer = ?1 AND o.Kind NOT IN " + Computers + " AND o.Id <> ?2 ORDER BY "
-                + OrderBy("health") + " LIMIT " + Math.Max(1, limit), hostName, excludeId ?? "");
+                + OrderBy("health") + " LIMIT ?3", hostName, excludeId ?? "", Math.Max(1, limit));
         }
 
         // ---------- classes ----------

@@ -94,9 +94,9 @@ namespace Pulse.Data
             return string.Join(",", (ids ?? new string[0]).Where(i => !string.IsNullOrEmpty(i)).Distinct(StringComparer.OrdinalIgnoreCase).Select(i => P(args, i)));
         }
 
-        private static string InLongs(IEnumerable<long> ids)
+        private static string InLongs(List<object> args, IEnumerable<long> ids)
         {
-            return string.Join(",", (ids ?? new long[0]).Distinct().Select(i => i.ToString(System.Globalization.CultureInfo.InvariantCulture)));
+            return string.Join(",", (ids ?? new long[0]).Distinct().Select(i => P(args, i)));
         }
 
         private static List<PerfSeries> Series(string where, params object[] args)
@@ -153,7 +153,7 @@ namespace Pulse.Data
         {
             var args = new List<object> { objectId ?? "" };
             return Series("ps.ObjectId = ?1 AND " + CounterIs(args, counter, null) + " ORDER BY ps.LastValue IS NULL, ps.LastValue DESC, ps.InstanceName LIMIT "
-                + Math.Max(1, limit), args.ToArray());
+                + P(args, Math.Max(1, limit)), args.ToArray());
         }
 
         /// <summary>For each owner (the object itself, or the host <paramref name="ownerOf"/> maps it to), the series of the
@@ -207,8 +207,9 @@ namespace Pulse.Data
         /// <summary>Marks series as shown now, so the service keeps them fresh.</summary>
         public static void Touch(IEnumerable<long> seriesIds)
         {
-            var ids = InLongs(seriesIds);
-            if (ids.Length > 0) Db.Execute("UPDATE PerfSeries SET TouchedUtc = ?1 WHERE Id IN (" + ids + ")", Db.Now());
+            var args = new List<object> { Db.Now() };
+            var ids = InLongs(args, seriesIds);
+            if (ids.Length > 0) Db.Execute("UPDATE PerfSeries SET TouchedUtc = ?1 WHERE Id IN (" + ids + ")", args.ToArray());
         }
 
         public static void TouchObject(string objectId)
@@ -236,8 +237,9 @@ namespace Pulse.Data
             var list = (seriesIds ?? new long[0]).Distinct().ToList();
             var d = list.ToDictionary(i => i, i => new List<PerfSample>());
             if (list.Count == 0) return d;
-            foreach (var r in Db.Query("SELECT SeriesId, TimeUtc, Value FROM PerfSample WHERE SeriesId IN (" + InLongs(list) + ") AND TimeUtc >= ?1 ORDER BY SeriesId, TimeUtc",
-                rd => new { id = rd.GetInt64(0), s = new PerfSample { TimeUtc = Db.Parse(Db.Str(rd, 1)) ?? DateTime.MinValue, Value = Convert.ToDouble(rd.GetValue(2)) } }, sinceUtc))
+            var args = new List<object> { sinceUtc };
+            foreach (var r in Db.Query("SELECT SeriesId, TimeUtc, Value FROM PerfSample WHERE SeriesId IN (" + InLongs(args, list) + ") AND TimeUtc >= ?1 ORDER BY SeriesId, TimeUtc",
+                rd => new { id = rd.GetInt64(0), s = new PerfSample { TimeUtc = Db.Parse(Db.Str(rd, 1)) ?? DateTime.MinValue, Value = Convert.ToDouble(rd.GetValue(2)) } }, args.ToArray()))
                 d[r.id].Add(r.s);
             return d;
         }

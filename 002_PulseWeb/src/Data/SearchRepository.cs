@@ -27,9 +27,10 @@ namespace Pulse.Data
             if (q.Length == 0 || limit <= 0) return hits;
             var args = new List<object> { "%" + Db.EscapeLike(q) + "%", Db.EscapeLike(q) + "%" };
             var cond = ObjectRepository.ScopeSql(scope, "o", args);
+            args.Add(limit);
             hits.AddRange(Db.Query("SELECT o.Id, o.DisplayName, o.Kind, COALESCE(NULLIF(o.ClassDisplayName, ''), o.ClassName), o.Path, o.HealthState FROM ScomObject o"
                 + " WHERE o.IsDeleted = 0 AND (o.DisplayName LIKE ?1 ESCAPE '\\' OR o.Name LIKE ?1 ESCAPE '\\' OR o.Path LIKE ?1 ESCAPE '\\') AND " + cond
-                + " ORDER BY (o.DisplayName LIKE ?2 ESCAPE '\\') DESC, o.Kind IN ('computer','unix','group','da') DESC, LENGTH(o.DisplayName), o.DisplayName COLLATE NOCASE LIMIT " + limit,
+                + " ORDER BY (o.DisplayName LIKE ?2 ESCAPE '\\') DESC, o.Kind IN ('computer','unix','group','da') DESC, LENGTH(o.DisplayName), o.DisplayName COLLATE NOCASE LIMIT ?" + args.Count,
                 rd =>
                 {
                     var kind = Db.Str(rd, 2);
@@ -44,9 +45,10 @@ namespace Pulse.Data
             if (hits.Count >= limit) return hits;
             args = new List<object> { "%" + Db.EscapeLike(q) + "%" };
             cond = ObjectRepository.ScopeSql(scope, "o", args);
+            args.Add(limit - hits.Count);
             hits.AddRange(Db.Query("SELECT a.Id, a.Name, a.MonitoringObjectName, a.Severity FROM Alerts a JOIN ScomObject o ON o.Id = a.MonitoringObjectId"
                 + " WHERE a.ResolutionState <> 255 AND (a.Name LIKE ?1 ESCAPE '\\' OR a.MonitoringObjectName LIKE ?1 ESCAPE '\\') AND " + cond
-                + " ORDER BY a.Severity DESC, a.RaisedUtc DESC LIMIT " + (limit - hits.Count),
+                + " ORDER BY a.Severity DESC, a.RaisedUtc DESC LIMIT ?" + args.Count,
                 rd => new SearchHit
                 {
                     Type = "alert", Id = Db.Str(rd, 0), Title = Db.Str(rd, 1), Subtitle = Db.Str(rd, 2),
