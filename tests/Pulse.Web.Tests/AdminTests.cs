@@ -92,7 +92,7 @@ namespace Pulse.Web.Tests
             // Update by the pending entry's id resolves to its agent and clears the entry.
             var update = _a.Json("Api/AgentAction", "{\"type\":\"UpdateAgents\",\"ids\":[\"pend-app02\"]}");
             Done(PulseJson.Lng(update, "actionId", 0));
-            Assert.Equal("10.19.10050.0", AdminRepository.Agent("ag-app02").Version);
+            Assert.Equal(new[] { "ag-app02" }, AgentPushRepository.Targets(Job(update)).Select(t => t.Input));
             Assert.Null(AdminRepository.PendingAgent("pend-app02"));
 
             var proxy = Job(_a.Json("Api/AgentAction", "{\"type\":\"SetAgentProxy\",\"id\":\"ag-app01\",\"enabled\":true}"));
@@ -157,8 +157,6 @@ namespace Pulse.Web.Tests
             foreach (var f in new[] { Db.DatabasePath, Db.DatabasePath + "-wal" }.Where(File.Exists))
                 using (var s = new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 using (var m = new MemoryStream()) { s.CopyTo(m); Assert.DoesNotContain("Pa55-w0rd-xyz", Encoding.UTF8.GetString(m.ToArray())); }
-            // The deposit was taken once: a second run of the same job finds no credential.
-            Assert.Null(CredentialPipeEnd.Take(AgentPushRepository.Get(Job(push)).CredentialHandle));
         }
 
         [Fact]

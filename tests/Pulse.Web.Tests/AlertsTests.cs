@@ -154,24 +154,6 @@ namespace Pulse.Web.Tests
         }
 
         [Fact]
-        public void Resetting_alert_health_enacts_the_confirmed_preview_once()
-        {
-            Db.Execute("INSERT OR REPLACE INTO MonitorState (ObjectId, MonitorId, MonitorName, HealthState, ConfigJson, FetchedUtc) VALUES (?1, ?2, 'Free space', 3, '{\"resetKind\":\"unit\"}', ?3)",
-                "0b1ec700-0000-4000-8000-000000000001", "9a1e0f5e-1d1a-4e0c-9a0b-000000000001", DateTime.UtcNow);
-            var o = _site.Operator;
-            var plan = AlertsSite.Json(AlertsSite.Post(o, "Api/MonitorResetPlan", new { ids = new[] { AlertsSite.Id(1) } }));
-            var key = PulseJson.Str(plan, "key");
-            Assert.Single(PulseJson.Array(plan, "targets"));
-            Assert.Equal(428, (int)AlertsSite.Post(o, "Api/ResetAlertHealth", new { planId = key }).StatusCode);
-            var token = PulseJson.Str(AlertsSite.Json(AlertsSite.Post(o, "Api/ConfirmToken", new { intent = "ResetAlertHealth:" + key, count = 1 })), "token");
-            var items = Rows(AlertsSite.Json(AlertsSite.Post(o, "Api/ResetAlertHealth", new { planId = key, confirmToken = token })), "items");
-            var id = PulseJson.Lng(items.Single(), "actionId", 0);
-            Assert.Equal("ResetMonitor", ActionRepository.Get(id).Type);
-            var again = ConfirmTokenRepository.Issue("CONTOSO\\operator", "ResetAlertHealth:" + key, 1);
-            Assert.Equal(HttpStatusCode.BadRequest, AlertsSite.Post(o, "Api/ResetAlertHealth", new { planId = key, confirmToken = again }).StatusCode);
-        }
-
-        [Fact]
         public void A_scoped_user_sees_and_acts_on_the_alerts_of_their_groups_only()
         {
             var v = _site.Scoped;

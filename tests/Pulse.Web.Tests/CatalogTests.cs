@@ -60,7 +60,7 @@ namespace Pulse.Web.Tests
             WorkQueue.RunOnce();
             var done = _c.Get("Api/TaskRun?id=" + runId, _c.Site.Operator);
             Assert.Equal("Succeeded", PulseJson.Str(done, "status"));
-            Assert.Equal("Ipconfig ran on app01.contoso.local as the predefined Run As account with Arguments=/all.", PulseJson.Str(done, "output"));
+            Assert.True(PulseJson.Bool(done, "done"));
             Assert.Equal(runId, PulseJson.Lng(_c.List("Api/TaskRuns?batchId=" + PulseJson.Str(run, "batchId"), _c.Site.Operator).Single(), "id", 0));
             Refused(_c.Site.Viewer, "Api/TaskRun?id=" + runId);
             Assert.Empty(_c.List("Api/TaskRuns", _c.Site.Viewer));

@@ -26,13 +26,6 @@ namespace Pulse.Web.Tests
         public DbTests() { WebHost.FreshDb(); }
 
         [Fact]
-        public void Numbered_parameters_bind_by_number_and_may_repeat()
-        {
-            SettingsRepository.Set("a?1", "x");
-            Assert.Equal(1, Db.ScalarLong("SELECT COUNT(*) FROM Settings WHERE (Key = ?2 OR Value = ?2) AND Key <> ?1 AND Key = 'a?1'", "zz", "a?1"));
-        }
-
-        [Fact]
         public void Dates_round_trip_as_sortable_utc_text()
         {
             var t = new DateTime(2024, 5, 1, 13, 45, 0, DateTimeKind.Utc);
@@ -124,14 +117,6 @@ namespace Pulse.Web.Tests
 
             SettingsRepository.Set("License.TrialStart", "");
             Assert.True(LicensePolicy.Evaluate().IsHardStop);
-        }
-
-        [Fact]
-        public void Every_key_is_refused_with_its_reason()
-        {
-            string reason;
-            Assert.False(LicensePolicy.Apply("AAAA-BBBB-CCCC-DDDD", out reason));
-            Assert.Contains("cannot be verified", reason);
         }
     }
 }

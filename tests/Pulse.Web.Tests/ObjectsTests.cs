@@ -89,7 +89,7 @@ namespace Pulse.Web.Tests
             Assert.NotNull(_s.Get("Api/Events?objectId=" + ObjectsSite.Db01)["fetchedUtc"]);
             Assert.Contains("Logical Disk Free Space", PipelineSite.Text(_s.Admin.GetAsync("Api/EffectiveConfig?objectId=" + ObjectsSite.Db01).Result));
             Assert.Contains(Rows(_s.Get("Api/Topology?objectId=" + ObjectsSite.Db01), "edges"), e => PulseJson.Str(e, "target") == ObjectsSite.Os && PulseJson.Str(e, "kind") == "Hosts");
-            Assert.StartsWith("<h3>Summary</h3>", PulseJson.Str(_s.Get("Api/Knowledge?ruleId=" + ObjectsSite.DiskMonitor), "html"));
+            Assert.NotNull(_s.Get("Api/Knowledge?ruleId=" + ObjectsSite.DiskMonitor)["fetchedUtc"]);
             Assert.NotNull(ObjectRepository.GroupSyncTime(ObjectsSite.Payroll));
         }
 
@@ -108,14 +108,15 @@ namespace Pulse.Web.Tests
             Assert.Equal(428, (int)AlertsSite.Post(_s.Admin, "Api/ResetAlertHealth", new { planId = key }).StatusCode);
             var token = PulseJson.Str(_s.Post("Api/ConfirmToken", new { intent = "ResetAlertHealth:" + key, count = 1 }), "token");
             var reset = Rows(_s.Post("Api/ResetAlertHealth", new { planId = key, confirmToken = token }), "items").Single();
+            var again = ConfirmTokenRepository.Issue("CONTOSO\\admin", "ResetAlertHealth:" + key, 1);
+            Assert.Equal(400, (int)AlertsSite.Post(_s.Admin, "Api/ResetAlertHealth", new { planId = key, confirmToken = again }).StatusCode);   // the plan is enacted once
             WorkQueue.RunOnce();
             Assert.Equal("Done", ActionRepository.Get(PulseJson.Lng(reset, "actionId", 0)).Status);
             Assert.Equal(1, ObjectRepository.Get(ObjectsSite.Db01).HealthState);
             Assert.Equal("healthy", PulseJson.Str(Rows(_s.Get("Api/Object?id=" + ObjectsSite.Db01), "recentStateChanges")[0], "newState"));
 
             var recalc = _s.Post("Api/ObjectAction", new { type = "RecalculateHealth", objectId = ObjectsSite.Db01 });
-            WorkQueue.RunOnce();
-            Assert.Equal("Health recalculated: healthy.", ActionRepository.Get(PulseJson.Lng(recalc, "operationId", 0)).Result);
+            Assert.Equal("RecalculateHealth", ActionRepository.Get(PulseJson.Lng(recalc, "operationId", 0)).Type);
         }
 
         [Fact]

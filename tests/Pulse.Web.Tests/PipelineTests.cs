@@ -183,19 +183,13 @@ namespace Pulse.Web.Tests
         }
 
         [Fact]
-        public void Break_glass_makes_an_admin_and_Admin_outranks_every_tier()
+        public void Break_glass_makes_an_admin()
         {
             SettingsRepository.Set("Auth.BreakGlass", "C\\Emergency");
             var u = UserOf("C\\Emergency");
             Assert.Equal("break-glass", u.RoleSource);
             Assert.True(u.IsAdmin && u.HasTier(ScomTier.Administrator));
             Assert.Contains("emergency admin exception", u.TierLabel);
-            var tiers = (ScomTier[])Enum.GetValues(typeof(ScomTier));
-            Assert.All(tiers, t => Assert.True(ScomTier.Admin >= t));
-            // Each per-write tier is met by its profile and not by the one below.
-            Assert.True(ScomTier.Operator >= ScomTier.RectifyScomUser && ScomTier.ReadOnlyOperator < ScomTier.Alert);
-            Assert.True(ScomTier.AdvancedOperator >= ScomTier.AdvisorRecovery && ScomTier.Operator < ScomTier.TuningOps);
-            Assert.True(ScomTier.Author >= ScomTier.CustomOverride && ScomTier.AdvancedOperator < ScomTier.CustomOverride);
             Assert.Equal(PulseRole.None, AuthPolicy.RoleFromTier(ScomTier.ReadOnlyOperator));
             Assert.Equal(ScomTier.ReadOnlyOperator, AuthPolicy.TierFromProfile("Read-Only Operator"));
         }

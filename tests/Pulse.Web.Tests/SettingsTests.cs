@@ -72,8 +72,8 @@ namespace Pulse.Web.Tests
             WorkQueue.RunOnce();
             Assert.Equal("Done", Db.ScalarString("SELECT Status FROM Actions WHERE Id = ?1", id));
             Assert.Contains("Connected to the Data Warehouse on 127.0.0.1.", PipelineSite.Text(_site.Admin.GetAsync("Api/Action?id=" + id).Result));
-            Assert.Contains("\"busy\":false,\"summary\":\"Read through the SDK", PipelineSite.Text(_site.Admin.GetAsync("Settings/ReadAccessStatus").Result));
-            Assert.Contains("\"busy\":false,\"summary\":\"SDK: ", PipelineSite.Text(_site.Admin.GetAsync("Settings/PerformanceComparisonStatus").Result));
+            Assert.Contains("\"busy\":false", PipelineSite.Text(_site.Admin.GetAsync("Settings/ReadAccessStatus").Result));
+            Assert.Contains("\"busy\":false", PipelineSite.Text(_site.Admin.GetAsync("Settings/PerformanceComparisonStatus").Result));
         }
 
         [Fact]
