@@ -1,8 +1,10 @@
 // Stand-in for IIS Windows authentication (not on these machines; Mono's WindowsIdentity throws for User and Groups).
 // Built into the web app's bin/ by 002_PulseWeb/start.sh and the tests, and started with the app through
 // PreApplicationStartMethod: it checks HTTP Basic credentials against accounts.txt and sets the request principal
-// to DOMAIN\user with the account's groups as roles, so that IsInRole matches SCOM user roles. A request without
-// credentials stays anonymous; a 401 from the app is sent with a Basic challenge, as IIS adds its own.
+// to DOMAIN\user with the account's groups as roles, so that IsInRole matches SCOM user roles. As IIS does, a request
+// without credentials gets 401 with a Basic challenge, except on the anonymous surface the app serves itself (share
+// links /s/..., /Brand/Logo and the sign-in pages /SignIn...), where it stays anonymous; a 401 from the app is sent
+// with a Basic challenge, as IIS adds its own.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -49,7 +51,15 @@ namespace Pulse.Stubs
         private static void Authenticate(HttpContext ctx)
         {
             var header = ctx.Request.Headers["Authorization"];
-            if (header == null || !header.StartsWith("Basic ", StringComparison.OrdinalIgnoreCase)) return;
+            if (header == null || !header.StartsWith("Basic ", StringComparison.OrdinalIgnoreCase))
+            {
+                if (!IsAnonymousSurface(ctx.Request.AppRelativeCurrentExecutionFilePath.Substring(1)))
+                {
+                    ctx.Response.StatusCode = 401;
+                    ctx.ApplicationInstance.CompleteRequest();
+                }
+                return;
+            }
             string pair;
             try { pair = Encoding.UTF8.GetString(Convert.FromBase64String(header.Substring(6).Trim())); }
             catch (FormatException) { pair = ""; }
@@ -64,6 +74,15 @@ namespace Pulse.Stubs
             }
             ctx.Response.StatusCode = 401;
             ctx.ApplicationInstance.CompleteRequest();
+        }
+
+        /// <summary>The paths IIS leaves to anonymous authentication: the share route, the logo and the sign-in pages.</summary>
+        private static bool IsAnonymousSurface(string path)
+        {
+            return path.StartsWith("/s/", StringComparison.OrdinalIgnoreCase)
+                || path.Equals("/Brand/Logo", StringComparison.OrdinalIgnoreCase)
+                || path.Equals("/SignIn", StringComparison.OrdinalIgnoreCase)
+                || path.StartsWith("/SignIn/", StringComparison.OrdinalIgnoreCase);
         }
 
         public void Dispose() { }
