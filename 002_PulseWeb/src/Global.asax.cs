@@ -26,10 +26,12 @@ namespace Pulse.Web
             if (SettingsRepository.Get("License.TrialStart", "") == "") SettingsRepository.Set("License.TrialStart", Db.Now());
         }
 
-        /// <summary>After Windows authentication: browser sessions, when turned on, decide who the request is.</summary>
+        /// <summary>After Windows authentication: browser sessions, when turned on, decide who the request is. A decision
+        /// that throws leaves the request with no identity (SessionAuth.FailClosed).</summary>
         protected void Application_PostAuthenticateRequest()
         {
-            SessionAuth.OnPostAuthenticate(Context);
+            try { SessionAuth.OnPostAuthenticate(Context); }
+            catch (System.Exception) { SessionAuth.FailClosed(Context); }
         }
     }
 }
