@@ -22,8 +22,8 @@ namespace Pulse.Web
             routes.MapRoute("Default", "{controller}/{action}/{id}",
                 new { controller = "Home", action = "Index", id = UrlParameter.Optional });
 
-            Db.Initialize();
-            if (SettingsRepository.Get("License.TrialStart", "") == "") SettingsRepository.Set("License.TrialStart", Db.Now());
+            // The trial starts with the database: only the start that created it writes the trial start.
+            if (Db.Initialize()) SettingsRepository.Set("License.TrialStart", Db.Now());
         }
 
         /// <summary>After Windows authentication: browser sessions, when turned on, decide who the request is. A decision

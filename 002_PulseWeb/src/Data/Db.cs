@@ -36,11 +36,13 @@ namespace Pulse.Data
         public static string IntegrityFault { get; private set; }
 
         /// <summary>Creates the database from the schema when it is missing (and adds any table a newer schema has),
-        /// then runs the integrity check: the full one when the last was more than Db.IntegrityCheckHours ago, else the quick one.</summary>
-        public static void Initialize()
+        /// then runs the integrity check: the full one when the last was more than Db.IntegrityCheckHours ago, else the quick one.
+        /// Returns whether the database file was missing, so this call created it.</summary>
+        public static bool Initialize()
         {
             IntegrityFault = null;
             Directory.CreateDirectory(Path.GetDirectoryName(DatabasePath));
+            bool created = !File.Exists(DatabasePath);
             string schema;
             using (var s = typeof(Db).Assembly.GetManifestResourceStream("Pulse.Data.Schema.sql"))
             using (var r = new StreamReader(s)) schema = r.ReadToEnd();
@@ -58,7 +60,7 @@ namespace Pulse.Data
                 if (lines.Count == 1 && lines[0] == "ok")
                 {
                     if (full) SettingsRepository.Set("Db.IntegrityCheckUtc", Now());
-                    return;
+                    return created;
                 }
                 IntegrityFault = Fault(string.Join("\n", lines));
             }
@@ -66,6 +68,7 @@ namespace Pulse.Data
             {
                 IntegrityFault = Fault(ex.Message);
             }
+            return created;
         }
 
         private static string Fault(string detail)

@@ -20,23 +20,38 @@ namespace Pulse.Data.License
 
     /// <summary>
     /// The licence check. The trial runs for <see cref="TrialDays"/> days from the License.TrialStart setting, which
-    /// the start sets once; after that every page is a hard stop until a licence key is applied. A key must carry the
+    /// the start sets once, when it creates the database; after that, or with a start that is missing, unreadable or later
+    /// than now, every page is a hard stop until a licence key is applied. A key must carry the
     /// maker's signature, and this build holds no public key to verify one with, so every key is refused.
     /// </summary>
     public static class LicensePolicy
     {
         public const int TrialDays = 30;
 
+        /// <summary>How far the trial start may lie ahead of this clock.</summary>
+        public static readonly TimeSpan ClockSkew = TimeSpan.FromMinutes(5);
+
         public static LicenseStatus Evaluate()
         {
-            var start = Db.Parse(SettingsRepository.Get("License.TrialStart", ""));
+            var raw = SettingsRepository.Get("License.TrialStart", "");
+            var start = Db.Parse(raw);
             var status = new LicenseStatus { LicenseType = "Trial", Customer = "", LicenseId = "" };
             if (!start.HasValue)
             {
                 // The start records the trial start; without it there is no trial to run.
                 status.State = LicenseState.TrialOver;
                 status.StateLabel = "Trial over";
-                status.Message = "The trial start date is missing. Apply a license key.";
+                status.Message = string.IsNullOrWhiteSpace(raw) ? "The trial start date is missing. Apply a license key."
+                    : "The trial start date cannot be read. Apply a license key.";
+                status.IsHardStop = true;
+                return status;
+            }
+            // A start later than now, beyond clock skew, was not written by the start: no trial runs from it.
+            if (start.Value > DateTime.UtcNow.Add(ClockSkew))
+            {
+                status.State = LicenseState.TrialOver;
+                status.StateLabel = "Trial over";
+                status.Message = "The trial start date (" + start.Value.ToString("yyyy-MM-dd") + ") is later than now. Apply a license key.";
                 status.IsHardStop = true;
                 return status;
             }
