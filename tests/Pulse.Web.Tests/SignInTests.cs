@@ -58,6 +58,17 @@ namespace Pulse.Web.Tests
         }
 
         [Fact]
+        public void An_anonymous_page_is_challenged_and_an_unknown_share_link_stays_404_without_one()
+        {
+            var page = _web.Get("");
+            Assert.Equal(HttpStatusCode.Unauthorized, page.StatusCode);
+            Assert.Equal("Basic", page.Headers.WwwAuthenticate.Single().Scheme);
+            var share = _web.Get("s/no-such-share");
+            Assert.Equal(HttpStatusCode.NotFound, share.StatusCode);
+            Assert.Empty(share.Headers.WwwAuthenticate);
+        }
+
+        [Fact]
         public void Tickets_open_only_with_their_key_and_are_judged_by_epoch_and_age()
         {
             var key = new byte[32];
