@@ -109,6 +109,29 @@ namespace Pulse.Web.Tests
         public LicenseTests() { WebHost.FreshDb(); }
 
         [Fact]
+        public void Only_the_start_that_creates_the_database_starts_the_trial()
+        {
+            // The database is already there (FreshDb), as after a start, so this start writes no trial start.
+            using (new WebHost(Db.DatabasePath))
+                Assert.Equal("", SettingsRepository.Get("License.TrialStart", ""));
+        }
+
+        [Fact]
+        public void A_start_later_than_now_or_unreadable_is_a_hard_stop_that_says_why()
+        {
+            SettingsRepository.Set("License.TrialStart", Db.Fmt(DateTime.UtcNow.AddMinutes(1)));
+            Assert.False(LicensePolicy.Evaluate().IsHardStop);
+            SettingsRepository.Set("License.TrialStart", "9999-12-31");
+            var ahead = LicensePolicy.Evaluate();
+            Assert.True(ahead.IsHardStop);
+            Assert.Contains("later than now", ahead.Message);
+            SettingsRepository.Set("License.TrialStart", "soon");
+            var unreadable = LicensePolicy.Evaluate();
+            Assert.True(unreadable.IsHardStop);
+            Assert.Contains("cannot be read", unreadable.Message);
+        }
+
+        [Fact]
         public void The_trial_runs_from_its_start_and_is_a_hard_stop_once_over()
         {
             SettingsRepository.Set("License.TrialStart", Db.Fmt(DateTime.UtcNow.AddDays(-LicensePolicy.TrialDays + 2)));

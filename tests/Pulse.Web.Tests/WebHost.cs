@@ -16,13 +16,17 @@ namespace Pulse.Web.Tests
     public sealed class WebHost : IDisposable
     {
         public static readonly string Root = FindRoot();
-        public readonly string DatabasePath = TempDb();
+        public readonly string DatabasePath;
         public readonly int Port;
         public readonly HttpClient Client;
         private readonly Process _xsp;
 
-        public WebHost()
+        public WebHost() : this(TempDb()) { }
+
+        /// <summary>The app over the given database file (removed when the app stops).</summary>
+        internal WebHost(string databasePath)
         {
+            DatabasePath = databasePath;
             var xsp = Path.Combine(Root, ".xsp4");
             if (!File.Exists(Path.Combine(xsp, "xsp4.exe"))) Run("sh", Path.Combine(Root, "stubs/xsp4-fix/build.sh") + " " + xsp);
             var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); Port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
