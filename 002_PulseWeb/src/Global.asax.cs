@@ -22,14 +22,16 @@ namespace Pulse.Web
             routes.MapRoute("Default", "{controller}/{action}/{id}",
                 new { controller = "Home", action = "Index", id = UrlParameter.Optional });
 
-            Db.Initialize();
-            if (SettingsRepository.Get("License.TrialStart", "") == "") SettingsRepository.Set("License.TrialStart", Db.Now());
+            // The trial starts with the database: only the start that created it writes the trial start.
+            if (Db.Initialize()) SettingsRepository.Set("License.TrialStart", Db.Now());
         }
 
-        /// <summary>After Windows authentication: browser sessions, when turned on, decide who the request is.</summary>
+        /// <summary>After Windows authentication: browser sessions, when turned on, decide who the request is. A decision
+        /// that throws leaves the request with no identity (SessionAuth.FailClosed).</summary>
         protected void Application_PostAuthenticateRequest()
         {
-            SessionAuth.OnPostAuthenticate(Context);
+            try { SessionAuth.OnPostAuthenticate(Context); }
+            catch (System.Exception) { SessionAuth.FailClosed(Context); }
         }
     }
 }
