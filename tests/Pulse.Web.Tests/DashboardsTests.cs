@@ -165,6 +165,17 @@ namespace Pulse.Web.Tests
             Assert.Equal(HttpStatusCode.NotFound, _site.Operator.GetAsync("Api/Dashboard?id=" + secret).Result.StatusCode);
             Assert.Equal(HttpStatusCode.OK, _site.Operator.GetAsync("Dashboards/View/" + shared).Result.StatusCode);
         }
+
+        [Fact]
+        public void A_host_chart_names_its_performance_object_and_counter_each_as_itself()
+        {
+            var perf = Db.Query("SELECT s.Id, s.ObjectId, s.ObjectName, s.CounterName FROM PerfSeries s JOIN ScomObject o ON o.Id = s.ObjectId WHERE o.Kind IN ('computer', 'unix') LIMIT 1",
+                r => new { id = r.GetInt64(0), host = Db.Str(r, 1), obj = Db.Str(r, 2), counter = Db.Str(r, 3) }).Single();
+            var chart = DashboardSite.Post(_site.Operator, "Api/Card", new { type = "host-chart", counter = perf.obj + "\\" + perf.counter, hosts = new[] { new { id = perf.host } } });
+            Assert.Equal(perf.obj, PulseJson.Str(chart, "object_"));
+            Assert.Equal(perf.counter, PulseJson.Str(chart, "counter"));
+            Assert.Equal(perf.id, PulseJson.Lng((Dictionary<string, object>)PulseJson.Array(chart, "series").Single(), "seriesId", 0));
+        }
     }
 
     public class DashboardRuleTests

@@ -86,8 +86,8 @@ namespace Pulse.Web.Controllers
         {
             // A blank counter yields a configuration prompt instead of a chart.
             if (string.IsNullOrWhiteSpace(counterCfg)) return new { error = "Configure this card: pick a counter." };
-            string object_ = counterCfg.Trim();
-            string counter = ObjectRepository.SplitPerfObject(ref object_);
+            string counter = counterCfg.Trim();
+            string object_ = ObjectRepository.SplitPerfObject(ref counter);
 
             List<ScomObject> hosts = resolved.Hosts;
             // With no resolved hosts the card returns no series and is marked ambiguous.
@@ -107,7 +107,7 @@ namespace Pulse.Web.Controllers
                 if (nameToId.TryGetValue(child.Value, out owner)) ownerOf[child.Key] = owner;
             }
             var stitched = PerfRepository.AllForCounter(
-                hosts.Select(o => o.Id).Concat(ownerOf.Keys), object_, counter);
+                hosts.Select(o => o.Id).Concat(ownerOf.Keys), counter, object_);
             // Series read for a hosted child are grouped under its owning host id; the host's own
             // series stay under their own id.
             var byHost = stitched.GroupBy(s =>
