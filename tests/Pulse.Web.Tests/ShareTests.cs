@@ -127,6 +127,19 @@ namespace Pulse.Web.Tests
             }
             finally { SettingsRepository.Set("Share.Enabled", "true"); }
         }
+
+        [Fact]
+        public void A_shared_host_chart_draws_the_boards_hosts()
+        {
+            var perf = Db.Query("SELECT s.Id, s.ObjectId, s.ObjectName || '\\' || s.CounterName FROM PerfSeries s JOIN ScomObject o ON o.Id = s.ObjectId WHERE o.Kind IN ('computer', 'unix') LIMIT 1",
+                r => new { id = r.GetInt64(0), host = Db.Str(r, 1), counter = Db.Str(r, 2) }).Single();
+            var layout = new[] { new { id = "h", type = "host-chart", counter = perf.counter } };
+            var id = PulseJson.Lng(DashboardSite.Post(_site.Admin, "Api/SaveDashboard", new { name = "Hosts", layout, vars = new { hosts = new[] { new { id = perf.host } } } }), "id", 0);
+            var share = (Dictionary<string, object>)DashboardSite.Post(_site.Admin, "Api/SaveShare", new { dashboardId = id, audience = "link" })["share"];
+            var card = DashboardSite.Post(_anon, PathOf(share) + "/Api/ShareCard", new { id = "h" });
+            Assert.False(PulseJson.Bool(card, "ambiguous"), PulseJson.Serialize(card));
+            Assert.Equal(perf.id, PulseJson.Lng((Dictionary<string, object>)PulseJson.Array(card, "series").Single(), "seriesId", 0));
+        }
     }
 
     public class ShareRuleTests

@@ -109,10 +109,12 @@ namespace Pulse.Data
             return defaultValue;
         }
 
-        /// <summary>The array under key; missing or not an array gives an empty list.</summary>
+        /// <summary>The array under key (parsed JSON's list, or a .NET array put there by the caller); missing or not an
+        /// array gives an empty list.</summary>
         public static List<object> Array(IDictionary<string, object> o, string key)
         {
-            return Value(o, key) as List<object> ?? new List<object>();
+            var v = Value(o, key);
+            return v as List<object> ?? (v is object[] ? ((object[])v).ToList() : new List<object>());
         }
 
         /// <summary>The cards of a dashboard layout (a JSON array of card objects); unreadable gives none.</summary>
