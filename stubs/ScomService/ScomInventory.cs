@@ -1,6 +1,9 @@
 // Stand-in for the service's SCOM sync: what the service would read from SCOM, a user writes as JSON:
 // {"Table": [{"Column": value, ...}, ...], ...}, with the web app's own table and column names (its schema).
-// Rows are inserted or replaced; objects and arrays are stored as JSON text, booleans as 0/1.
+// Rows are inserted or replaced; objects and arrays are stored as JSON text, booleans as 0/1. Settings named License.*
+// are never written (the licence is the web app's own, not SCOM's). Performance sample times (and the series' last
+// sample time) are moved so that the newest sample of a file is the time it is loaded, inside the live window.
+// Dynamic groups then get their members from their rules.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -21,6 +24,8 @@ namespace Pulse.Stubs.ScomService
         public static int Load(string json)
         {
             var tables = PulseJson.Object(json);
+            var newest = PulseJson.Array(tables, "PerfSample").Cast<Dictionary<string, object>>().Select(r => Db.Parse(PulseJson.Str(r, "TimeUtc", ""))).Max();
+            var shift = newest.HasValue ? DateTime.UtcNow - newest.Value : TimeSpan.Zero;
             int rows = 0;
             using (var cn = Db.Open())
             using (var tx = cn.BeginTransaction())
@@ -33,8 +38,11 @@ namespace Pulse.Stubs.ScomService
                     {
                         var unknown = row.Keys.FirstOrDefault(k => !columns.Contains(k));
                         if (unknown != null) throw new ArgumentException("Table " + table.Key + " has no column " + unknown + ".");
+                        if (table.Key.Equals("Settings", StringComparison.OrdinalIgnoreCase) && PulseJson.Str(row, "Key", "").StartsWith("License.", StringComparison.OrdinalIgnoreCase)) continue;
                         var names = row.Keys.ToList();
-                        var values = names.Select(k => row[k] is Dictionary<string, object> || row[k] is List<object> ? PulseJson.Serialize(row[k]) : row[k]).ToArray();
+                        var values = names.Select(k => row[k] is Dictionary<string, object> || row[k] is List<object> ? PulseJson.Serialize(row[k])
+                            : (table.Key == "PerfSample" && k == "TimeUtc" || table.Key == "PerfSeries" && k == "LastSampleUtc") && row[k] != null ? Db.Fmt(Db.Parse(Convert.ToString(row[k])) + shift)
+                            : row[k]).ToArray();
                         Db.Execute(cn, "INSERT OR REPLACE INTO " + table.Key + " (" + string.Join(", ", names) + ") VALUES ("
                             + string.Join(", ", names.Select((n, i) => "?" + (i + 1))) + ")", values);
                         rows++;
@@ -42,6 +50,7 @@ namespace Pulse.Stubs.ScomService
                 }
                 tx.Commit();
             }
+            WorkQueue.PopulateDynamicGroups();
             return rows;
         }
     }

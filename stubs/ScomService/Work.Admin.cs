@@ -1,6 +1,7 @@
 // Stand-in for the service's administration work: agent jobs (push, repair, update, uninstall, assign, discover)
 // with per-target progress, pending approvals, the proxy flag, management pack import/create/delete/export, group
-// saves and deletes, grooming changes and inventory refreshes. The effects are written to the web app's tables as
+// saves and deletes (a dynamic group's members from its rules), grooming changes, inventory refreshes and the
+// administration writes (channels, subscribers, user roles, resource pools, Run As accounts and profiles, connectors). The effects are written to the web app's tables as
 // the real service's next sync would show them; no SCOM is contacted.
 using System;
 using System.Collections.Generic;
@@ -108,14 +109,24 @@ namespace Pulse.Stubs.ScomService
             }
         }
 
-        // Discovery lists the computers SCOM knows that have no agent yet, matching the name filter.
+        // Discovery lists the computers SCOM knows in the domain scanned that have no agent yet, matching the name filter.
         private static void Discover(AgentPushJob job)
         {
             var filter = PulseJson.Str(job.Options, "ldapFilter", "").Replace("*", "");
+            var domain = PulseJson.Str(job.Options, "ldapDomain", "");
             var found = Db.Query("SELECT Name FROM ScomObject o WHERE Kind = 'computer' AND IsDeleted = 0 AND Name LIKE ?1 ESCAPE '\\' "
                 + "AND NOT EXISTS (SELECT 1 FROM ScomAgent a WHERE a.Name = o.Name COLLATE NOCASE) ORDER BY Name", rd => Db.Str(rd, 0), "%" + Db.EscapeLike(filter) + "%");
-            foreach (var n in found)
+            foreach (var n in found.Where(n => InDomain(n, domain)))
                 Db.Execute("INSERT INTO AgentPushTarget (JobId, Input, Name, UpdatedUtc) VALUES (?1, ?2, ?2, ?3)", job.Id, n, Db.Now());
+        }
+
+        // A DNS domain holds the computers whose name is host.domain (not those of its child domains); a NetBIOS name
+        // the computers whose DNS domain begins with it.
+        private static bool InDomain(string computer, string domain)
+        {
+            var dns = computer.IndexOf('.') < 0 ? "" : computer.Substring(computer.IndexOf('.') + 1);
+            return dns.Equals(domain, StringComparison.OrdinalIgnoreCase)
+                || (domain.IndexOf('.') < 0 && dns.Split('.')[0].Equals(domain, StringComparison.OrdinalIgnoreCase));
         }
 
         private static string AddAgent(string name, string primary, string failovers)
@@ -226,15 +237,13 @@ namespace Pulse.Stubs.ScomService
             {
                 classId = Db.ScalarString("SELECT ClassId FROM ScomObject WHERE Id = ?1", id);
                 Db.Execute("UPDATE ScomObject SET Name = ?2, DisplayName = ?2 WHERE Id = ?1", id, name);
-                Db.Execute("UPDATE ScomClass SET DisplayName = ?2, GroupRulesJson = ?3, Description = CASE WHEN ?4 IS NULL THEN Description ELSE ?4 END WHERE Id = ?1",
-                    classId, name, PulseJson.Serialize(stored), p.ContainsKey("description") ? PulseJson.Str(p, "description", "") : null);
+                Db.Execute("UPDATE ScomClass SET DisplayName = ?2, GroupRulesJson = ?3, Description = CASE WHEN ?4 IS NULL THEN Description ELSE ?4 END, GroupKind = ?5 WHERE Id = ?1",
+                    classId, name, PulseJson.Serialize(stored), p.ContainsKey("description") ? PulseJson.Str(p, "description", "") : null, rules.Count > 0 ? "dynamic" : "static");
             }
-            if (rules.Count == 0)
-            {
-                Db.Execute("DELETE FROM GroupMember WHERE GroupId = ?1", id);
-                foreach (var m in members) Db.Execute("INSERT OR IGNORE INTO GroupMember (GroupId, ObjectId) VALUES (?1, ?2)", id, m);
-                Db.Execute("INSERT OR REPLACE INTO GroupSync (GroupId, SyncedUtc) VALUES (?1, ?2)", id, Db.Now());
-            }
+            if (rules.Count > 0) return "Saved group " + name + " with " + PopulateGroup(id, PulseJson.Serialize(rules)) + " members.";
+            Db.Execute("DELETE FROM GroupMember WHERE GroupId = ?1", id);
+            foreach (var m in members) Db.Execute("INSERT OR IGNORE INTO GroupMember (GroupId, ObjectId) VALUES (?1, ?2)", id, m);
+            Db.Execute("INSERT OR REPLACE INTO GroupSync (GroupId, SyncedUtc) VALUES (?1, ?2)", id, Db.Now());
             return "Saved group " + name + ".";
         });
 
@@ -244,6 +253,68 @@ namespace Pulse.Stubs.ScomService
             Db.Execute("DELETE FROM GroupMember WHERE GroupId = ?1", item.TargetId);
             return "Deleted group " + item.TargetName + ".";
         });
+
+        /// <summary>Sets every dynamic group's members from its stored rules, as SCOM's group populator keeps them.</summary>
+        public static void PopulateDynamicGroups()
+        {
+            var groups = Db.Query("SELECT o.Id, c.GroupRulesJson FROM ScomObject o JOIN ScomClass c ON c.Id = o.ClassId WHERE o.Kind = 'group' AND o.IsDeleted = 0 AND c.GroupKind = 'dynamic'",
+                rd => new[] { Db.Str(rd, 0), Db.Str(rd, 1) });
+            foreach (var g in groups) PopulateGroup(g[0], g[1]);
+        }
+
+        // A dynamic group's members are the objects of each rule's class (or a class derived from it) that pass every
+        // rule of that class (the wizard's And group), over all the classes; explicit member rows are ignored here.
+        private static int PopulateGroup(string groupId, string rulesJson)
+        {
+            var rules = PulseJson.Deserialize<List<Dictionary<string, object>>>(rulesJson) ?? new List<Dictionary<string, object>>();
+            var members = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var byClass in rules.Where(r => PulseJson.Str(r, "property", "").Length > 0).GroupBy(r => PulseJson.Str(r, "classId", ""), StringComparer.OrdinalIgnoreCase))
+            {
+                var cls = CatalogRepository.GetClass(byClass.Key);
+                if (cls == null) throw new InvalidOperationException("SCOM has no class " + byClass.Key + " for a membership rule.");
+                long total;
+                var objects = ObjectRepository.Search(new ObjectQuery { ClassName = cls.Name, IncludeUntracked = true, Limit = 5000 }, out total);
+                members.UnionWith(objects.Where(o => o.Id != groupId && byClass.All(r => RuleHolds(o, r))).Select(o => o.Id));
+            }
+            Db.Execute("DELETE FROM GroupMember WHERE GroupId = ?1", groupId);
+            foreach (var m in members) Db.Execute("INSERT OR IGNORE INTO GroupMember (GroupId, ObjectId) VALUES (?1, ?2)", groupId, m);
+            Db.Execute("INSERT OR REPLACE INTO GroupSync (GroupId, SyncedUtc) VALUES (?1, ?2)", groupId, Db.Now());
+            return members.Count;
+        }
+
+        // One rule {property, op, value} on an object: the property is the object's own (DisplayName, Name, Path,
+        // HostComputer, ...) or a discovered one; numbers compare as numbers, text without case; Like takes % and _.
+        private static bool RuleHolds(ScomObject o, Dictionary<string, object> rule)
+        {
+            var property = PulseJson.Str(rule, "property", "");
+            var op = PulseJson.Str(rule, "op", "Equal");
+            var want = PulseJson.Str(rule, "value", "");
+            if (!GroupRules.Operators.Contains(op, StringComparer.OrdinalIgnoreCase)) throw new InvalidOperationException("'" + op + "' is not an operator a membership rule can use.");
+            var own = typeof(ScomObject).GetProperty(property, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.IgnoreCase);
+            var value = own != null ? Convert.ToString(own.GetValue(o), System.Globalization.CultureInfo.InvariantCulture)
+                : PulseJson.Str(PulseJson.Object(Db.ScalarString("SELECT PropertiesJson FROM ObjectDetail WHERE ObjectId = ?1", o.Id)), property, null);
+            if (value == null) return false;
+            double a, b;
+            var cmp = double.TryParse(value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out a)
+                && double.TryParse(want, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out b)
+                ? a.CompareTo(b) : string.Compare(value, want, StringComparison.OrdinalIgnoreCase);
+            var like = "^" + System.Text.RegularExpressions.Regex.Escape(want).Replace("%", ".*").Replace("_", ".") + "$";
+            switch (op.ToLowerInvariant())
+            {
+                case "equal": return cmp == 0;
+                case "notequal": return cmp != 0;
+                case "greater": return cmp > 0;
+                case "less": return cmp < 0;
+                case "greaterequal": return cmp >= 0;
+                case "lessequal": return cmp <= 0;
+                case "like": return System.Text.RegularExpressions.Regex.IsMatch(value, like, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                case "notlike": return !System.Text.RegularExpressions.Regex.IsMatch(value, like, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                case "matchesregularexpression": return System.Text.RegularExpressions.Regex.IsMatch(value, want);
+                case "doesnotmatchregularexpression": return !System.Text.RegularExpressions.Regex.IsMatch(value, want);
+                case "contains": return value.IndexOf(want, StringComparison.OrdinalIgnoreCase) >= 0;
+                default: return value.IndexOf(want, StringComparison.OrdinalIgnoreCase) < 0;
+            }
+        }
 
         // ---------- grooming, inventory ----------
 
@@ -269,5 +340,170 @@ namespace Pulse.Stubs.ScomService
             SettingsRepository.Set("Sync.Catalog.Last", Db.Now());
             return "Administration inventory refreshed: " + AdminRepository.AgentCount() + " agents, " + AdminRepository.PendingCount() + " pending.";
         });
+
+        // ---------- administration writes (Api/AdminAction: the payload is the posted body) ----------
+
+        private static readonly bool AdminWritesRegistered = RegisterAdminWrites();
+
+        private static bool RegisterAdminWrites()
+        {
+            On("SaveChannel", item => Saved(item, SaveRow("NotificationChannel", "channel", item, "name=Name", "displayName=DisplayName", "kind=Kind", "detail=Detail", "config=ConfigJson")));
+            On("DeleteChannel", item => DeleteRow("NotificationChannel", "channel", item));
+            On("SaveSubscriber", item => Saved(item, SaveRow("NotificationSubscriber", "subscriber", item, "name=Name", "devices=Devices", "schedule=ScheduleSummary", "config=ConfigJson")));
+            On("DeleteSubscriber", item => DeleteRow("NotificationSubscriber", "subscriber", item));
+            On("SavePool", item => Saved(item, SaveRow("ResourcePool", "resource pool", item, "name=Name", "displayName=DisplayName", "description=Description", "dynamic=IsDynamic", "members=Members", "config=ConfigJson")));
+            On("DeletePool", item => DeleteRow("ResourcePool", "resource pool", item));
+            On("DeleteConnector", item => DeleteRow("Connector", "connector", item));
+            On("SaveUserRole", SaveUserRole);
+            On("DeleteUserRole", item =>
+            {
+                var role = UserRoleRepository.Get(item.TargetId);
+                if (role == null) throw new InvalidOperationException("SCOM has no user role " + item.TargetId + ".");
+                if (role.IsSystem) throw new InvalidOperationException(role.DisplayName + " is a built-in SCOM user role and cannot be deleted.");
+                foreach (var table in new[] { "UserRolePrincipal", "UserRoleScope" }) Db.Execute("DELETE FROM " + table + " WHERE RoleId = ?1", role.Id);
+                Db.Execute("DELETE FROM UserRole WHERE Id = ?1", role.Id);
+                NewRoleStamp();
+                return "Deleted user role " + role.DisplayName + ".";
+            });
+            On("UpdateRunAsAccount", item =>
+            {
+                var account = RunAsAccountOf(item);
+                item.Payload["id"] = account.Id;
+                SaveRow("RunAsAccount", "Run As account", item, "name=Name", "description=Description", "userName=UserName");
+                Db.Execute("UPDATE RunAsAccount SET LastModified = ?2 WHERE Id = ?1", account.Id, Db.Now());
+                return "Updated Run As account " + PulseJson.Str(item.Payload, "name", account.Name) + ".";
+            });
+            On("SetRunAsDistribution", item =>
+            {
+                var account = RunAsAccountOf(item);
+                var distribution = PulseJson.Str(item.Payload, "distribution", "");
+                if (distribution.Length == 0) throw new InvalidOperationException("The distribution (More secure or Less secure) is missing.");
+                Db.Execute("UPDATE RunAsAccount SET Distribution = ?2, LastModified = ?3 WHERE Id = ?1", account.Id, distribution, Db.Now());
+                return account.Name + " is now distributed " + distribution + ".";
+            });
+            On("DeleteRunAsAccount", item =>
+            {
+                var account = RunAsAccountOf(item);
+                // Its associations go with it.
+                foreach (var profile in AdminRepository.RunAsProfiles())
+                    SetAssociations(profile, Associations(profile).Where(a => !a.StartsWith(account.Name + " \u2192 ", StringComparison.Ordinal)));
+                Db.Execute("DELETE FROM RunAsAccount WHERE Id = ?1", account.Id);
+                return "Deleted Run As account " + account.Name + ".";
+            });
+            On("SaveRunAsAssociation", item =>
+            {
+                var profile = RunAsProfileOf(item);
+                var line = AssociationLine(item);
+                SetAssociations(profile, Associations(profile).Where(a => a != line).Concat(new[] { line }));
+                return profile.DisplayName + ": " + line + ".";
+            });
+            On("RemoveRunAsAssociation", item =>
+            {
+                var profile = RunAsProfileOf(item);
+                var line = AssociationLine(item);
+                if (!Associations(profile).Contains(line)) throw new InvalidOperationException(profile.DisplayName + " has no association " + line + ".");
+                SetAssociations(profile, Associations(profile).Where(a => a != line));
+                return profile.DisplayName + ": removed " + line + ".";
+            });
+            return true;
+        }
+
+        // Creates the row (a new id when the payload has none) or changes the one named, setting each column whose
+        // payload key ("key=Column") is present. Returns its id.
+        private static string SaveRow(string table, string what, WorkItem item, params string[] keyColumns)
+        {
+            var p = item.Payload;
+            var id = PulseJson.Str(p, "id", "");
+            if (id.Length == 0)
+            {
+                id = System.Guid.NewGuid().ToString();
+                Db.Execute("INSERT INTO " + table + " (Id) VALUES (?1)", id);
+                if (!p.ContainsKey("name")) p["name"] = PulseJson.Str(p, "displayName", "");
+            }
+            else if (Db.ScalarLong("SELECT COUNT(*) FROM " + table + " WHERE Id = ?1", id) == 0)
+                throw new InvalidOperationException("SCOM has no " + what + " " + id + ".");
+            foreach (var kc in keyColumns.Select(k => k.Split('=')).Where(kc => p.ContainsKey(kc[0])))
+            {
+                var v = p[kc[0]];
+                Db.Execute("UPDATE " + table + " SET " + kc[1] + " = ?2 WHERE Id = ?1", id,
+                    v is Dictionary<string, object> ? PulseJson.Serialize(v) : v is List<object> ? string.Join(",", (List<object>)v) : v ?? "");
+            }
+            return id;
+        }
+
+        private static string DeleteRow(string table, string what, WorkItem item)
+        {
+            if (Db.Execute("DELETE FROM " + table + " WHERE Id = ?1", item.TargetId) == 0)
+                throw new InvalidOperationException("SCOM has no " + what + " " + item.TargetId + ".");
+            return "Deleted " + what + " " + item.TargetName + ".";
+        }
+
+        // A role: its names and profile, its members (principals) and what it is limited to (ids, or {id, name} as
+        // Api/AdminInventory answers them). The web app's role cache is keyed on the sync stamp, which changes.
+        private static string SaveUserRole(WorkItem item)
+        {
+            var p = item.Payload;
+            var id = SaveRow("UserRole", "user role", item, "name=Name", "displayName=DisplayName", "profile=Profile", "allGroups=AllGroups", "allClasses=AllClasses", "allTasks=AllTasks");
+            if (p.ContainsKey("members"))
+            {
+                Db.Execute("DELETE FROM UserRolePrincipal WHERE RoleId = ?1", id);
+                foreach (var m in PulseJson.Array(p, "members")) Db.Execute("INSERT OR IGNORE INTO UserRolePrincipal (RoleId, Principal) VALUES (?1, ?2)", id, Convert.ToString(m));
+            }
+            foreach (var kind in new[] { "group", "class", "task" }.Where(k => p.ContainsKey(k + (k == "class" ? "es" : "s"))))
+            {
+                Db.Execute("DELETE FROM UserRoleScope WHERE RoleId = ?1 AND Kind = ?2", id, kind);
+                foreach (var s in PulseJson.Array(p, kind + (kind == "class" ? "es" : "s")))
+                    Db.Execute("INSERT OR IGNORE INTO UserRoleScope (RoleId, Kind, ScopeId) VALUES (?1, ?2, ?3)", id, kind,
+                        s is Dictionary<string, object> ? PulseJson.Str((Dictionary<string, object>)s, "id", "") : Convert.ToString(s));
+            }
+            NewRoleStamp();
+            return Saved(item, id);
+        }
+
+        private static string Saved(WorkItem item, string id)
+        {
+            return "Saved " + item.TargetName + " (" + id + ").";
+        }
+
+        private static void NewRoleStamp()
+        {
+            SettingsRepository.Set("Sync.UserRolesStamp", (SettingsRepository.GetInt("Sync.UserRolesStamp", 0) + 1).ToString());
+        }
+
+        // Run As writes name the account by id (or accountId) and the profile by profileId; an association is stored as
+        // one line "account → target" (the target's name, or all targeted objects).
+        private static RunAsAccountInfo RunAsAccountOf(WorkItem item)
+        {
+            var id = PulseJson.Str(item.Payload, "id", "").Length > 0 ? PulseJson.Str(item.Payload, "id", "") : PulseJson.Str(item.Payload, "accountId", "");
+            var account = AdminRepository.RunAsAccount(id);
+            if (account == null) throw new InvalidOperationException("SCOM has no Run As account " + id + ".");
+            return account;
+        }
+
+        private static RunAsProfileInfo RunAsProfileOf(WorkItem item)
+        {
+            var profile = AdminRepository.RunAsProfile(PulseJson.Str(item.Payload, "profileId", ""));
+            if (profile == null) throw new InvalidOperationException("SCOM has no Run As profile " + PulseJson.Str(item.Payload, "profileId", "") + ".");
+            return profile;
+        }
+
+        private static string AssociationLine(WorkItem item)
+        {
+            var targetId = PulseJson.Str(item.Payload, "targetId", "");
+            var target = targetId.Length == 0 ? "All targeted objects"
+                : Db.ScalarString("SELECT DisplayName FROM ScomObject WHERE Id = ?1 UNION ALL SELECT COALESCE(NULLIF(DisplayName,''), Name) FROM ScomClass WHERE Id = ?1", targetId);
+            if (target == null) throw new InvalidOperationException("SCOM has no object, group or class " + targetId + ".");
+            return RunAsAccountOf(item).Name + " \u2192 " + target;
+        }
+
+        private static List<string> Associations(RunAsProfileInfo profile)
+        {
+            return profile.Associations.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).ToList();
+        }
+
+        private static void SetAssociations(RunAsProfileInfo profile, IEnumerable<string> lines)
+        {
+            Db.Execute("UPDATE RunAsProfile SET Associations = ?2 WHERE Id = ?1", profile.Id, string.Join("\n", lines));
+        }
     }
 }

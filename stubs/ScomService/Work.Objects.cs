@@ -244,6 +244,8 @@ namespace Pulse.Stubs.ScomService
         {
             var o = Target(item);
             if (o.Kind != "group" && o.Kind != "da") throw new InvalidOperationException(o.DisplayName + " is not a group.");
+            var rules = Db.ScalarString("SELECT GroupRulesJson FROM ScomClass WHERE Id = ?1 AND GroupKind = 'dynamic'", o.ClassId);
+            if (rules != null) PopulateGroup(o.Id, rules);
             Db.Execute("INSERT OR REPLACE INTO GroupSync (GroupId, SyncedUtc) VALUES (?1, ?2)", o.Id, Db.Now());
             return ObjectRepository.MemberCount(o.Id) + " members.";
         }

@@ -1,6 +1,6 @@
 // Stand-in for the service's side of the settings page and its status: the heartbeat it writes every round, the
-// handshakes it answers (SCOM database read-access probe, performance-source comparison) and the work items it
-// carries out (Data Warehouse test, refreshes). The service reads no real SCOM here: it reports what the settings
+// handshakes it answers (SCOM database read-access probe, performance-source comparison, user role re-read,
+// performance wake) and the work items it carries out (Data Warehouse test, refreshes). The service reads no real SCOM here: it reports what the settings
 // and the loaded inventory hold.
 using System;
 using System.Collections.Generic;
@@ -41,6 +41,28 @@ namespace Pulse.Stubs.ScomService
             {
                 { "Perf.CompareSummary", summary }, { "Perf.CompareUtc", Db.Now() }, { "Perf.CompareCompleted", requested }
             });
+        });
+
+        // An identity change in the settings asks for the user roles to be read again (Sync.RefreshRequested); the answer
+        // is a new Sync.UserRolesStamp, which the web app keys its role cache on.
+        private static readonly bool RoleRefreshRegistered = Poll(() =>
+        {
+            var requested = SettingsRepository.Get("Sync.RefreshRequested", "");
+            if (requested.Length == 0 || requested == SettingsRepository.Get("Sync.RefreshCompleted", "")) return;
+            NewRoleStamp();
+            SettingsRepository.Set("Sync.RefreshCompleted", requested);
+        });
+
+        // A page that showed a stale series asks for performance soon (Perf.WakeRequestedUtc): the series that pages
+        // touched are read again (LastFetchedUtc, by which the web app judges staleness) and Sync.Perf.Last is set.
+        private static readonly bool PerfWakeRegistered = Poll(() =>
+        {
+            var requested = SettingsRepository.Get("Perf.WakeRequestedUtc", "");
+            if (requested.Length == 0 || string.CompareOrdinal(requested, SettingsRepository.Get("Sync.Perf.Last", "")) <= 0) return;
+            var now = Db.Now();
+            Db.Execute("UPDATE PerfSeries SET LastFetchedUtc = ?1, LastSampleUtc = COALESCE((SELECT MAX(TimeUtc) FROM PerfSample WHERE SeriesId = PerfSeries.Id), LastSampleUtc), "
+                + "LastValue = COALESCE((SELECT Value FROM PerfSample WHERE SeriesId = PerfSeries.Id ORDER BY TimeUtc DESC LIMIT 1), LastValue) WHERE TouchedUtc IS NOT NULL", now);
+            SettingsRepository.Set("Sync.Perf.Last", now);
         });
 
         private static readonly bool WarehouseTestRegistered = On("TestWarehouse", item =>

@@ -1,5 +1,6 @@
 // Stand-in for the service's work loop: takes the Actions the web app queued (Status 'Queued'), marks them Running,
-// then Done with the handler's result text (or Failed with its error), as the web app reads a finished item.
+// then Done with the handler's result text (or Failed with its error), as the web app reads a finished item. A type
+// without a handler ends Failed: the stand-in does not pretend to have done work it cannot do.
 // Areas add handlers for their action types, and polls for settings handshakes, in Work.<Area>.cs files:
 //     private static readonly bool MaintenanceRegistered = On("StartMaintenance", item => { ...; return "result"; });
 using System;
@@ -40,7 +41,9 @@ namespace Pulse.Stubs.ScomService
                 try
                 {
                     Func<WorkItem, string> handler;
-                    result = Handlers.TryGetValue(item.Type, out handler) ? handler(item) : "Completed by the SCOM service stand-in.";
+                    if (!Handlers.TryGetValue(item.Type, out handler))
+                        throw new InvalidOperationException("The SCOM service stand-in does not carry out " + item.Type + " work.");
+                    result = handler(item);
                 }
                 catch (Exception ex)
                 {

@@ -239,6 +239,17 @@ namespace Pulse.Web.Tests
             Assert.StartsWith("Done: Set 1 grooming", Done(PulseJson.Lng(set, "reqId", 0)));
             Assert.NotEqual("", PulseJson.Str((Dictionary<string, object>)_a.Json("Api/DbGrooming")["meta"], "settingsUtc"));
         }
+
+        [Fact]
+        public void Queued_administration_writes_change_the_inventory_and_unknown_work_fails()
+        {
+            Func<Dictionary<string, object>> night = () => Rows(_a.Json("Api/AdminInventory"), "subscribers").SingleOrDefault(s => PulseJson.Str(s, "name") == "Night shift");
+            Assert.StartsWith("Done: ", Done(Job(_a.Json("Api/AdminAction", "{\"type\":\"SaveSubscriber\",\"name\":\"Night shift\",\"devices\":\"night@contoso.local\"}"))));
+            Assert.Equal("night@contoso.local", PulseJson.Str(night(), "devices"));
+            Assert.StartsWith("Done: ", Done(Job(_a.Confirmed("Api/AdminAction", "DeleteSubscriber", 1, "{\"type\":\"DeleteSubscriber\",\"id\":\"" + PulseJson.Str(night(), "id") + "\"}"))));
+            Assert.Null(night());
+            Assert.StartsWith("Failed: ", Done(ActionRepository.Enqueue("NoSuchWork", "", "", "{}", "CONTOSO\\admin", new List<string>(), "Admin", "Administrator")));
+        }
     }
 
     public class AdminRuleTests
