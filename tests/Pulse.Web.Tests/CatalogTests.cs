@@ -162,7 +162,7 @@ namespace Pulse.Web.Tests
             Assert.Equal(new[] { "cat-subs-mine" }, Field(_c.List("Api/Subscriptions", _c.Site.Operator), "id"));
             Assert.Contains("not yours to change", PulseJson.Str(_c.Post("Api/SubscriptionAction", "{\"type\":\"DeleteSubscription\",\"id\":\"cat-subs-critical\"}", _c.Site.Operator), "error"));
             Assert.Contains("notify you only", PulseJson.Str(_c.Post("Api/SubscriptionAction", "{\"type\":\"CreateSubscription\",\"name\":\"x\",\"recipients\":[\"a@b\"]}", _c.Site.Operator), "error"));
-            _c.Post("Api/SubscriptionAction", "{\"type\":\"CreateSubscription\",\"name\":\"Mine too\",\"channelIds\":[\"cat-ch-smtp\"],\"ownAddress\":\"me@contoso.local\"}", _c.Site.Operator);
+            _c.Post("Api/SubscriptionAction", "{\"type\":\"CreateSubscription\",\"name\":\"Mine too\",\"channelIds\":[\"cat-ch-smtp\"],\"groupIds\":[\"ops-grp-servers\"],\"ownAddress\":\"me@contoso.local\"}", _c.Site.Operator);
             WorkQueue.RunOnce();
             Assert.Contains("Mine too", Field(_c.List("Api/Subscriptions", _c.Site.Operator), "name"));
             Refused(_c.Site.Viewer, "Notifications");

@@ -138,7 +138,7 @@ namespace Pulse.Web.Tests
             var points = PulseJson.Array(after, "points").Cast<List<object>>().ToList();
             Assert.Contains(points, p => p.Count == 4 && Convert.ToDouble(p[1]) == 40.0);   // [t, avg, min, max] rollups first
             Assert.Equal(2, points.Last().Count);                                        // then [t, value]
-            Assert.Equal(60.0, Convert.ToDouble(points.Last()[1]));
+            Assert.Equal(91.5, Convert.ToDouble(points.Last()[1]));                      // the sample inventory's newest, moved to its load time
 
             _s.Admin.PostAsync("Api/PinPerf?id=7003&pinned=true", new StringContent("{}")).Wait();
             Assert.Equal("C:", PulseJson.Str(Rows(_s.Get("Api/PinnedSeries"), "list").Single(), "target"));
