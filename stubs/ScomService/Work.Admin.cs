@@ -352,7 +352,13 @@ namespace Pulse.Stubs.ScomService
             On("SaveSubscriber", item => Saved(item, SaveRow("NotificationSubscriber", "subscriber", item, "name=Name", "devices=Devices", "schedule=ScheduleSummary", "config=ConfigJson")));
             On("DeleteSubscriber", item => DeleteRow("NotificationSubscriber", "subscriber", item));
             On("SavePool", item => Saved(item, SaveRow("ResourcePool", "resource pool", item, "name=Name", "displayName=DisplayName", "description=Description", "dynamic=IsDynamic", "members=Members", "config=ConfigJson")));
-            On("DeletePool", item => DeleteRow("ResourcePool", "resource pool", item));
+            On("DeletePool", item =>
+            {
+                // The pools SCOM creates itself are defined in sealed packs.
+                if ((Db.ScalarString("SELECT Name FROM ResourcePool WHERE Id = ?1", item.TargetId) ?? "").StartsWith("Microsoft.SystemCenter.", StringComparison.Ordinal))
+                    throw new InvalidOperationException(item.TargetName + " is defined in a sealed management pack and cannot be deleted.");
+                return DeleteRow("ResourcePool", "resource pool", item);
+            });
             On("DeleteConnector", item => DeleteRow("Connector", "connector", item));
             On("SaveUserRole", SaveUserRole);
             On("DeleteUserRole", item =>
