@@ -1,8 +1,9 @@
 // Stand-in for the service's administration work: agent jobs (push, repair, update, uninstall, assign, discover)
 // with per-target progress, pending approvals, the proxy flag, management pack import/create/delete/export, group
 // saves and deletes (a dynamic group's members from its rules), grooming changes, inventory refreshes and the
-// administration writes (channels, subscribers, user roles, resource pools, Run As accounts and profiles, connectors). The effects are written to the web app's tables as
-// the real service's next sync would show them; no SCOM is contacted.
+// administration writes (channels, subscribers, user roles, resource pools, Run As accounts and profiles,
+// connectors). The effects are written to the web app's tables as the real service's next sync would show them; no
+// SCOM is contacted.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -312,7 +313,7 @@ namespace Pulse.Stubs.ScomService
                 case "matchesregularexpression": return System.Text.RegularExpressions.Regex.IsMatch(value, want);
                 case "doesnotmatchregularexpression": return !System.Text.RegularExpressions.Regex.IsMatch(value, want);
                 case "contains": return value.IndexOf(want, StringComparison.OrdinalIgnoreCase) >= 0;
-                default: return value.IndexOf(want, StringComparison.OrdinalIgnoreCase) < 0;
+                default: return value.IndexOf(want, StringComparison.OrdinalIgnoreCase) < 0;   // DoesNotContain
             }
         }
 
