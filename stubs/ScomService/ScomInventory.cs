@@ -2,7 +2,8 @@
 // {"Table": [{"Column": value, ...}, ...], ...}, with the web app's own table and column names (its schema).
 // Rows are inserted or replaced; objects and arrays are stored as JSON text, booleans as 0/1. Settings named License.*
 // are never written (the licence is the web app's own, not SCOM's). Performance sample times (and the series' last
-// sample time) are moved so that the newest sample of a file is the time it is loaded, inside the live window.
+// sample time) are moved so that the newest sample of a file is the time it is loaded, inside the live window; the
+// samples of a file replace those its series had, so a reload at the next start does not pile them up.
 // Dynamic groups then get their members from their rules.
 using System;
 using System.Collections.Generic;
@@ -34,6 +35,9 @@ namespace Pulse.Stubs.ScomService
                 {
                     var columns = new HashSet<string>(Db.Query(cn, "SELECT name FROM pragma_table_info(?1)", rd => Db.Str(rd, 0), table.Key), StringComparer.OrdinalIgnoreCase);
                     if (columns.Count == 0) throw new ArgumentException("The schema has no table " + table.Key + ".");
+                    if (table.Key == "PerfSample")
+                        foreach (var series in PulseJson.Array(tables, table.Key).Cast<Dictionary<string, object>>().Select(r => PulseJson.Lng(r, "SeriesId", 0)).Distinct())
+                            Db.Execute(cn, "DELETE FROM PerfSample WHERE SeriesId = ?1", series);
                     foreach (var row in PulseJson.Array(tables, table.Key).Cast<Dictionary<string, object>>())
                     {
                         var unknown = row.Keys.FirstOrDefault(k => !columns.Contains(k));
