@@ -407,7 +407,7 @@ namespace Pulse.Stubs.ScomService
             On("RemoveRunAsAssociation", item =>
             {
                 var profile = RunAsProfileOf(item);
-                var line = AssociationLine(item);
+                var line = PulseJson.Str(item.Payload, "association", "").Length > 0 ? PulseJson.Str(item.Payload, "association", "") : AssociationLine(item);
                 if (!Associations(profile).Contains(line)) throw new InvalidOperationException(profile.DisplayName + " has no association " + line + ".");
                 SetAssociations(profile, Associations(profile).Where(a => a != line));
                 return profile.DisplayName + ": removed " + line + ".";
@@ -478,7 +478,7 @@ namespace Pulse.Stubs.ScomService
         }
 
         // Run As writes name the account by id (or accountId) and the profile by profileId; an association is stored as
-        // one line "account → target" (the target's name, or all targeted objects).
+        // one line "account → target" (the target's name, or all targeted objects), which a removal may name as it is.
         private static RunAsAccountInfo RunAsAccountOf(WorkItem item)
         {
             var id = PulseJson.Str(item.Payload, "id", "").Length > 0 ? PulseJson.Str(item.Payload, "id", "") : PulseJson.Str(item.Payload, "accountId", "");
