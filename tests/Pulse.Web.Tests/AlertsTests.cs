@@ -242,6 +242,7 @@ namespace Pulse.Web.Tests
             Assert.Equal(21, Count(new AlertQuery { State = "all" }));
             Assert.Equal(3, Count(new AlertQuery { ClassLike = Db.EscapeLike("Microsoft.Windows.Comp") + "%" }));
             Assert.Equal(0, Count(new AlertQuery { ClassLike = Db.EscapeLike("Microsoft_Windows") + "%" }));
+            Assert.Equal(0, Count(new AlertQuery { ClassLike = Db.EscapeLike("Microsoft%Computer") + "%" }));
             ScomInventory.Load(@"{""ScomClass"":[{""Id"":""cls-entity"",""Name"":""System.Entity""},{""Id"":""cls-computer"",""BaseId"":""cls-entity"",""Name"":""Microsoft.Windows.Computer""}]}");
             Assert.Equal(3, Count(new AlertQuery { ClassId = "cls-entity" }));   // derived classes count unless ClassExact
             Assert.Equal(0, Count(new AlertQuery { ClassId = "cls-entity", ClassExact = true }));

@@ -38,15 +38,6 @@ namespace Pulse.Web.Tests
         }
 
         [Fact]
-        public void EscapeLike_keeps_wildcards_literal()
-        {
-            SettingsRepository.Set("50%_off", "1");
-            SettingsRepository.Set("50xyoff", "1");
-            var hits = Db.Query("SELECT Key FROM Settings WHERE Key LIKE ?1 ESCAPE '\\'", rd => Db.Str(rd, 0), Db.EscapeLike("50%_") + "%");
-            Assert.Equal(new[] { "50%_off" }, hits);
-        }
-
-        [Fact]
         public void Settings_typed_reads_and_increment()
         {
             SettingsRepository.SetMany(new Dictionary<string, string> { { "L", "a, b;\nc" }, { "B", "yes" }, { "I", "x" } });
