@@ -36,22 +36,16 @@ namespace Pulse.Data.License
             var raw = SettingsRepository.Get("License.TrialStart", "");
             var start = Db.Parse(raw);
             var status = new LicenseStatus { LicenseType = "Trial", Customer = "", LicenseId = "" };
-            if (!start.HasValue)
+            // The start records the trial start; without it, or with one later than now beyond clock skew (not written
+            // by the start), there is no trial to run.
+            var ahead = start.HasValue && start.Value > DateTime.UtcNow.Add(ClockSkew);
+            if (!start.HasValue || ahead)
             {
-                // The start records the trial start; without it there is no trial to run.
                 status.State = LicenseState.TrialOver;
                 status.StateLabel = "Trial over";
-                status.Message = string.IsNullOrWhiteSpace(raw) ? "The trial start date is missing. Apply a license key."
+                status.Message = ahead ? "The trial start date (" + start.Value.ToString("yyyy-MM-dd") + ") is later than now. Apply a license key."
+                    : string.IsNullOrWhiteSpace(raw) ? "The trial start date is missing. Apply a license key."
                     : "The trial start date cannot be read. Apply a license key.";
-                status.IsHardStop = true;
-                return status;
-            }
-            // A start later than now, beyond clock skew, was not written by the start: no trial runs from it.
-            if (start.Value > DateTime.UtcNow.Add(ClockSkew))
-            {
-                status.State = LicenseState.TrialOver;
-                status.StateLabel = "Trial over";
-                status.Message = "The trial start date (" + start.Value.ToString("yyyy-MM-dd") + ") is later than now. Apply a license key.";
                 status.IsHardStop = true;
                 return status;
             }
