@@ -90,6 +90,18 @@ namespace Pulse.Web.Tests
         }
 
         [Fact]
+        public void New_since_the_last_visit_counts_the_alerts_raised_after_it_and_follows_Mark_seen()
+        {
+            var a = _site.Admin;
+            Db.Execute("INSERT OR REPLACE INTO UserVisits (Principal, Page, LastUtc) VALUES (?1, 'alerts', ?2)", "CONTOSO\\admin", "2026-12-13T07:40:00Z");
+            var page = AlertsSite.Get(a, "Api/Alerts");
+            Assert.Equal(1, PulseJson.Lng(page, "sinceLastVisit", -1));
+            Assert.Equal(1, Rows(page, "items").Count(r => PulseJson.Bool(r, "isNew")));
+            AlertsSite.Post(a, "Api/MarkSeen", new { });
+            Assert.Equal(0, PulseJson.Lng(AlertsSite.Get(a, "Api/Alerts"), "sinceLastVisit", -1));
+        }
+
+        [Fact]
         public void An_alert_opens_with_its_history_and_occurrences_as_JSON_and_as_a_page()
         {
             var a = _site.Admin;

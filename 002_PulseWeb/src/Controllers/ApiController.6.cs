@@ -265,15 +265,19 @@ namespace Pulse.Web.Controllers
             string owner = null, bool unowned = false, string since = null, string states = null, string kind = null, string age = null,
             string classId = null, string className = null, bool classExact = false, bool hideMaint = false, string pri = null, string mp = null, string classLikes = null)
         {
-            var page = AlertRepository.Search(AlertQueryFrom(text, sev, state, sort, limit, offset,
-                objectId, computer, groupId, ruleId, owner, unowned, since, states, kind, age, classId, className, classExact, hideMaint, pri, mp, classLikes));
+            var q = AlertQueryFrom(text, sev, state, sort, limit, offset,
+                objectId, computer, groupId, ruleId, owner, unowned, since, states, kind, age, classId, className, classExact, hideMaint, pri, mp, classLikes);
+            var page = AlertRepository.Search(q);
             var visit = UserRepository.LastVisit(CurrentUser.Name, "alerts");
-            // The counts come from the same search as the rows.
+            // The counts come from the same search as the rows; new is the count in resolution state New, and
+            // sinceLastVisit the count raised after the visit (stamped to the second), as isNew marks the rows.
+            if (visit.HasValue && !(q.RaisedAfter > visit.Value)) q.RaisedAfter = visit.Value.AddSeconds(1);
             return JsonOk(new
             {
                 items = page.Items.Select(a => AlertVm.From(a, visit)),
                 total = page.Total, critical = page.Critical, warning = page.Warning,
                 information = page.Information, @new = page.New,
+                sinceLastVisit = visit.HasValue ? AlertRepository.Search(q).Total : 0,
                 lastVisit = Db.Fmt(visit), now = Db.Now(),
             });
         }
