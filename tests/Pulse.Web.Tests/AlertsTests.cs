@@ -205,6 +205,8 @@ namespace Pulse.Web.Tests
             var a = _site.Admin;
             var audit = AlertsSite.Get(a, "Api/Audit?type=SaveSettings");
             Assert.Equal(1, Total(audit));
+            var today = DateTime.UtcNow.ToString("yyyy-MM-dd");
+            Assert.Equal(1, Total(AlertsSite.Get(a, "Api/Audit?type=SaveSettings&from=" + today + "&to=" + today)));
             Assert.Contains(Rows(audit, "types"), t => PulseJson.Str(t, "name") == "SaveSettings");
             Assert.Equal(HttpStatusCode.Forbidden, _site.Operator.GetAsync("Api/Audit").Result.StatusCode);
             var csv = a.GetAsync("Api/AuditExport?type=SaveSettings").Result;

@@ -296,8 +296,8 @@ namespace Pulse.Web.Controllers
 
         private static AuditQuery AuditQueryFrom(string text, string user, string type, string status, string from, string to, bool writesOnly, int limit, int offset)
         {
-            // Dates with no zone are read as UTC. Text that cannot be parsed leaves that bound
-            // unset rather than failing the query.
+            // Dates with no zone are read as UTC, and a To date with no time covers its whole day. Text
+            // that cannot be parsed leaves that bound unset rather than failing the query.
             DateTime df, dt;
             return new AuditQuery
             {
@@ -305,7 +305,7 @@ namespace Pulse.Web.Controllers
                 FromUtc = DateTime.TryParse(from, System.Globalization.CultureInfo.InvariantCulture,
                     System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal, out df) ? df : (DateTime?)null,
                 ToUtc = DateTime.TryParse(to, System.Globalization.CultureInfo.InvariantCulture,
-                    System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal, out dt) ? dt : (DateTime?)null,
+                    System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal, out dt) ? (dt.TimeOfDay == TimeSpan.Zero ? dt.AddDays(1).AddSeconds(-1) : dt) : (DateTime?)null,
                 Limit = limit, Offset = offset
             };
         }
