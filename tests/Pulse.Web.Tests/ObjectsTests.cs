@@ -62,6 +62,9 @@ namespace Pulse.Web.Tests
             Assert.Equal("Payroll Service", Rows(o, "groups").Select(g => PulseJson.Str(g, "displayName")).OrderBy(n => n).Last());
             Assert.Contains(Rows(o, "recentStateChanges"), c => PulseJson.Str(c, "newState") == "critical");
             Assert.Equal(91.5, Convert.ToDouble(((Dictionary<string, object>)((Dictionary<string, object>)o["hostGlance"])["cpu"])["last"]));
+            var sparks = new[] { ObjectsSite.Db01, ObjectsSite.Lnx }.SelectMany(id => Rows(_s.Get("Api/Perf?spark=true&objectId=" + id), "list")).ToList();
+            Assert.Equal(4, sparks.Count);
+            Assert.All(sparks, s => Assert.True(PulseJson.Array(s, "spark").Count >= 4));   // each sample series has samples over several hours of the last day
             var page = PipelineSite.Text(_s.Admin.GetAsync("Objects/Detail/" + ObjectsSite.Db01).Result);
             Assert.Contains("Microsoft Windows Server 2019 Standard", page);   // hosted here
             Assert.Contains("fetchFor('FetchObjectDetail')", page);          // the properties' refresh button
