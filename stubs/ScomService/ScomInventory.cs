@@ -42,7 +42,8 @@ namespace Pulse.Stubs.ScomService
                     {
                         var unknown = row.Keys.FirstOrDefault(k => !columns.Contains(k));
                         if (unknown != null) throw new ArgumentException("Table " + table.Key + " has no column " + unknown + ".");
-                        if (table.Key.Equals("Settings", StringComparison.OrdinalIgnoreCase) && PulseJson.Str(row, "Key", "").StartsWith("License.", StringComparison.OrdinalIgnoreCase)) continue;
+                        if (table.Key.Equals("Settings", StringComparison.OrdinalIgnoreCase) && row.Any(c => c.Key.Equals("Key", StringComparison.OrdinalIgnoreCase)
+                            && Convert.ToString(c.Value).StartsWith("License.", StringComparison.OrdinalIgnoreCase))) continue;
                         var names = row.Keys.ToList();
                         var values = names.Select(k => row[k] is Dictionary<string, object> || row[k] is List<object> ? PulseJson.Serialize(row[k])
                             : (table.Key == "PerfSample" && k == "TimeUtc" || table.Key == "PerfSeries" && k == "LastSampleUtc") && row[k] != null ? Db.Fmt(Db.Parse(Convert.ToString(row[k])) + shift)

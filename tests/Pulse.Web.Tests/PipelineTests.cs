@@ -81,6 +81,7 @@ namespace Pulse.Web.Tests
             SettingsRepository.Set("License.TrialStart", Db.Fmt(DateTime.UtcNow.AddDays(-LicensePolicyDays - 1)));
             try
             {
+                ScomInventory.Load(@"{""Settings"": [{""key"": ""License.TrialStart"", ""Value"": """ + Db.Fmt(DateTime.UtcNow) + @"""}]}");   // skipped however the column is spelled
                 var page = _site.Admin; page.DefaultRequestHeaders.Remove("X-Pulse");
                 var r = page.GetAsync("Access").Result;
                 Assert.Equal(HttpStatusCode.Redirect, r.StatusCode);
