@@ -260,6 +260,11 @@ namespace Pulse.Web.Tests
             Assert.False(l.Place(5, "f:nope"));
             Assert.True(l.DeleteFolder("f1", true));
             Assert.Equal(new long[] { 2, 4, 1, 3 }, l.Pinned);
+            var g = l.CreateFolder("G");
+            l.Place(5, "f:" + g.Id);
+            l.Place(6, "f:" + g.Id);
+            l.Rearrange(new List<string>(), new List<KeyValuePair<string, List<long>>> { new KeyValuePair<string, List<long>>(g.Id, new List<long> { 6 }) });
+            Assert.Equal(new long[] { 6, 5 }, l.Folder(g.Id).Items);
             Assert.Equal("n:admin", SidebarLayout.NavToken(SidebarLayout.NavKeyOf("n: Admin ")));
             Assert.Null(SidebarLayout.NavKeyOf("n:evil"));
         }

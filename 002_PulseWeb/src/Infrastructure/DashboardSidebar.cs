@@ -309,23 +309,29 @@ namespace Pulse.Web.Infrastructure
                 }
             }
 
-            var postedFolders = new HashSet<SidebarFolder>();
+            // Each posted folder with the members it held before the request.
+            var postedFolders = new Dictionary<SidebarFolder, List<long>>();
             foreach (var pair in folders ?? new List<KeyValuePair<string, List<long>>>())
             {
                 var f = Folder(pair.Key);
                 // Each folder is taken from its first posting only; an id already placed at top
                 // level is not also added to a folder.
-                if (f == null || !postedFolders.Add(f)) continue;
+                if (f == null || postedFolders.ContainsKey(f)) continue;
+                postedFolders[f] = f.Items;
                 var items = new List<long>();
                 foreach (long id in pair.Value ?? new List<long>())
                     if (known.Contains(id) && placed.Add(id)) items.Add(id);
                 f.Items = items;
             }
+            // Members a posted folder left out, and the request placed nowhere else, stay in it
+            // after the posted ones, in their previous order.
+            foreach (var pf in postedFolders)
+                foreach (long id in pf.Value) if (placed.Add(id)) pf.Key.Items.Add(id);
             // A folder the client omitted keeps its contents but loses duplicates,
             // so an id cannot appear twice in the document however the page was assembled.
             foreach (var f in Folders)
             {
-                if (postedFolders.Contains(f)) continue;
+                if (postedFolders.ContainsKey(f)) continue;
                 var kept = new List<long>();
                 // Ids placed earlier in the request win over the same ids still listed in an
                 // omitted folder.
