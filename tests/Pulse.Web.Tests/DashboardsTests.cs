@@ -284,6 +284,19 @@ namespace Pulse.Web.Tests
 
 
         [Fact]
+        public void The_counter_picker_lists_a_counter_many_hosts_carry_once()
+        {
+            WebHost.FreshDb();
+            ScomInventory.Load(@"{""ScomObject"":[{""Id"":""h1"",""Name"":""h1.contoso.local"",""DisplayName"":""h1"",""Kind"":""computer""},
+                {""Id"":""h2"",""Name"":""h2.contoso.local"",""DisplayName"":""h2"",""Kind"":""computer""}],
+                ""PerfSeries"":[{""Id"":1,""ObjectId"":""h1"",""ObjectName"":""LogicalDisk"",""CounterName"":""% Free Space"",""InstanceName"":""C:""},
+                {""Id"":2,""ObjectId"":""h2"",""ObjectName"":""LogicalDisk"",""CounterName"":""% Free Space"",""InstanceName"":""D:""}]}");
+            var picker = PulseJson.Object(PulseJson.Serialize(ApiController.HostCountersFor(HostScope.Resolve(HostScope.FromCsv("h1,h2"), null))));
+            var counter = PulseJson.Array((Dictionary<string, object>)PulseJson.Array(picker, "objects").Single(), "counters").Cast<Dictionary<string, object>>().Single();
+            Assert.Equal(2, PulseJson.Int(counter, "instances"));
+        }
+
+        [Fact]
         public void Host_tables_read_alert_counts_per_host_as_critical_warning_total()
         {
             WebHost.FreshDb();

@@ -336,14 +336,15 @@ namespace Pulse.Web.Controllers
             }
 
             // Counters are grouped by object name case-insensitively and sorted by object, then
-            // counter name, so the picker order is stable.
+            // counter name, so the picker order is stable. The catalog has a row per object id, so
+            // a counter several hosts carry is listed once, with the instances of all of them.
             var objects = PerfRepository.CounterCatalog(hosts.Select(o => o.Id).Concat(ownerOf.Keys))
                 .GroupBy(r => r.ObjectName, StringComparer.OrdinalIgnoreCase).OrderBy(g => g.Key, StringComparer.OrdinalIgnoreCase)
                 .Select(g => new
                 {
                     @object = g.Key,
-                    counters = g.OrderBy(r => r.CounterName, StringComparer.OrdinalIgnoreCase)
-                                .Select(r => new { name = r.CounterName, type = PerfIndex.CounterType(r.CounterName), instanced = r.IsInstance, instances = r.InstanceCount })
+                    counters = g.GroupBy(r => r.CounterName, StringComparer.OrdinalIgnoreCase).OrderBy(c => c.Key, StringComparer.OrdinalIgnoreCase)
+                                .Select(c => new { name = c.Key, type = PerfIndex.CounterType(c.Key), instanced = c.Any(r => r.IsInstance), instances = c.Sum(r => r.InstanceCount) })
                                 .ToList(),
                 })
                 .ToList();
