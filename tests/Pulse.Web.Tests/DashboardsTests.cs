@@ -260,6 +260,11 @@ namespace Pulse.Web.Tests
             Assert.False(l.Place(5, "f:nope"));
             Assert.True(l.DeleteFolder("f1", true));
             Assert.Equal(new long[] { 2, 4, 1, 3 }, l.Pinned);
+            var g = l.CreateFolder("G");
+            l.Place(5, "f:" + g.Id);
+            l.Place(6, "f:" + g.Id);
+            l.Rearrange(new List<string>(), new List<KeyValuePair<string, List<long>>> { new KeyValuePair<string, List<long>>(g.Id, new List<long> { 6 }) });
+            Assert.Equal(new long[] { 6, 5 }, l.Folder(g.Id).Items);
             Assert.Equal("n:admin", SidebarLayout.NavToken(SidebarLayout.NavKeyOf("n: Admin ")));
             Assert.Null(SidebarLayout.NavKeyOf("n:evil"));
         }
@@ -277,6 +282,19 @@ namespace Pulse.Web.Tests
             Assert.Equal(new string('y', 60), DashboardSidebar.CleanName(new string('y', 70)));
         }
 
+
+        [Fact]
+        public void The_counter_picker_lists_a_counter_many_hosts_carry_once()
+        {
+            WebHost.FreshDb();
+            ScomInventory.Load(@"{""ScomObject"":[{""Id"":""h1"",""Name"":""h1.contoso.local"",""DisplayName"":""h1"",""Kind"":""computer""},
+                {""Id"":""h2"",""Name"":""h2.contoso.local"",""DisplayName"":""h2"",""Kind"":""computer""}],
+                ""PerfSeries"":[{""Id"":1,""ObjectId"":""h1"",""ObjectName"":""LogicalDisk"",""CounterName"":""% Free Space"",""InstanceName"":""C:""},
+                {""Id"":2,""ObjectId"":""h2"",""ObjectName"":""LogicalDisk"",""CounterName"":""% Free Space"",""InstanceName"":""D:""}]}");
+            var picker = PulseJson.Object(PulseJson.Serialize(ApiController.HostCountersFor(HostScope.Resolve(HostScope.FromCsv("h1,h2"), null))));
+            var counter = PulseJson.Array((Dictionary<string, object>)PulseJson.Array(picker, "objects").Single(), "counters").Cast<Dictionary<string, object>>().Single();
+            Assert.Equal(2, PulseJson.Int(counter, "instances"));
+        }
 
         [Fact]
         public void Host_tables_read_alert_counts_per_host_as_critical_warning_total()
