@@ -48,6 +48,8 @@ namespace Pulse.Web.Tests
             Assert.Contains("Choose Automatic, Light, or Dark", Save("{\"Site.DefaultTheme\":\"Dark\"}", HttpStatusCode.BadRequest));
             Assert.Contains("The site name cannot be empty.", Save("{\"Site.Name\":\" \"}", HttpStatusCode.BadRequest));
             Assert.Contains("cannot be less than 7", Save("{\"Audit.RetentionDays\":\"3\"}", HttpStatusCode.BadRequest));
+            Assert.Contains("cannot be less than 7", Save("{\"audit.retentiondays\":\"3\"}", HttpStatusCode.BadRequest));
+            Assert.Contains("Performance source must be sdk or warehouse.", Save("{\"PERF.SOURCE\":\"cache\"}", HttpStatusCode.BadRequest));
             Assert.Contains("Nothing to save.", Save("{\"Unknown.Key\":\"1\"}", HttpStatusCode.BadRequest));
         }
 

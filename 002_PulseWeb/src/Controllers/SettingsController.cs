@@ -211,10 +211,12 @@ namespace Pulse.Web.Controllers
             var values = new Dictionary<string, string>();
             foreach (var kv in changed)
             {
-                // Any key outside Editable is ignored without an error. Values are trimmed, and
-                // null becomes "".
-                if (!Editable.Contains(kv.Key)) continue;
-                values[kv.Key] = kv.Value == null ? "" : kv.Value.ToString().Trim();
+                // Any key outside Editable is ignored without an error. A key is stored under
+                // Editable's spelling, so the checks below find it in any letter case. Values are
+                // trimmed, and null becomes "".
+                string key;
+                if (!Editable.TryGetValue(kv.Key, out key)) continue;
+                values[key] = kv.Value == null ? "" : kv.Value.ToString().Trim();
             }
 
             // Identity settings are gated on SCOM Administrator and held to a confirm token. Unchanged
