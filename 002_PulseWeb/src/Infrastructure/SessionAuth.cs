@@ -599,9 +599,14 @@ namespace Pulse.Web.Infrastructure
             // A cached per-user epoch is reused for up to five seconds. EndAllSessions replaces it
             // at once in this process.
             if (UserEpochs.TryGetValue(userSid, out entry) && now - entry.Value < UserEpochTtl) return entry.Key;
-            // An unparseable or absent preference counts as epoch 0.
-            long v; long.TryParse(UserRepository.GetPref(userSid, "auth.epoch", "0"), out v);
-            UserEpochs[userSid] = new KeyValuePair<long, DateTime>(v, now);
+            // An unparseable or absent preference counts as epoch 0. The read and the cache write
+            // hold the lock EndAllSessions holds, so a stale read cannot overwrite its new epoch.
+            long v;
+            lock (EpochLock)
+            {
+                long.TryParse(UserRepository.GetPref(userSid, "auth.epoch", "0"), out v);
+                UserEpochs[userSid] = new KeyValuePair<long, DateTime>(v, now);
+            }
             return v;
         }
 
