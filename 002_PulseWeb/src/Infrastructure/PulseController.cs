@@ -654,7 +654,7 @@ namespace Pulse.Web.Infrastructure {
             if (ProvisionsDashboards && !CurrentUser.IsShare) ShareContext.StampPublisher(CurrentUser, HttpContext.User);
 
             // Provision the built-in dashboards for the signed-in identity (ADR-011 §11).
-            if (ProvisionsDashboards) { try { BuiltInDashboards.EnsureAll(CurrentUser.Name, CurrentUser.CanAct); } catch { /* best-effort; never block a page render on provisioning */ } }
+            if (ProvisionsDashboards && !CurrentUser.IsShare) { try { BuiltInDashboards.EnsureAll(CurrentUser.Name, CurrentUser.CanAct); } catch { /* best-effort; never block a page render on provisioning */ } }
 
             ViewBag.SiteName = SettingsRepository.Get("Site.Name", "SCOM Pulse");
             base.OnActionExecuting(filterContext);
@@ -675,11 +675,11 @@ namespace Pulse.Web.Infrastructure {
             // share the same budget.
             var key = "pulse.writes." + CurrentUser.Name.ToLowerInvariant();
             var cache = System.Web.HttpRuntime.Cache;
-            // The entry has a sliding two-minute expiry. A user who stays idle that long starts
-            // with an empty history.
-            var history = cache[key] as List<DateTime>;
             var now = DateTime.UtcNow;
             lock (RateLock) {
+                // The entry has a sliding two-minute expiry. A user who stays idle that long starts
+                // with an empty history. It is read under the lock, so two first writes share one list.
+                var history = cache[key] as List<DateTime>;
                 if (history == null) {
                     history = new List<DateTime>();
                     cache.Insert(key, history, null, System.Web.Caching.Cache.NoAbsoluteExpiration, TimeSpan.FromMinutes(2));
