@@ -292,8 +292,9 @@ namespace Pulse.Web.Models
             // Own icons return their stored SVG before token parsing, so "scom" and "SCOM" both
             // render the inline mark rather than an <i> element.
             if (TryGet(icon, out var it) && it.Svg != null) return it.Svg;
+            // A "pulse:<name>" token renders the own icon's SVG, which TryParseFa has checked exists.
             if (TryParseFa(icon, out var style, out var name))
-                return "<i class=\"fa-" + style + " fa-" + name + "\" aria-hidden=\"true\"></i>";
+                return style == OwnStyle && TryGet(name, out var own) ? own.Svg : "<i class=\"fa-" + style + " fa-" + name + "\" aria-hidden=\"true\"></i>";
             // Input that is neither a curated key nor a valid token is HTML-encoded, so it shows
             // as literal text and never as markup.
             return HttpUtility.HtmlEncode(icon);
