@@ -74,7 +74,9 @@ namespace Pulse.Web.Tests
             var saved = act("{\"type\":\"SaveNativeSchedule\",\"id\":\"\"," + form + "}"); Assert.True(PulseJson.Bool(saved, "ok"), PulseJson.Serialize(saved));
             var id = Db.ScalarString("SELECT Id FROM NativeSchedule WHERE Name = 'Daily web'");
             act("{\"type\":\"SaveNativeSchedule\",\"id\":\"" + id + "\",\"name\":\"Daily web\",\"objectIds\":[\"4d41494e-0000-4000-8000-000000000001\"],\"durationMinutes\":90}");
-            var listed = Rows(_m.Get("Api/NativeSchedules"), "schedules").Single(s => PulseJson.Str(s, "id") == id);
+            var native = _m.Get("Api/NativeSchedules");
+            Assert.Equal(3, PulseJson.Lng(native, "recurring", -1));   // the disabled nightly window recurs too
+            var listed = Rows(native, "schedules").Single(s => PulseJson.Str(s, "id") == id);
             Assert.Equal("1 h 30 min", PulseJson.Str(listed, "durationText"));
             Assert.Equal("Daily at 09:00", PulseJson.Str(listed, "recurrenceText"));
             act("{\"type\":\"SetNativeScheduleEnabled\",\"id\":\"" + id + "\",\"enabled\":false}");

@@ -269,7 +269,7 @@ namespace Pulse.Web.Controllers {
         running = list.Count(s => s.Status == "Running"),
         scheduled = list.Count(s => s.Enabled && s.NextRunUtc.HasValue && s.NextRunUtc.Value > now),
         disabled = list.Count(s => !s.Enabled),
-        recurring = list.Count(s => s.Enabled),
+        recurring = list.Count(s => s.IsRecurring),
         upcomingCount = upcoming.Count,
         upcoming = upcoming.OrderBy(o => o.Start).Take(30)
           .Select(o => new { id = o.S.Id, name = o.S.Name, durationMinutes = o.S.DurationMinutes,
