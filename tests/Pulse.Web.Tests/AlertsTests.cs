@@ -271,6 +271,9 @@ namespace Pulse.Web.Tests
             var before = q.RaisedBefore;
             foreach (var bad in new[] { "0h", "-5d", "10w", "h", "oldx" }) ApiController.ApplyAge(q, bad);
             Assert.Equal(before, q.RaisedBefore);
+            var storm = new AlertQuery();
+            ApiController.ApplyAge(storm, "15m");                     // minutes: the storm window
+            Assert.InRange(storm.RaisedAfter.Value, DateTime.UtcNow.AddMinutes(-15.5), DateTime.UtcNow.AddMinutes(-14.5));
         }
 
         [Fact]

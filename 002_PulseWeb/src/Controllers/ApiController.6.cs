@@ -232,9 +232,9 @@ namespace Pulse.Web.Controllers
         /// <summary>A relative-age window, either direction. Two SHAPES on
         /// purpose, because they answer different questions: "15m" means
         /// newer than 15 minutes — the storm window an incident lead
-        /// narrows to; "old30d" means older than 30 days. Units are hours
-        /// (h) and days (d); a newer-than window never widens an existing
-        /// lower bound.</summary>
+        /// narrows to; "old30d" means older than 30 days. Units are minutes
+        /// (m), hours (h) and days (d); a newer-than window never widens an
+        /// existing lower bound.</summary>
         internal static void ApplyAge(AlertQuery q, string age)
         {
             if (string.IsNullOrEmpty(age)) return;
@@ -246,9 +246,9 @@ namespace Pulse.Web.Controllers
             if (rest.Length < 2 || !double.TryParse(rest.Substring(0, rest.Length - 1),
                 System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out n)) return;
             char u = char.ToLowerInvariant(rest[rest.Length - 1]);
-            // Any unit other than h or d gives 0 hours and the age is ignored; e.g. "36h" cuts at
-            // 36 hours ago, "old2d" at 48 hours ago.
-            double hours = u == 'h' ? n : u == 'd' ? n * 24 : 0;
+            // Any unit other than m, h or d gives 0 hours and the age is ignored; e.g. "15m" cuts at
+            // 15 minutes ago, "36h" at 36 hours ago, "old2d" at 48 hours ago.
+            double hours = u == 'm' ? n / 60 : u == 'h' ? n : u == 'd' ? n * 24 : 0;
             // Zero or negative amounts are ignored, so "0h" or "-5d" leave the query unchanged.
             if (hours <= 0) return;
             var cut = DateTime.UtcNow.AddHours(-hours);
