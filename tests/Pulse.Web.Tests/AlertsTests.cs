@@ -219,6 +219,14 @@ namespace Pulse.Web.Tests
             Assert.Contains(",\"'=HYPERLINK(\"\"x\"\")\",", lines[1]);
             Assert.DoesNotContain("hunter2", lines[1]);
         }
+
+        [Fact]
+        public void Left_rail_counts_keep_to_the_scope_and_the_group()
+        {
+            Assert.True(PulseJson.Lng(AlertsSite.Get(_site.Admin, "Api/ViewCounts"), "sql", -1) >= 1);
+            Assert.Equal(0, PulseJson.Lng(AlertsSite.Get(_site.Scoped, "Api/ViewCounts"), "sql", -1));
+            Assert.Equal(0, PulseJson.Lng(AlertsSite.Get(_site.Admin, "Api/ViewCounts?groupId=" + AlertsSite.WebGroup), "sql", -1));
+        }
     }
 
     public class WriteRateTests : IDisposable

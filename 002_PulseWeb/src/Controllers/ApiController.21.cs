@@ -358,9 +358,8 @@ namespace Pulse.Web.Controllers
             var computers = computer + Count(new ObjectQuery { Kind = "unix" });
             var windows = Count(new ObjectQuery { Kind = "computer" });
             var unix = Count(new ObjectQuery { Kind = "unix" });
-            // This count runs as raw SQL, outside ObjectQuery, so neither the group filter nor the
-            // caller's scope applies to it.
-            var sql = Db.ScalarLong("SELECT COUNT(*) FROM ScomObject WHERE IsDeleted = 0 AND ClassName LIKE 'Microsoft.SQLServer.%DBEngine'");
+            // The same class pattern as the Objects page's sql view.
+            var sql = Count(new ObjectQuery { ClassLike = "Microsoft.SQLServer.%DBEngine" });
             var agents = Count(new ObjectQuery { Kinds = new List<string> { "computer", "unix" }, AgentManaged = true });
             var groups = Count(new ObjectQuery { Kinds = new List<string> { "group", "da" } });
             var unhealthy = Count(new ObjectQuery { OnlyUnhealthy = true });
