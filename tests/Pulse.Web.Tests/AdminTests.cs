@@ -83,6 +83,27 @@ namespace Pulse.Web.Tests
         }
 
         [Fact]
+        public void A_role_limited_administration_reader_gets_only_the_lists_its_role_reads_and_no_events()
+        {
+            var stamp = SettingsRepository.Get("Sync.UserRolesStamp", "");
+            ScomInventory.Load(@"{""UserRole"":[{""Id"":""r-admread"",""Name"":""Channel readers"",""AllGroups"":true,""AllClasses"":true,""Operations"":[""ManagementGroupAdministration__Get"",""NotificationEndpoint__Get""]}],
+                ""UserRolePrincipal"":[{""RoleId"":""r-admread"",""Principal"":""CONTOSO\\viewer""}],""Settings"":[{""Key"":""Sync.UserRolesStamp"",""Value"":""r-admread""}]}");
+            try
+            {
+                var inv = _a.Json("Api/AdminInventory", null, _a.Site.Viewer);
+                Assert.NotEmpty(Rows(inv, "channels"));
+                Assert.Empty(Rows(inv, "resourcePools"));
+                Assert.Equal(HttpStatusCode.Forbidden, _a.Send("Api/Events?objectId=adm-app02", null, _a.Site.Viewer).StatusCode);
+            }
+            finally
+            {
+                Db.Execute("DELETE FROM UserRolePrincipal WHERE RoleId = 'r-admread'");
+                Db.Execute("DELETE FROM UserRole WHERE Id = 'r-admread'");
+                SettingsRepository.Set("Sync.UserRolesStamp", stamp);
+            }
+        }
+
+        [Fact]
         public void Agent_actions_approve_update_proxy_assign_and_uninstall_through_the_service()
         {
             Assert.StartsWith("Done: Approved web03", Done(Job(_a.Json("Api/AgentAction", "{\"type\":\"ApproveAgent\",\"id\":\"pend-web03\"}"))));

@@ -27,7 +27,7 @@ namespace Pulse.Web.Controllers
                 subscribers = may("NotificationRecipient__Get") ? AdminRepository.Subscribers().Select(s => new { id = s.Id, name = s.Name, devices = s.Devices, schedule = s.ScheduleSummary, config = Cfg(s.ConfigJson) }) : none,
                 runAsAccounts = may("SecureData__Get") ? AdminRepository.RunAsAccounts().Select(a => new { id = a.Id, name = a.Name, description = a.Description, type = a.Type, userName = a.UserName, distribution = a.Distribution, lastModified = Db.Fmt(a.LastModified), config = Cfg(a.ConfigJson) }) : none,
                 runAsProfiles = may("SecureData__Get") ? AdminRepository.RunAsProfiles().Select(p => new { id = p.Id, name = p.Name, displayName = p.DisplayName, description = p.Description, managementPack = p.ManagementPack, associations = p.Associations.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries), config = Cfg(p.ConfigJson) }) : none,
-                resourcePools = AdminRepository.ResourcePools().Select(p => new { id = p.Id, name = p.Name, displayName = p.DisplayName, description = p.Description, dynamic = p.IsDynamic, members = p.Members, config = Cfg(p.ConfigJson) }),
+                resourcePools = may("ResourcePool__Get") ? AdminRepository.ResourcePools().Select(p => new { id = p.Id, name = p.Name, displayName = p.DisplayName, description = p.Description, dynamic = p.IsDynamic, members = p.Members, config = Cfg(p.ConfigJson) }) : none,
                 connectors = may("Connector__Get") ? AdminRepository.Connectors().Select(c => new { id = c.Id, name = c.Name, displayName = c.DisplayName, description = c.Description, initialized = c.Initialized, internalConnector = c.IsInternal }) : none,
                 // SCOM user roles. Each carries everything the editor needs up front (members, cache-resolved group
                 // and class labels), so a single role can be opened without another call.
@@ -467,6 +467,8 @@ namespace Pulse.Web.Controllers
         [HttpGet]
         public ActionResult Events(string objectId, int limit = 100)
         {
+            var denied = RequireRead();
+            if (denied != null) return denied;
             if (ObjectRepository.Get(objectId) == null) return JsonError("Object not found.", 404);
             if (!InScope(objectId)) return OutOfScope();
 
