@@ -211,6 +211,25 @@ namespace Pulse.Web.Tests
         }
 
         [Fact]
+        public void Management_server_card_keeps_the_management_servers_within_its_limit()
+        {
+            ScomInventory.Load(@"{""HealthService"":[{""Id"":""h1"",""Name"":""ms01"",""Kind"":""managementserver"",""HostObjectId"":""o1""},
+                {""Id"":""h2"",""Name"":""ms02"",""Kind"":""managementserver"",""HostObjectId"":""o2""},{""Id"":""h3"",""Name"":""gw01"",""Kind"":""gateway"",""HostObjectId"":""o3""}]}");
+            var card = PulseJson.Object(PulseJson.Serialize(ApiController.MgServersCard("", 2, null)));
+            Assert.Equal(new[] { "ms01", "ms02" }, PulseJson.Array(card, "primaries"));
+        }
+
+        [Fact]
+        public void Scom_management_card_counts_the_agents_that_have_a_failover_list()
+        {
+            ScomInventory.Load(@"{""ManagementPack"":[{""Id"":""mp"",""Name"":""SCOM.Management""}],""ScomObject"":[{""Id"":""a1"",""ClassName"":""SCOM.Management.Agent.Class""},
+                {""Id"":""a2"",""ClassName"":""SCOM.Management.Agent.Class""},{""Id"":""a3"",""ClassName"":""SCOM.Management.Agent.Class""}],
+                ""ObjectDetail"":[{""ObjectId"":""a1"",""PropertiesJson"":{""FailoverList"":""ms02""}},{""ObjectId"":""a2"",""PropertiesJson"":{""FailoverList"":""ms01""}},{""ObjectId"":""a3"",""PropertiesJson"":{""FailoverList"":""""}}]}");
+            var card = PulseJson.Object(PulseJson.Serialize(ApiController.ScomMgmtKpisCard(null)));
+            Assert.Equal(2, PulseJson.Int((Dictionary<string, object>)card["failover"], "withFailover"));
+        }
+
+        [Fact]
         public void Dashboard_variables_are_cleaned_and_stored_in_one_canonical_form()
         {
             string json;

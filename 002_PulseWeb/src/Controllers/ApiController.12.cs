@@ -135,11 +135,11 @@ namespace Pulse.Web.Controllers
         internal static object MgServersCard(string countersCsv, int limit, ScopeFilter scope)
         {
             var counters = SplitCsv(string.IsNullOrWhiteSpace(countersCsv) ? "Send Queue % Used,Workflow Count,Bind Data Source Item Incoming Rate,Bind Data Source Item Drop Rate" : countersCsv);
-            // OrderByDescending on 0/1 puts non-management servers first, and management servers
+            // OrderBy on 0/1 puts management servers first, and other servers
             // follow them. Within each kind, the worst health (highest HealthState) comes first,
             // then servers are ordered by name. Take(limit) is applied after sorting, so servers
             // at the tail of this order are cut.
-            var servers  = AdminRepository.InfrastructureServers(scope).OrderByDescending(s => s.Kind == "ManagementServer" ? 0 : 1)
+            var servers  = AdminRepository.InfrastructureServers(scope).OrderBy(s => s.Kind == "ManagementServer" ? 0 : 1)
                                           .ThenBy(s => -s.HealthState).ThenBy(s => s.Name, StringComparer.OrdinalIgnoreCase).Take(limit).ToList();
             // Only management-server rows get counter series. Other rows fall through to null
             // entries in c.
@@ -214,9 +214,9 @@ namespace Pulse.Web.Controllers
             long adInt     = ObjectRepository.CountPropWhere(agentQ, "ADIntEnabled", "eq", "True");
             long failAll; DateTime? failAsOf;
             ObjectRepository.PropCoverage(agentQ, "FailoverList", out _, out failAll, out failAsOf);
-            // The "empty" operator counts agents whose FailoverList is empty, even though the
-            // result is exposed as withFailover.
-            long failSet   = ObjectRepository.CountPropWhere(agentQ, "FailoverList", "empty", "");
+            // The "ne" operator against "" counts agents whose FailoverList is set, exposed as
+            // withFailover.
+            long failSet   = ObjectRepository.CountPropWhere(agentQ, "FailoverList", "ne", "");
             long blocked   = ObjectRepository.CountPropWhere(MgmtQuery("both", scope), "Connection", "like", "%Blocked%");
             // spotlight — agent health tallies + open alert counts for the mgmt-agent class patterns
             var hc = AdminRepository.AgentHealthCounts(scope);
