@@ -100,7 +100,7 @@ namespace Pulse.Web.Controllers
                 {
                     // Repair reads up to ApiController.MinPointsPerSeries ids, the same batch cap
                     // that AgentPushServers reports.
-                    var repairIds = IdList(body, "ids", ApiController.MinPointsPerSeries);
+                    var repairIds = AgentLifecycle.DedupeIds(IdList(body, "ids", ApiController.MinPointsPerSeries));
                     if (repairIds.Count == 0 && id.Length > 0) repairIds.Add(id);
                     // Ids that do not resolve are dropped without an error; 404 only when none
                     // resolve.
