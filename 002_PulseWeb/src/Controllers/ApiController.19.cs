@@ -436,6 +436,8 @@ namespace Pulse.Web.Controllers
         [HttpGet]
         public ActionResult Groups()
         {
+            var denied = RequireMonitoringAccess();
+            if (denied != null) return denied;
             // Disabled groups are included and then filtered to the ones the user can see.
             var groups = VisibleGroups(ObjectRepository.Groups(includeDisabled: true)).Select(g => new { id = g.Id, name = g.DisplayName, kind = "group" }).ToList();
             // Distributed applications are override targets too.
