@@ -71,6 +71,16 @@ namespace Pulse.Web.Tests
         }
 
         [Fact]
+        public void A_tasks_card_shows_the_newest_run_of_each_task_however_many_runs_came_after_it_elsewhere()
+        {
+            var run = TaskRepository.CreateRun("cat-task-ipconfig", "Ipconfig", App, "app01.contoso.local", "card-run", "CONTOSO\\admin", "");
+            for (var i = 0; i < 250; i++) TaskRepository.CreateRun("cat-task-sqlsvc", "Check SQL Service", Sql, "MSSQLSERVER", "card-other", "CONTOSO\\admin", "");
+            var card = PulseJson.Object(PulseJson.Serialize(Pulse.Web.Controllers.ApiController.TasksCard(null, null, App, null, 20, null, null)));
+            Db.Execute("DELETE FROM TaskRun WHERE BatchId IN ('card-run', 'card-other')");
+            Assert.Equal(run, PulseJson.Lng(Rows(card, "recentRuns").Single(r => PulseJson.Str(r, "taskId") == "cat-task-ipconfig"), "id", 0));
+        }
+
+        [Fact]
         public void Overrides_are_listed_and_refused_below_Advanced_Operator()
         {
             var all = _c.Get("Api/Overrides");
@@ -119,6 +129,7 @@ namespace Pulse.Web.Tests
             Assert.Equal("SQL Server CPU Utilization", PulseJson.Str(_c.List("Api/Workflows?q=CPU").Single(), "name"));
             Refused(_c.Site.Viewer, "Api/WorkflowBrowse");
             Refused(_c.Site.Viewer, "Api/WorkflowDetail?id=" + Cpu);
+            Refused(_c.Site.Viewer, "Api/Groups");
         }
 
         [Fact]

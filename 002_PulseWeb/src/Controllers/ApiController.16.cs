@@ -223,8 +223,8 @@ namespace Pulse.Web.Controllers
             var taskIds = new HashSet<string>(tasks.Select(t => t.Id), StringComparer.OrdinalIgnoreCase);
             var objIds  = new HashSet<string>(targets.Select(t => t.Id), StringComparer.OrdinalIgnoreCase);
             // Only runs of the listed tasks on the listed objects are kept, and then one run per
-            // task, the first one RecentRuns returns.
-            var recent  = TaskRepository.RecentRuns(MinPointsPerSeries).Where(r => taskIds.Contains(r.TaskId) && objIds.Contains(r.ObjectId)).GroupBy(r => r.TaskId, StringComparer.OrdinalIgnoreCase).Select(g => g.First()).ToList();
+            // task, the newest one.
+            var recent  = TaskRepository.RunsForObjects(objIds).Where(r => taskIds.Contains(r.TaskId) && objIds.Contains(r.ObjectId)).GroupBy(r => r.TaskId, StringComparer.OrdinalIgnoreCase).Select(g => g.First()).ToList();
 
             return new {
                 tasks = tasks.Select(Models.TaskVm.From).ToList(),

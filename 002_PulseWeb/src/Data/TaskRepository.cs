@@ -149,6 +149,14 @@ namespace Pulse.Data
             return Db.Query("SELECT " + RunColumns + " FROM TaskRun WHERE ObjectId = ?1 ORDER BY Id DESC LIMIT ?2", ReadRun, objectId ?? "", limit);
         }
 
+        /// <summary>The runs on any of the objects, newest first.</summary>
+        public static List<TaskRun> RunsForObjects(ICollection<string> objectIds)
+        {
+            var ids = (objectIds ?? new List<string>()).ToArray();
+            if (ids.Length == 0) return new List<TaskRun>();
+            return Db.Query("SELECT " + RunColumns + " FROM TaskRun WHERE ObjectId IN " + InList(ids.Length, 1) + " ORDER BY Id DESC", ReadRun, ids.Cast<object>().ToArray());
+        }
+
         /// <summary>The newest runs, of one requester when requestedBy is given.</summary>
         public static List<TaskRun> RecentRuns(int limit, string requestedBy = null)
         {
