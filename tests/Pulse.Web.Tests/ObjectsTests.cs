@@ -59,6 +59,7 @@ namespace Pulse.Web.Tests
         public void An_object_opens_with_its_groups_hosted_objects_alerts_and_performance()
         {
             var o = _s.Get("Api/Object?id=" + ObjectsSite.Db01);
+            Assert.Equal("Windows Computer", PulseJson.Str(o, "classDisplay"));
             Assert.Equal("Payroll Service", Rows(o, "groups").Select(g => PulseJson.Str(g, "displayName")).OrderBy(n => n).Last());
             Assert.Contains(Rows(o, "recentStateChanges"), c => PulseJson.Str(c, "newState") == "critical");
             Assert.Equal(91.5, Convert.ToDouble(((Dictionary<string, object>)((Dictionary<string, object>)o["hostGlance"])["cpu"])["last"]));
@@ -94,6 +95,29 @@ namespace Pulse.Web.Tests
             Assert.Contains(Rows(_s.Get("Api/Topology?objectId=" + ObjectsSite.Db01), "edges"), e => PulseJson.Str(e, "target") == ObjectsSite.Os && PulseJson.Str(e, "kind") == "Hosts");
             Assert.NotNull(_s.Get("Api/Knowledge?ruleId=" + ObjectsSite.DiskMonitor)["fetchedUtc"]);
             Assert.NotNull(ObjectRepository.GroupSyncTime(ObjectsSite.Payroll));
+        }
+
+        [Fact]
+        public void Topology_says_an_object_has_no_relationships_only_once_a_fetch_has_answered_so()
+        {
+            const string disk = "0b7ec700-0000-4000-8000-00000000d003";
+            Assert.False(PulseJson.Bool(_s.Get("Api/Topology?objectId=" + disk), "answeringEmpty", true));
+            _s.Post("Api/FetchRelations", new { objectId = disk });
+            WorkQueue.RunOnce();
+            var after = _s.Get("Api/Topology?objectId=" + disk);
+            Assert.Empty(Rows(after, "edges"));
+            Assert.True(PulseJson.Bool(after, "answeringEmpty", false));
+        }
+
+        [Fact]
+        public void A_scoped_user_sees_the_in_scope_objects_that_relate_into_an_object()
+        {
+            const string app = "0a7c0000-0000-4000-8000-000000000001";   // in the operator's group, unlike db01
+            foreach (var source in new[] { app, ObjectsSite.Db01 })
+                Db.Execute("INSERT OR IGNORE INTO ObjectRelation (SourceId, TargetId, Kind) VALUES (?1, ?2, 'Reference')", source, ObjectsSite.Lnx);
+            var inbound = Rows(AlertsSite.Get(_s.Site.Operator, "Api/Topology?objectId=" + ObjectsSite.Lnx), "inbound");
+            Db.Execute("DELETE FROM ObjectRelation WHERE TargetId = ?1 AND Kind = 'Reference'", ObjectsSite.Lnx);
+            Assert.Equal(app, PulseJson.Str(inbound.Single(), "id"));
         }
 
         [Fact]

@@ -68,12 +68,12 @@ namespace Pulse.Web.Controllers
             bool fetchedRecently = relationsFetched.HasValue
                 && DateTime.UtcNow - relationsFetched.Value < TimeSpan.FromMinutes(10);
 
-            // An empty result only means something when no fetch has answered; while one is in
+            // An empty result only means something once a fetch has answered; while one is in
             // flight the normal placeholder should say so rather than claim the object has no
             // relationships. The extra flags let the page stop re-checking once an answer settles.
             bool pendingNow = edges.Count == 0 && pending.Pending;
             bool answeredEmpty = edges.Count == 0 && !pending.Pending
-                && pending.Failed == null && !fetchedRecently;
+                && pending.Failed == null && fetchedRecently;
 
             // Breadth-first expansion up to the requested depth.
             HashSet<string> seen = new HashSet<string> { objectId };
@@ -130,7 +130,7 @@ namespace Pulse.Web.Controllers
                 // What reports INTO this object, so a dependency can be walked from either direction.
                 // Scoped users only see edges whose source is itself in scope.
                 inbound = AdminRepository.RelationsTo(objectId)
-                    .Where(e => !CurrentUser.IsScoped || nodes.ContainsKey(e.SourceId))
+                    .Where(e => !CurrentUser.IsScoped || InScope(e.SourceId))
                     .Select(e => new { id = e.SourceId, kind = e.Kind,
                         name = nodes.ContainsKey(e.SourceId) ? nodes[e.SourceId].DisplayName : "" })
             });
