@@ -208,7 +208,16 @@ namespace Pulse.Web
                         {
                             AuthorisationExpired?.Invoke(null, EventArgs.Empty);
                         }
-                        var json = JObject.Parse(responseBody);
+                        // A body that is not JSON, such as an empty 401, still gives the failed
+                        // result, with an empty message.
+                        JObject json = null;
+                        try
+                        {
+                            json = JObject.Parse(responseBody);
+                        }
+                        catch (JsonException)
+                        {
+                        }
                         // An empty list rather than null, so callers can loop over Content without
                         // a null check.
                         return new Result<List<Machine>>(false, response.StatusCode, json, new List<Machine>());

@@ -62,6 +62,7 @@ namespace Pulse.ViewModels
                     InvokePropertyChanged(PropertyChanged, this, new PropertyChangedEventArgs(nameof(InnerException)));
                     InvokePropertyChanged(PropertyChanged, this, new PropertyChangedEventArgs(nameof(ErrorMessage)));
                     InvokePropertyChanged(PropertyChanged, this, new PropertyChangedEventArgs(nameof(IsSuccessfullyCompleted)));
+                    InvokePropertyChanged(PropertyChanged, this, new PropertyChangedEventArgs(nameof(Result)));
                 }
 
                 // This is not awaited on purpose. Update returns at once, and the watcher raises

@@ -89,6 +89,19 @@ namespace Pulse.Client.Tests
             await vm.Refresh();
             Assert.True(vm.HasConnectionProblem);
             Assert.Single(vm.Machines);
+            Routes(("GET /api/machines", 401, ""));
+            Assert.False((await Api.Machines.GetMachines()).Success);
+        }
+
+        [Fact]
+        public void A_new_run_tells_bindings_that_the_last_result_is_gone()
+        {
+            var runs = new Queue<Task<int>>(new[] { Task.FromResult(1), new TaskCompletionSource<int>().Task });
+            var speeds = new NotifyTaskCompletion<int>(() => runs.Dequeue(), true);
+            var changed = new List<string>();
+            speeds.PropertyChanged += (sender, e) => changed.Add(e.PropertyName);
+            speeds.Update();
+            Assert.Contains(nameof(speeds.Result), changed);
         }
 
         [Fact]
