@@ -1,5 +1,5 @@
 // Stand-in for IIS Windows authentication (not on these machines; Mono's WindowsIdentity throws for User and Groups).
-// Built into the web app's bin/ by 002_PulseWeb/start.sh and the tests, and started with the app through
+// Built into the web app's bin/ by Pulse.Web/start.sh and the tests, and started with the app through
 // PreApplicationStartMethod: it checks HTTP Basic credentials against accounts.txt and sets the request principal
 // to DOMAIN\user with the account's groups as roles, so that IsInRole matches SCOM user roles. As IIS does, a request
 // without credentials gets 401 with a Basic challenge, except on the anonymous surface the app serves itself (share

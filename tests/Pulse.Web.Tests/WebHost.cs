@@ -32,7 +32,7 @@ namespace Pulse.Web.Tests
             var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); Port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
             var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(xsp, "xsp4.exe") + "\" --address 127.0.0.1 --port " + Port + " --nonstop")
             {
-                WorkingDirectory = Path.Combine(Root, "002_PulseWeb/src"),
+                WorkingDirectory = Path.Combine(Root, "Pulse.Web/src"),
                 UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
             };
             psi.EnvironmentVariables["MONO_PATH"] = xsp;

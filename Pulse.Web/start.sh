@@ -1,15 +1,15 @@
 #!/bin/sh
 # Builds the web app with its stand-ins and serves it with xsp4 on 127.0.0.1 (PORT, default 8080). The database is
-# 002_PulseWeb/src/App_Data/pulse.db (or PULSE_DB), created from the schema on first start. The SCOM service
+# Pulse.Web/src/App_Data/pulse.db (or PULSE_DB), created from the schema on first start. The SCOM service
 # stand-in runs beside it, once the app has opened the database: it loads stubs/ScomService/inventory/*.json and
 # carries out queued work.
 set -e
 root=$(cd "$(dirname "$0")/.." && pwd)
-export PULSE_DB="${PULSE_DB:-$root/002_PulseWeb/src/App_Data/pulse.db}"
+export PULSE_DB="${PULSE_DB:-$root/Pulse.Web/src/App_Data/pulse.db}"
 [ -f "$root/.xsp4/xsp4.exe" ] || "$root/stubs/xsp4-fix/build.sh" "$root/.xsp4"
 dotnet build "$root/stubs/WindowsAuth/WindowsAuth.csproj" -v q -nologo
 dotnet build "$root/stubs/ScomService/ScomService.csproj" -v q -nologo
-cd "$root/002_PulseWeb/src"
+cd "$root/Pulse.Web/src"
 MONO_PATH="$root/.xsp4" mono "$root/.xsp4/xsp4.exe" --address 127.0.0.1 --port "${PORT:-8080}" --nonstop &
 web=$!
 trap 'kill $web $service 2>/dev/null' EXIT INT TERM
