@@ -24,14 +24,14 @@ args=arguments;Style=(Style)FindResource(typeof(Window));Background=(Brush)FindR
 Resources.MergedDictionaries.Add(new(){Source=new("Mark.xaml",UriKind.Relative)});Title=$"{appName} Setup";Width=880;Height=600;MinWidth=760;MinHeight=540;WindowStartupLocation=WindowStartupLocation.CenterScreen;Icon=BitmapDecoder.Create(new Uri("pack://application:,,,/App.ico"),BitmapCreateOptions.PreservePixelFormat,BitmapCacheOption.OnLoad).Frames.OrderByDescending(f=>f.PixelWidth).First();
 // The uninstall entry under the current user decides update versus fresh install; when
 // InstallLocation is present the folder is fixed and the field and browse button are locked.
-var current=Microsoft.Win32.Registry.GetValue($@"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Uninstall\RenteVan.{appName}","InstallLocation",null) as string;
+var current=Registry.GetValue($@"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Uninstall\RenteVan.{appName}","InstallLocation",null) as string;
 existing=!string.IsNullOrWhiteSpace(current);location.Text=current??Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"Programs","RenteVan LTD",appName);
 location.IsReadOnly=existing;
 var root=new Grid{Margin=new(22)};root.ColumnDefinitions.Add(new(){Width=new(220)});root.ColumnDefinitions.Add(new());
 var rail=new Border{Style=(Style)FindResource("Card"),Margin=new(0,0,26,0)};var railGrid=new Grid{};rail.Child=railGrid;
 var brand=new StackPanel();brand.Children.Add(new Image{Source=(ImageSource)FindResource($"{appName}Mark"),Width=64,Height=64,HorizontalAlignment=HorizontalAlignment.Left,Margin=new(0,6,0,18)});
 brand.Children.Add(new TextBlock{Text=$"{appName.ToLowerInvariant()}.",FontSize=32,FontWeight=FontWeights.Bold});brand.Children.Add(Text($"Version {version}",muted:true));
-steps.Margin=new(0,40,0,0);brand.Children.Add(steps);railGrid.Children.Add(brand);var ender=Text("RENTEVAN LTD",muted:true);ender.VerticalAlignment=VerticalAlignment.Bottom;railGrid.Children.Add(ender);
+steps.Margin=new(0,40,0,0);brand.Children.Add(steps);railGrid.Children.Add(brand);var footer=Text("RENTEVAN LTD",muted:true);footer.VerticalAlignment=VerticalAlignment.Bottom;railGrid.Children.Add(footer);
 root.Children.Add(rail);
 var content=new Grid();Grid.SetColumn(content,1);content.RowDefinitions.Add(new());content.RowDefinitions.Add(new(){Height=GridLength.Auto});
 content.Children.Add(new ScrollViewer{Content=body,VerticalScrollBarVisibility=ScrollBarVisibility.Auto});
@@ -61,9 +61,8 @@ TextBlock Text(string text,bool muted=false){var t=new TextBlock{Text=text,TextW
 void Render(){
     body.Children.Clear();steps.Children.Clear();
     var names=new[]{"Welcome","Your preferences","Installing","Ready"};
-    // The loop variable shadows the field step, so the field is read through this.step; the
-    // current entry uses the accent brush and the rest are muted.
-    for(int i=0;i<names.Length;i++){var step=Text($"{i+1:00}   {names[i]}",i!=this.step);if(i==this.step)step.Foreground=(Brush)FindResource("AccentBrush");steps.Children.Add(step);}
+    // The current entry uses the accent brush and the rest are muted.
+    for(int i=0;i<names.Length;i++){var entry=Text($"{i+1:00}   {names[i]}",i!=step);if(i==step)entry.Foreground=(Brush)FindResource("AccentBrush");steps.Children.Add(entry);}
     // Back is shown only on the preferences page, because the install and ready pages must not
     // return to earlier steps.
     back.Visibility=step==1?Visibility.Visible:Visibility.Collapsed;next.IsEnabled=step!=2;
