@@ -241,7 +241,7 @@ namespace Pulse.ViewModels
                     speeds.Add(m);
                 });
 
-                return await Task.FromResult(speeds);
+                return speeds;
             }
             catch (Exception ex)
             {

@@ -363,16 +363,14 @@ namespace Pulse.Web
                     case HttpStatusCode.Unauthorized:
                     case HttpStatusCode.Forbidden:
                         {
-                            var message = responseBody["message"].Value<string>();
-                            return message;
+                            return responseBody["message"].Value<string>();
                         }
                     // 422 has no HttpStatusCode member in .NET Standard 2.0, hence the cast.
                     case (HttpStatusCode)422:
                         {
                             if (responseBody.TryGetValue("message", out JToken token))
                             {
-                                var message = token.Value<string>();
-                                return message;
+                                return token.Value<string>();
                             }
                             else
                             {
