@@ -21,19 +21,19 @@ namespace Pulse.Views
 
             listView.SelectionController = new ListViewSelectionController(listView);
 
-            _machines = BindingContext as MainViewModel;
+            _viewModel = BindingContext as MainViewModel;
 
             SetGroupingAndFiltering();
         }
 
         public async void OnTimer()
         {
-            await _machines?.Refresh();
+            await _viewModel?.Refresh();
         }
 
-        void _machines_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        void _viewModel_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == nameof(_machines.ShowFavourites))
+            if (e.PropertyName == nameof(_viewModel.ShowFavourites))
             {
                 SetGroupingAndFiltering();
             }
@@ -41,11 +41,11 @@ namespace Pulse.Views
 
         private void SetGroupingAndFiltering()
         {
-            var parameters = listView.DataSource.GroupDescriptors;
+            var groupDescriptors = listView.DataSource.GroupDescriptors;
             
-            if (_machines.ShowFavourites)
+            if (_viewModel.ShowFavourites)
             {
-                parameters.Clear();
+                groupDescriptors.Clear();
                 ApplyFilter();
                 listView.ItemSize = (double)Resources["FavouriteMachinesItemSize"];
                 listView.ItemTemplate = (DataTemplate)Resources["FavouriteMachinesTemplate"];
@@ -56,9 +56,9 @@ namespace Pulse.Views
                 listView.ItemSize = (double)Resources["AllMachinesItemSize"];
                 ApplyFilter();
 
-                if (parameters.Count == 0)
+                if (groupDescriptors.Count == 0)
                 {
-                    parameters.Add(new Syncfusion.DataSource.GroupDescriptor
+                    groupDescriptors.Add(new Syncfusion.DataSource.GroupDescriptor
                     {
                         PropertyName = "Group",
                         Comparer = new MachineViewGroupComparer(),
@@ -69,7 +69,7 @@ namespace Pulse.Views
 
         void ApplyFilter()
         {
-            listView.DataSource.Filter = x => x is MachineViewModel machine && (machine.Favourite || !_machines.ShowFavourites);
+            listView.DataSource.Filter = x => x is MachineViewModel machine && (machine.Favourite || !_viewModel.ShowFavourites);
             listView.DataSource.RefreshFilter();
         }
 
@@ -91,12 +91,12 @@ namespace Pulse.Views
 
         protected override void OnAppearing()
         {
-            _machines.PropertyChanged += _machines_PropertyChanged;
+            _viewModel.PropertyChanged += _viewModel_PropertyChanged;
         }
 
         protected override void OnDisappearing()
         {
-            _machines.PropertyChanged -= _machines_PropertyChanged;
+            _viewModel.PropertyChanged -= _viewModel_PropertyChanged;
         }
 
         private void HamburgerButton_Clicked(object sender, System.EventArgs e)
@@ -120,7 +120,7 @@ namespace Pulse.Views
             await Navigation.PushAsync(new AboutView());
         }
 
-        MainViewModel _machines;
+        MainViewModel _viewModel;
 
         readonly Semaphore _canOpenDetail = new Semaphore(1, 1);
     }
