@@ -3,8 +3,7 @@ using System;
 namespace Pulse.Models
 {
     /// <summary>
-    /// Lists every Machine property except MaximumSpeed, which callers can reach only through
-    /// Machine.
+    /// Lists every Machine property; the JSON names stay on Machine.
     /// </summary>
     public interface IMachine
     {

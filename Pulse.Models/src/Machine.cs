@@ -4,8 +4,8 @@ using System;
 namespace Pulse.Models
 {
     /// <summary>
-    /// Only MaximumSpeed and the JSON attributes sit outside IMachine, so code holding an IMachine
-    /// still sees every field except the attributes, which live on this class.
+    /// Only the JSON attributes sit outside IMachine, so code holding an IMachine still sees every
+    /// field; the attributes live on this class.
     /// </summary>
     public class Machine : IMachine
     {

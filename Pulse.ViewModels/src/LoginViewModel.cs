@@ -27,8 +27,8 @@ namespace Pulse.ViewModels
         {
             base.OnBusyChanged();
 
-            // The null check is needed because the base constructor may raise this before
-            // _loginCommand has been assigned.
+            // The null check only guards against a call before the constructor has assigned
+            // _loginCommand; the base class never raises this from its own constructor.
             _loginCommand?.ChangeCanExecute();
         }
 
