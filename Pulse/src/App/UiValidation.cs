@@ -15,17 +15,17 @@ internal static class UiValidation
     internal static bool HasErrors(DependencyObject root)
     {
         var seen = new HashSet<DependencyObject>();
-        var queue = new Stack<DependencyObject>();
-        queue.Push(root);
-        while (queue.TryPop(out var item))
+        var pending = new Stack<DependencyObject>();
+        pending.Push(root);
+        while (pending.TryPop(out var item))
         {
             if (!seen.Add(item)) continue;
             if (Validation.GetHasError(item)) return true;
-            foreach (var child in LogicalTreeHelper.GetChildren(item).OfType<DependencyObject>()) queue.Push(child);
+            foreach (var child in LogicalTreeHelper.GetChildren(item).OfType<DependencyObject>()) pending.Push(child);
             // VisualTreeHelper accepts only Visual or Visual3D, so other logical nodes stop here.
             if (item is not Visual and not Visual3D) continue;
             for (var i = 0; i < VisualTreeHelper.GetChildrenCount(item); i++)
-                queue.Push(VisualTreeHelper.GetChild(item, i));
+                pending.Push(VisualTreeHelper.GetChild(item, i));
         }
         return false;
     }

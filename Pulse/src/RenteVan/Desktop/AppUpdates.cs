@@ -147,7 +147,7 @@ static partial class AppUpdates {
             Available = new ReleaseInfo(Name, "99.0.0", "https://example.com/Test.exe", new string('0', 64), 100, "- Fixed window sizing\n- Improved keyboard navigation", "### Major improvements\nUpdates inside the app, with download progress.", 1);
             Progress = .42;
             SetStatus("Downloading update... 42%");
-            UpdateButton button = ((UpdateButton?)FindUpdateButton(owner)) ?? throw new InvalidOperationException("Update command is missing.");
+            UpdateButton button = FindUpdateButton(owner) ?? throw new InvalidOperationException("Update command is missing.");
             popup = UpdateFlyout.Open(owner, button);
             // Gives the popup time to open and lay out.
             await Task.Delay(150);
