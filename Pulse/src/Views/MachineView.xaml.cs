@@ -19,10 +19,10 @@ namespace Pulse.Views
 			
 		}
 		
-		public MachineView(MachineViewModel machine)
+		public MachineView(MachineViewModel viewModel)
 		{
 			InitializeComponent();
-			BindingContext = _viewModel = machine;
+			BindingContext = _viewModel = viewModel;
 		}
 
 		private void SfTabView_SelectionChanged(object sender, Syncfusion.XForms.TabView.SelectionChangedEventArgs e)
