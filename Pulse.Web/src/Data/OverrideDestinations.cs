@@ -15,7 +15,7 @@ namespace Pulse.Data
     }
 
     /// <summary>
-    /// Where overrides go (RF-QER-13): management pack identity rules, the "family" of a sealed pack
+    /// Where overrides go: management pack identity rules, the "family" of a sealed pack
     /// (Microsoft.SQLServer.Windows.Monitoring → Microsoft.SQLServer.Windows) and the ranked unsealed packs
     /// offered as destinations, the family's own overrides pack first.
     /// </summary>

@@ -215,7 +215,7 @@ CREATE TABLE IF NOT EXISTS ShareVisits (
 );
 CREATE INDEX IF NOT EXISTS IX_ShareVisits_Share ON ShareVisits (ShareId, Viewer, Ip, Agent);
 
--- Objects, groups, monitors, performance, knowledge and effective configuration (helper "objects").
+-- Objects, groups, monitors, performance, knowledge and effective configuration.
 -- Idempotent: Db.Initialize runs it on every start. Dates are UTC text; booleans 0/1.
 
 CREATE TABLE IF NOT EXISTS ScomObject (
@@ -581,7 +581,7 @@ CREATE TABLE IF NOT EXISTS DbGrooming (
     UpdatedUtc TEXT
 );
 
--- Catalog: workflows, overrides, tasks and task runs, watchers, notification subscriptions (adminB's area).
+-- Catalog: workflows, overrides, tasks and task runs, watchers, notification subscriptions.
 -- Idempotent; dates are UTC text, booleans 0/1. The service fills these from SCOM; TaskRun rows are the web app's own.
 
 CREATE TABLE IF NOT EXISTS Workflow (

@@ -109,7 +109,7 @@ namespace Pulse.Data
     }
 
     /// <summary>
-    /// Subscriptions a Delegated Administrator with Notification Management may manage (RF-SCT-04): those that notify
+    /// Subscriptions a Delegated Administrator with Notification Management may manage: those that notify
     /// them alone, through subscriber records named after their own sign-in.
     /// </summary>
     public static partial class SubscriptionOwnership
