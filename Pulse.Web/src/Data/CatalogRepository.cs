@@ -116,7 +116,7 @@ namespace Pulse.Data
         {
             var rows = Db.Query("SELECT Value, Name FROM ResolutionState ORDER BY Value", r => new KeyValuePair<int, string>(AdminRepository.Int(r, 0), Db.Str(r, 1)));
             if (rows.Count > 0) return rows;
-            return new List<KeyValuePair<int, string>> { new KeyValuePair<int, string>(0, "New"), new KeyValuePair<int, string>(255, "Closed") };
+            return new List<KeyValuePair<int, string>> { new KeyValuePair<int, string>(0, "New"), new KeyValuePair<int, string>(AlertWriteRules.Closed, "Closed") };
         }
     }
 }
