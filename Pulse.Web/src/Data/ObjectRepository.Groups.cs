@@ -106,12 +106,12 @@ namespace Pulse.Data
                 + ScopeSql(scope, "o", args) + " GROUP BY o.Kind", rd => new { k = Db.Str(rd, 0), s = Fill(new HealthSummary(), rd, 1) }, args.ToArray()))
             {
                 HealthSummary s;
-                if (d.TryGetValue(r.k, out s)) Fill2(s, r.s);
+                if (d.TryGetValue(r.k, out s)) CopyCounts(s, r.s);
             }
             return d;
         }
 
-        private static void Fill2(HealthSummary to, HealthSummary from)
+        private static void CopyCounts(HealthSummary to, HealthSummary from)
         {
             to.Total = from.Total; to.Healthy = from.Healthy; to.Warning = from.Warning;
             to.Critical = from.Critical; to.Unmonitored = from.Unmonitored; to.InMaintenance = from.InMaintenance;
