@@ -11,7 +11,7 @@ using Pulse.Data;
 using Pulse.Web.Models;
 
 namespace Pulse.Web.Infrastructure {
-    /// <summary>Base for every SCOM Pulse controller: the user identity (SCOM authorization, ADR-007), JSON responses, CSRF gate, write rate limit, and request/response helpers (API.md §2, §6).</summary>
+    /// <summary>Base for every SCOM Pulse controller: the user identity (SCOM authorization), JSON responses, CSRF gate, write rate limit, and request/response helpers.</summary>
     public abstract class PulseController : Controller {
         private PulseUser _user;
 
@@ -19,7 +19,7 @@ namespace Pulse.Web.Infrastructure {
             get { return _user ?? (_user = ResolveUser(HttpContext)); }
         }
 
-        /// <summary>Resolve SCOM Pulse's effective SCOM authorization for a request. SCOM Pulse hashes and stores nothing: identity is the Windows login, and what the user may do is whatever SCOM itself decides (ADR-007).</summary>
+        /// <summary>Resolve SCOM Pulse's effective SCOM authorization for a request. SCOM Pulse hashes and stores nothing: identity is the Windows login, and what the user may do is whatever SCOM itself decides.</summary>
         public static PulseUser ResolveUser(HttpContextBase ctx) {
             // Within one request the user is resolved once. The share route stores its own
             // identity under the same key, and that identity then wins over the login.
@@ -125,7 +125,7 @@ namespace Pulse.Web.Infrastructure {
             try { return principal.IsInRole(role); } catch { return false; }
         }
 
-        // ----- scope guards (ADR-007: SCOM grants, and only the grant is cached) -----
+        // ----- scope guards (SCOM grants, and only the grant is cached) -----
 
         protected ScopeFilter CurrentScope {
             get { return CurrentUser.Scope; }
@@ -147,7 +147,7 @@ namespace Pulse.Web.Infrastructure {
         }
 
         /// <summary>
-        /// The breadth of one write operation for this caller (API.md §6 ownership,
+        /// The breadth of one write operation for this caller (see
         /// ScopeClause.Only). NULL: nothing about the item decides the write.
         /// Otherwise the scope the granting roles allow the write in.
         /// </summary>
@@ -155,7 +155,7 @@ namespace Pulse.Web.Infrastructure {
             return CurrentUser.WriteScope(need, operations);
         }
 
-        /// <summary>True when every object id can be WRITTEN by the caller — the write twin of ObjectsInScope: an object beyond the write scope refuses the whole list (ADR-011 §5).</summary>
+        /// <summary>True when every object id can be WRITTEN by the caller — the write twin of ObjectsInScope: an object beyond the write scope refuses the whole list.</summary>
         protected bool CanWriteObjects(IList<string> objectIds, ScomTier need, params string[] operations) {
             var write = WriteScope(need, operations);
             // A null write scope means no item-level limit applies, so every object is writable.
@@ -178,7 +178,7 @@ namespace Pulse.Web.Infrastructure {
                 || CanWriteObject(objectId, ScomTier.Operator, "Alert__Set"));
         }
 
-        /// <summary>Write-side twin of AlertsInScope: an alert beyond the write scope refuses the whole list (ADR-011 §5).</summary>
+        /// <summary>Write-side twin of AlertsInScope: an alert beyond the write scope refuses the whole list.</summary>
         protected bool CanWriteAlerts(IList<string> alertIds, ScomTier need, params string[] operations) {
             var write = WriteScope(need, operations);
             if (write == null) return true;
@@ -237,7 +237,7 @@ namespace Pulse.Web.Infrastructure {
             return JsonError(what + " is part of SCOM's Administration space. It needs a SCOM user role that can read it — Administrator, Read-Only Administrator, or a Delegated Administrator role. Open /Access to see the roles your sign-in matched.", 403);
         }
 
-        /// <summary>The group ids that a group-limited SCOM user role of the caller names or contains (ADR-011 §9); null when the caller's authoring write is not bounded.</summary>
+        /// <summary>The group ids that a group-limited SCOM user role of the caller names or contains; null when the caller's authoring write is not bounded.</summary>
         protected HashSet<string> GroupsThatDecideTheCallersScope(IEnumerable<string> groupIds) {
             var write = WriteScope(ScomTier.Author, "User_IsAuthor__Check", "ManagementPack__Set");
             // A null result means the caller's authoring write is unbounded, so no group can limit
@@ -264,7 +264,7 @@ namespace Pulse.Web.Infrastructure {
             // A block from GroupRules takes precedence. The self-widening check runs only when
             // that check allows the edit.
             if (block.Length > 0) return block;
-            // ADR-011 §9: a membership rule can match objects anywhere in the management
+            // A membership rule can match objects anywhere in the management
             // group, so a group that bounds the caller's own role must not have its rule changed by them.
             if (kind == "dynamic" && decidesScope != null && decidesScope.Contains(group.Id))
                 return "This group is inside a SCOM user role of yours that is limited to groups, and a membership rule can match objects anywhere in the management group — changing it would widen your own access. An Author or Administrator whose role is not limited to groups can change the rules.";
@@ -278,7 +278,7 @@ namespace Pulse.Web.Infrastructure {
 
         /// <summary>
         /// Whether a task may target EVERY object of a set: the objects reached by the
-        /// caller's clauses that grant task execution and allow this task must cover them all (ADR-011 §6).
+        /// caller's clauses that grant task execution and allow this task must cover them all.
         /// </summary>
         protected bool TaskAllowedOn(string taskId, IList<string> objectIds) {
             // An unbounded caller or an empty task id passes without any object probe.
@@ -313,7 +313,7 @@ namespace Pulse.Web.Infrastructure {
             return JsonError("This item is outside your scope.", 403);
         }
 
-        // ----- writes: enqueue, rate-limit, confirm (API.md §6) -----
+        // ----- writes: enqueue, rate-limit, confirm -----
 
         /// <summary>Queue an action as the caller; a shared-view identity may never enqueue.</summary>
         protected long Enqueue(string type, string targetId, string targetName, string payloadJson) {
@@ -342,12 +342,12 @@ namespace Pulse.Web.Infrastructure {
         protected ActionResult RequireRead() {
             var denied = RequireMonitoringAccess();
             if (denied != null) return denied;
-            // Read access follows the caller's SCOM profile, not a superuser tier (ADR-007).
+            // Read access follows the caller's SCOM profile, not a superuser tier.
             if (!CurrentUser.HasTier(ScomTier.ReadOnly)) return RequireMonitoringAccess(true);
             return CheckWriteRate();
         }
 
-        /// <summary>"Acting" is SCOM's call, not a superuser's (ADR-007): it comes from the caller's actual SCOM user role.</summary>
+        /// <summary>"Acting" is SCOM's call, not a superuser's: it comes from the caller's actual SCOM user role.</summary>
         protected ActionResult RequireOperator() {
             if (!CurrentUser.CanAct) return JsonError((!string.IsNullOrEmpty(CurrentUser.MonitoringAccessMessage)
                 ? CurrentUser.MonitoringAccessMessage
@@ -355,7 +355,7 @@ namespace Pulse.Web.Infrastructure {
             return CheckWriteRate();
         }
 
-        /// <summary>The monitoring-viewer gate (API.md §6): passes when the visitor's own SCOM user roles entitle them to monitoring. SCOM Pulse invents no monitoring access of its own.</summary>
+        /// <summary>The monitoring-viewer gate: passes when the visitor's own SCOM user roles entitle them to monitoring. SCOM Pulse invents no monitoring access of its own.</summary>
         protected ActionResult RequireMonitoringAccess() {
             return RequireMonitoringAccess(false);
         }
@@ -374,7 +374,7 @@ namespace Pulse.Web.Infrastructure {
             return CheckWriteRate();
         }
 
-        // ----- share surface (ADR-007): own route first, then a resolved allow-list, then not-a-route — the only front door a share has -----
+        // ----- share surface: own route first, then a resolved allow-list, then not-a-route — the only front door a share has -----
 
         /// <summary>Whether the request is for the JSON API rather than a web page: the X-Pulse marker, an XMLHttpRequest, a JSON Accept header, or an address under /api/.</summary>
         private bool IsApiRequest {
@@ -504,7 +504,7 @@ namespace Pulse.Web.Infrastructure {
             return null;
         }
 
-        // ----- grammar authorities (ADR-007 doctrine 3): who holds agent-verb authority is the grammar's to say, never a derivation in a controller -----
+        // ----- grammar authorities: who holds agent-verb authority is the grammar's to say, never a derivation in a controller -----
 
         /// <summary>Whether the caller may queue an agent push.</summary>
         public static bool CanPushAgents(PulseUser u) {
@@ -541,7 +541,7 @@ namespace Pulse.Web.Infrastructure {
             return CanManageAllSubscriptions(u) || CanManageOwnSubscriptions(u) || CanReadAllSubscriptions(u);
         }
 
-        /// <summary>True when the operations, together with the Administration read, are granted and not bounded by any scope (ADR-011 §9).</summary>
+        /// <summary>True when the operations, together with the Administration read, are granted and not bounded by any scope.</summary>
         internal static bool ReachesAll(PulseUser u, params string[] operations) {
             var ops = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Concat(new[] { "ManagementGroupAdministration__Get" }, operations));
             // The operations must be granted, and their scope must be null, which means unbounded.
@@ -572,7 +572,7 @@ namespace Pulse.Web.Infrastructure {
             // logged as drift and answered 404 rather than 401, so the route's existence is not
             // disclosed.
             if (!IsShareRoute) {
-                // Outside the share route, a share-only action is not a route (ADR-007).
+                // Outside the share route, a share-only action is not a route.
                 if (ShareSurface.IsShareOnly(controller, action)) {
                     filterContext.Result = new HttpNotFoundResult();
                     return;
@@ -585,7 +585,7 @@ namespace Pulse.Web.Infrastructure {
                 return;
             }
 
-            // The share route needs no identity, so only allow-listed actions are reachable on it (ADR-007).
+            // The share route needs no identity, so only allow-listed actions are reachable on it.
             if (!ShareSurface.IsAllowed(controller, action, filterContext.ActionDescriptor)) {
                 filterContext.Result = new HttpNotFoundResult();
                 return;
@@ -620,7 +620,7 @@ namespace Pulse.Web.Infrastructure {
             http.Items["PulseUser"] = outcome.User;
         }
 
-        /// <summary>Database integrity fence first, then the CSRF guard: a POST must carry the X-Pulse request header (API.md §6). Then the license hard stop, the user for the views, dashboard provisioning and the site name.</summary>
+        /// <summary>Database integrity fence first, then the CSRF guard: a POST must carry the X-Pulse request header. Then the license hard stop, the user for the views, dashboard provisioning and the site name.</summary>
         protected override void OnActionExecuting(ActionExecutingContext filterContext) {
             // This fence sits FIRST: every later check may read the database (Db.IntegrityFault).
             var fault = Db.IntegrityFault;
@@ -653,14 +653,14 @@ namespace Pulse.Web.Infrastructure {
             // Record who this principal holds grants through, for a signed-in person only.
             if (ProvisionsDashboards && !CurrentUser.IsShare) ShareContext.StampPublisher(CurrentUser, HttpContext.User);
 
-            // Provision the built-in dashboards for the signed-in identity (ADR-011 §11).
+            // Provision the built-in dashboards for the signed-in identity.
             if (ProvisionsDashboards && !CurrentUser.IsShare) { try { BuiltInDashboards.EnsureAll(CurrentUser.Name, CurrentUser.CanAct); } catch { /* best-effort; never block a page render on provisioning */ } }
 
             ViewBag.SiteName = SettingsRepository.Get("Site.Name", "SCOM Pulse");
             base.OnActionExecuting(filterContext);
         }
 
-        /// <summary>Per-user write rate limit: 60 writes per rolling 60 s, counted against the caller's resolved SCOM identity (API.md §11). POSTs are counted; GETs only when an endpoint asks for it.</summary>
+        /// <summary>Per-user write rate limit: 60 writes per rolling 60 s, counted against the caller's resolved SCOM identity. POSTs are counted; GETs only when an endpoint asks for it.</summary>
         protected ActionResult CheckWriteRate() {
             return CheckWriteRate(countGet: false);
         }
@@ -735,9 +735,9 @@ namespace Pulse.Web.Infrastructure {
             ViewBag.Templates = DashboardTemplates.ForClient();
         }
 
-        // ----- visible groups (ADR-011 §10): the span the caller holds is what they can see -----
+        // ----- visible groups: the span the caller holds is what they can see -----
 
-        /// <summary>Keep the groups the caller's scope names or contains (ADR-011 §7). One batched membership probe, not a per-group walk.</summary>
+        /// <summary>Keep the groups the caller's scope names or contains. One batched membership probe, not a per-group walk.</summary>
         protected List<ScomObject> VisibleGroups(List<ScomObject> groups) {
             var scope = CurrentScope;
             // A null scope means unscoped, so every group is visible.
@@ -747,7 +747,7 @@ namespace Pulse.Web.Infrastructure {
             return groups.Where(g => ok.Contains(g.Id)).ToList();
         }
 
-        /// <summary>True when every group lies within the caller's span — the gate on a saved-view edit and the prune rule for a grant (ADR-011 §7).</summary>
+        /// <summary>True when every group lies within the caller's span — the gate on a saved-view edit and the prune rule for a grant.</summary>
         protected static bool GroupsCoveredBy(IList<string> groupIds, ScopeFilter scope) {
             if (scope == null) return true;
             var ok = new HashSet<string>(scope.AllGroupIds(), StringComparer.OrdinalIgnoreCase);
@@ -762,14 +762,13 @@ namespace Pulse.Web.Infrastructure {
 
         protected bool CanSee(Dashboard d) {
             if (d == null) return false;
-            // the publisher can always retrieve what they published (ADR-002)
+            // the publisher can always retrieve what they published
             if (d.IsShared || d.Owner.Equals(CurrentUser.Name, StringComparison.OrdinalIgnoreCase) || CurrentUser.IsAdmin) return true;
             // A share identity sees no other unshared board, including boards linked from the one
             // it opened.
             if (CurrentUser.IsShare) return false;   // any dashboard, not only the one in the URL
             // Another signed-in person's dashboards are never visible by default; an
-            // open teammate share whose audience names the caller makes them visible
-            // (ADR-007; ADR-011 §4a).
+            // open teammate share whose audience names the caller makes them visible.
             return ShareSurface.Enabled && ShareRepository.ForDashboard(d.Id)
                                             .Any(s => s.Audience == "pulse" && s.IsOpen && InAny(HttpContext.User, CurrentUser.Name, s.AudienceEntries));
         }
@@ -798,7 +797,7 @@ namespace Pulse.Web.Infrastructure {
             ViewBag.ScopedAlerts = false;
         }
 
-        /// <summary>Where every host-relative thing on the page is pointed (ADR-012 §3): the address's hosts and hours win, else the caller's own preference, else the board's stored defaults.</summary>
+        /// <summary>Where every host-relative thing on the page is pointed: the address's hosts and hours win, else the caller's own preference, else the board's stored defaults.</summary>
         protected object HostScopeFor(Dashboard d, string hostsParam, string hoursParam = null) {
             var stored = DashboardVars.Parse(d.VarsJson);
             var storedHours = DashboardVars.ParseHours(d.VarsJson);
