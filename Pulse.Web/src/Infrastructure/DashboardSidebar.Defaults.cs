@@ -60,7 +60,7 @@ namespace Pulse.Web.Infrastructure
                         // pinned at the top level or held by an earlier folder is never added
                         // again. A dashboard keeps its first place, order first and then earlier
                         // folders.
-                        foreach (var item in (List<object>)PulseJson.Array(f, "items"))
+                        foreach (var item in PulseJson.Array(f, "items"))
                             if (item != null && long.TryParse(item.ToString(), out var did) && did > 0 && !l.InSidebar(did)) folder.Items.Add(did);
                         l.Folders.Add(folder);
                     }

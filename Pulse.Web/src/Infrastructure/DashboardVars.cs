@@ -45,9 +45,9 @@ namespace Pulse.Web.Infrastructure
         public static List<HostRef> Parse(string varsJson)
         {
             if (string.IsNullOrWhiteSpace(varsJson)) return new List<HostRef>();
-            // Stored JSON whose root is not an object or whose "hosts" is not a list throws from
-            // these casts instead of reading as unscoped.
-            return Chips((List<object>)PulseJson.Array((Dictionary<string, object>)PulseJson.Object(varsJson), "hosts"));
+            // Stored JSON whose root is not an object or whose "hosts" is not a list reads as
+            // unscoped.
+            return Chips(PulseJson.Array(PulseJson.Object(varsJson), "hosts"));
         }
 
         /// <summary>The dashboard's window in hours, 0 when unscoped by time. An absent,
@@ -56,7 +56,7 @@ namespace Pulse.Web.Infrastructure
         public static int ParseHours(string varsJson)
         {
             if (string.IsNullOrWhiteSpace(varsJson)) return 0;
-            int hours = PulseJson.Int((Dictionary<string, object>)PulseJson.Object(varsJson), "hours", 0);
+            int hours = PulseJson.Int(PulseJson.Object(varsJson), "hours", 0);
             // A stored 0, a negative or anything above 8760 all read as 0, so a bad value drops
             // the time window rather than failing the page.
             return hours >= 1 && hours <= MaxHours ? hours : 0;

@@ -51,8 +51,8 @@ namespace Pulse.Web.Infrastructure
         /// <summary>Chips from the `hosts` entry of a config/spec dictionary.</summary>
         public static List<HostRef> ChipsFrom(Dictionary<string, object> cfg)
         {
-            // A "hosts" entry that is not a list throws from this cast.
-            return DashboardVars.Chips((List<object>)PulseJson.Array(cfg, "hosts"));
+            // A "hosts" entry that is not a list gives no chips.
+            return DashboardVars.Chips(PulseJson.Array(cfg, "hosts"));
         }
 
         // Only computers and unix boxes are HOSTS; groups and distributed applications
