@@ -346,13 +346,13 @@ namespace Pulse.Web.Controllers
                 }
                 // 255 is taken out of the operator list before validation and is never stored in
                 // it.
-                states.RemoveAll(v => v == 255);
+                states.RemoveAll(v => v == AlertWriteRules.Closed);
                 int defaultState;
                 // When the same save has no acknowledge state, the stored one is used (249 if none
                 // is set), so the operator states are always checked against the default that will
                 // be in force.
                 if (!values.ContainsKey("Alert.AckResolutionState") || !int.TryParse(values["Alert.AckResolutionState"], out defaultState))
-                    defaultState = SettingsRepository.GetInt("Alert.AckResolutionState", 249);
+                    defaultState = SettingsRepository.GetInt("Alert.AckResolutionState", AlertWriteRules.DefaultAck);
                 var err = AlertWriteRules.ValidateOperatorStates(states, defaultState);
                 if (err != null) return JsonError("Resolution states people may set: " + err);
                 // The list is stored without duplicates and in ascending order. Example: "250;

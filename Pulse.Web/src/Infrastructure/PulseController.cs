@@ -70,7 +70,7 @@ namespace Pulse.Web.Infrastructure {
                 RoleSource = "anonymous", Tier = ScomTier.None, IsShare = true,
                 ScopeBounded = true, ScopeSource = "share",
                 ScopeClauses = new System.Collections.Generic.List<ScopeClause>(),
-                ScopeGroupIds = new System.Collections.Generic.List<string> { "00000000-0000-0000-0000-000000000000" },
+                ScopeGroupIds = new System.Collections.Generic.List<string> { ScomRoleScope.NothingGroupId },
                 ScopeClassIds = new System.Collections.Generic.List<string>(), OwnGroupIds = new System.Collections.Generic.List<string>(),
                 TaskIds = new System.Collections.Generic.HashSet<string>(),
                 // Nothing is matched against these for a share, so they must grant nothing of themselves.
@@ -810,7 +810,7 @@ namespace Pulse.Web.Infrastructure {
             int offered;
             // Hours from the address are accepted only in the range 0 to 8760, which is one year.
             // An out-of-range or non-numeric value keeps the preference or the stored default.
-            if (!string.IsNullOrEmpty(hoursParam) && int.TryParse(hoursParam, out offered) && offered >= 0 && offered <= 8760) { hours = offered; source = "url"; }
+            if (!string.IsNullOrEmpty(hoursParam) && int.TryParse(hoursParam, out offered) && offered >= 0 && offered <= DashboardVars.MaxHours) { hours = offered; source = "url"; }
             return new {
                 vars = HostScope.NamedChips(hosts, CurrentScope),
                 hours = hours, hoursSource = source,

@@ -767,7 +767,7 @@ namespace Pulse.Web.Infrastructure
             // The marker value comes from the SID. It outlives the session's absolute end by 30
             // days.
             SetCookie(ctx, MarkerCookie, AutoSignIn.MarkerValue(t.UserSid),
-                      DateTimeOffset.FromUnixTimeSeconds(t.Absolute).UtcDateTime.AddDays(30));
+                      DateTimeOffset.FromUnixTimeSeconds(t.Absolute).UtcDateTime.AddDays(MarkerSlackDays));
         }
 
         public static void ClearSession(HttpContextBase ctx)
