@@ -105,8 +105,8 @@ namespace Pulse.Web.Controllers
             ViewBag.GroupsJson = PulseJson.Serialize(vm.Groups.Select(g => new { id = g.Id, name = g.DisplayName }));
             ViewBag.Title = o.DisplayName;
             ViewBag.CanAct = CanActOn(o.Id);            // who may act on it
-            // A group's edit form scopes the members it offers to the groups that decide
-            // this caller's scope.
+            // Why a group's edit form is blocked, if it is: a group that decides this caller's
+            // scope cannot have its membership rule changed by them.
             if (o.Kind == "group")
                 ViewBag.GroupEditBlock = GroupEditBlock(o, vm.Class?.GroupKind ?? "",
                     GroupsThatDecideTheCallersScope(new[] { o.Id }));
