@@ -60,8 +60,8 @@ namespace Pulse.Web.Controllers
             }
             else if (!string.IsNullOrEmpty(groupId))
             {
-                var g2 = ObjectRepository.Get(groupId);
-                if (g2 != null && InScope(groupId)) { objName = g2.DisplayName; groupName = g2.DisplayName; }
+                var group = ObjectRepository.Get(groupId);
+                if (group != null && InScope(groupId)) { objName = group.DisplayName; groupName = group.DisplayName; }
             }
             else if (!string.IsNullOrEmpty(computer))
             {

@@ -20,15 +20,15 @@ namespace Pulse.Web.Controllers
         {
             ViewBag.Title = "Dashboards";
 
-            var user = Pulse.Data.UserRepository.Dashboards(CurrentUser.Name);
+            var dashboards = Pulse.Data.UserRepository.Dashboards(CurrentUser.Name);
 
             ViewBag.Sidebar = DashboardSidebar.Load(CurrentUser.Name);
 
-            var home = BuiltInDashboards.HomeOf(CurrentUser.Name, user);
+            var home = BuiltInDashboards.HomeOf(CurrentUser.Name, dashboards);
             // With no home dashboard, HomeId is an empty string rather than null.
             ViewBag.HomeId = home != null ? home.Id.ToString() : "";
 
-            return View(user);
+            return View(dashboards);
         }
 
         public ActionResult View(long id, bool edit = false,

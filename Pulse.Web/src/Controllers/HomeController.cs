@@ -106,23 +106,23 @@ namespace Pulse.Web.Controllers
                 var known = ObjectRepository.ByIds(keys.Concat(scopeGids))
                     .ToDictionary(g => g.Id, g => g, StringComparer.Ordinal);
                 // A group can be in both inputs - count each once so the tiles don't repeat.
-                var gids = new List<ScomObject>();
+                var groups = new List<ScomObject>();
                 foreach (var gid in keys)
                 {
                     if (scoped != null && !scoped.Contains(gid)) continue;
                     ScomObject og;
-                    if (known.TryGetValue(gid, out og)) gids.Add(og);
+                    if (known.TryGetValue(gid, out og)) groups.Add(og);
                 }
                 foreach (var gid in scopeGids)
                 {
                     ScomObject og;
-                    // A scope group that is also a key group is already in gids, so it is added
+                    // A scope group that is also a key group is already in groups, so it is added
                     // once; e.g. keys {A,B}, scope {B,C} gives A,B,C.
                     if (known.TryGetValue(gid, out og) && tiles.All(t => t.target != gid)
-                        && gids.All(t => t.Id != gid))
-                        gids.Add(og);
+                        && groups.All(t => t.Id != gid))
+                        groups.Add(og);
                 }
-                tiles.AddRange(ObjectRepository.SummariesByGroup(gids, scope).Select(HealthTileVm.From));
+                tiles.AddRange(ObjectRepository.SummariesByGroup(groups, scope).Select(HealthTileVm.From));
                 // Returns early so the per-group reads below never run as well.
                 return tiles;
             }

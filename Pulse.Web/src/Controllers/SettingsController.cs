@@ -264,9 +264,9 @@ namespace Pulse.Web.Controllers
                 if (values.TryGetValue("Reads.OperationsManager", out om)
                     && om != "sql" && om != "sdk")
                     return JsonError("Operations Manager reads must use sql or sdk.");
-                string wsw;
-                if (values.TryGetValue("Warehouse.Enabled", out wsw)
-                    && wsw.Length > 0 && wsw.ToLowerInvariant() != "off")
+                string warehouseEnabled;
+                if (values.TryGetValue("Warehouse.Enabled", out warehouseEnabled)
+                    && warehouseEnabled.Length > 0 && warehouseEnabled.ToLowerInvariant() != "off")
                     return JsonError("Warehouse.Enabled is empty (on) or off.");
                 string perfSrc;
                 if (values.TryGetValue("Perf.Source", out perfSrc)

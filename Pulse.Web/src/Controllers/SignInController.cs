@@ -473,12 +473,12 @@ namespace Pulse.Web.Controllers
         /// </summary>
         private bool Continuity(string provenSid)
         {
-            HttpCookie ws = Request.Cookies["PulseSession"];
-            HttpCookie wn = Request.Cookies["PulseSignIn"];
+            HttpCookie sessionCookie = Request.Cookies["PulseSession"];
+            HttpCookie signInCookie = Request.Cookies["PulseSignIn"];
             // Presence is passed apart from the value, so a cookie that is present but empty is
             // not treated as absent.
-            return AutoSignIn.Continuity(ws != null ? ws.Value : null, ws != null,
-                wn != null ? wn.Value : null, wn != null, provenSid,
+            return AutoSignIn.Continuity(sessionCookie != null ? sessionCookie.Value : null, sessionCookie != null,
+                signInCookie != null ? signInCookie.Value : null, signInCookie != null, provenSid,
                 v => SessionToken.Unprotect(v, SessionToken.Key));
         }
 

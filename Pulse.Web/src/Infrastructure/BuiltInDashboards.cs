@@ -108,10 +108,10 @@ namespace Pulse.Web.Infrastructure
                                 && (d.Kind == "mp-deepsql" || d.Kind == "mp-deepsqlperf")).ToList();
                 if (retired.Count > 0)
                 {
-                    SidebarLayout sitem = DashboardSidebar.Load(principal);
+                    SidebarLayout sidebar = DashboardSidebar.Load(principal);
                     foreach (Dashboard d in retired)
                     {
-                        sitem.Remove(d.Id);
+                        sidebar.Remove(d.Id);
                         UserRepository.DeleteDashboard(d.Id);
                         // The home pref is compared as text, so it is cleared only when it holds
                         // exactly the id's decimal form.
@@ -121,7 +121,7 @@ namespace Pulse.Web.Infrastructure
                         }
                     }
                     // Saved once after all removals, not per dashboard.
-                    DashboardSidebar.Save(principal, sitem);
+                    DashboardSidebar.Save(principal, sidebar);
                 }
                 done.Add("deepsql-retired");
                 UserRepository.SetPref(principal, ProvisionedPref, string.Join(",", done));
@@ -246,7 +246,7 @@ namespace Pulse.Web.Infrastructure
                     // Recast the seed-era per-instance counters on the OS class.
                     if (cards != null)
                     {
-                        bool tcpSeed = false;
+                        bool changed = false;
                         foreach (var c in cards)
                         {
                             // Only per-instance top counters on this one class are touched; every
@@ -258,17 +258,17 @@ namespace Pulse.Web.Infrastructure
                             // gauge on its idle basis.
                             if (PulseJson.Str(c, "counter", "") == "Bytes Total/sec")
                             {
-                                c["counter"] = "Network Adapter\\Bytes Total/sec"; tcpSeed = true;
+                                c["counter"] = "Network Adapter\\Bytes Total/sec"; changed = true;
                             }
                             // Both counter and unit must still hold the seed values, so a
                             // user-changed unit keeps the card as is.
                             if (PulseJson.Str(c, "counter", "") == "% Idle Time"
                                 && PulseJson.Str(c, "unit", "") == "% idle")
-                            { c["unit"] = "% busy"; c["invert"] = 100; tcpSeed = true; }
+                            { c["unit"] = "% busy"; c["invert"] = 100; changed = true; }
                         }
                         // Rows are written only when a card actually changed, so untouched layouts
                         // keep their exact JSON.
-                        if (tcpSeed)
+                        if (changed)
                             UserRepository.UpdateDashboard(d.Id, d.Name, PulseJson.Serialize(cards),
                                 d.IsShared, d.Icon);
                     }
@@ -401,11 +401,11 @@ namespace Pulse.Web.Infrastructure
             {
                 // The legacy pref is cleared only once its layout has been carried into the row.
                 if (kind == "health") UserRepository.SetPref(principal, "dash.health", "");
-                SidebarLayout layout2 = DashboardSidebar.Load(principal);
+                SidebarLayout sidebar = DashboardSidebar.Load(principal);
                 // Re-read after the insert so the new row's kind is in the map.
                 Dictionary<long, string> kindsNow = KindsOf(UserRepository.Dashboards(principal));
-                DefaultSidebar.Place(layout2, id, kind, x => KindOf(kindsNow, x));
-                DashboardSidebar.Save(principal, layout2);
+                DefaultSidebar.Place(sidebar, id, kind, x => KindOf(kindsNow, x));
+                DashboardSidebar.Save(principal, sidebar);
                 done.Add(kind);
                 // A later recreation skips this whole branch, leaving the user's sidebar as they
                 // arranged it.

@@ -201,11 +201,11 @@ namespace Pulse.Web.Infrastructure {
                 var needs = rule == null ? "a permission SCOM Pulse does not know" : rule.Needs;
                 // Roles whose grants were unreadable or silent add a sentence to the refusal. They
                 // never grant the action.
-                var someoneElsesKnows = System.Linq.Enumerable.Any(CurrentUser.MatchedRoles, r => r.State == RoleGrantState.Unreadable || r.State == RoleGrantState.Silent);
+                var anyRoleUnread = System.Linq.Enumerable.Any(CurrentUser.MatchedRoles, r => r.State == RoleGrantState.Unreadable || r.State == RoleGrantState.Silent);
                 // A role whose grants could not be read from SCOM grants nothing until
                 // it can, so the refusal says so.
                 return JsonError(what + " needs " + needs + " in one of your SCOM user roles, and none of them grants it." +
-                    (someoneElsesKnows ? " At least one of your roles could not be read from SCOM and grants nothing until it can." : "") +
+                    (anyRoleUnread ? " At least one of your roles could not be read from SCOM and grants nothing until it can." : "") +
                     " Open /Access to see what each of your roles grants. SCOM Pulse does not enqueue writes your SCOM role could not make in the console.", 403);
             }
             // The rate limit applies only after the permission passes, so refused requests do not

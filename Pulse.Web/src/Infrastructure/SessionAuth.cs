@@ -99,7 +99,7 @@ namespace Pulse.Web.Infrastructure
 
             string path = AppPath(req);
             bool isSignIn  = IsSignInPath(path);
-            bool signInVia = path.Equals("/SignIn/Windows", StringComparison.OrdinalIgnoreCase);
+            bool windowsSignIn = path.Equals("/SignIn/Windows", StringComparison.OrdinalIgnoreCase);
 
             if (req.Cookies[MarkerCookie] != null)
                 ctx.Items[ItemMarker] = true;
@@ -155,7 +155,7 @@ namespace Pulse.Web.Infrastructure
                 // A session that has ended under a person who is still signed
                 // into their workstation: the Windows sign-in path may use the
                 // native identity.
-                if (signInVia && native != null)
+                if (windowsSignIn && native != null)
                 {
                     // The native principal, not the ended session, signs the person in through the
                     // Windows path.
@@ -171,7 +171,7 @@ namespace Pulse.Web.Infrastructure
             {
                 // The marker outranks a live Windows sign-in. Only the Windows sign-in path may
                 // take the native identity while it is present.
-                if (HasMarker(ctx) && !signInVia)
+                if (HasMarker(ctx) && !windowsSignIn)
                 {
                     // They asked not to be signed back in.
                     install(Anonymous());

@@ -77,7 +77,7 @@ namespace Pulse.Web.Infrastructure
                 return Refuse(404, "Link not available", "The dashboard behind this link no longer exists.");
 
             // An empty name stands for "not signed in"; the "link" audience never reads it.
-            var s = authenticated ? ctx.User.Identity.Name : "";
+            var visitor = authenticated ? ctx.User.Identity.Name : "";
 
             switch (share.Audience)
             {
@@ -101,7 +101,7 @@ namespace Pulse.Web.Infrastructure
                     // A visitor who is not signed in is asked to authenticate before membership is
                     // checked. The challenge carries no User.
                     if (!authenticated) { outcome.Challenge = true; return outcome; }
-                    if (PulseController.InAny(ctx.User, s, share.AudienceEntries))
+                    if (PulseController.InAny(ctx.User, visitor, share.AudienceEntries))
                         break;
                     return Refuse(403, "Not for you",
                         "This shared view is limited to specific people and groups, and your account is not among them.");
@@ -112,7 +112,7 @@ namespace Pulse.Web.Infrastructure
                             "A folder cannot be shared to Pulse users with their SCOM role. "
                             + "Ask whoever gave you the link to share the dashboards one by one.");
                     if (!authenticated) { outcome.Challenge = true; return outcome; }
-                    if (!PulseController.InAny(ctx.User, s, share.AudienceEntries))
+                    if (!PulseController.InAny(ctx.User, visitor, share.AudienceEntries))
                         return Refuse(403, "Not for you",
                             "This dashboard is shared with specific SCOM Pulse users, and your account is not among them.");
                     // A Pulse user on the list lands on the dashboard itself
@@ -677,9 +677,9 @@ namespace Pulse.Web.Infrastructure
                     tile["metric"] = metrics[i];
                     // The first tile keeps the card's own title when the operator
                     // wrote one; otherwise each tile is named after its metric.
-                    var orientation = PulseJson.Str(card, "title", "");
-                    tile["title"] = i == 0 && orientation.Length > 0
-                        && !ShippedHeadlineTitles.Contains(orientation) ? card["title"] : metrics[i];
+                    var title = PulseJson.Str(card, "title", "");
+                    tile["title"] = i == 0 && title.Length > 0
+                        && !ShippedHeadlineTitles.Contains(title) ? card["title"] : metrics[i];
                     // "Service status" is the one full-width, non-compact tile.
                     tile["compact"] = metrics[i] != "Service status";
                     tile["w"] = metrics[i] == "Service status" ? 12 : 3;
