@@ -264,9 +264,9 @@ namespace Pulse.Web.Controllers
                 if (values.TryGetValue("Reads.OperationsManager", out om)
                     && om != "sql" && om != "sdk")
                     return JsonError("Operations Manager reads must use sql or sdk.");
-                string wsw;
-                if (values.TryGetValue("Warehouse.Enabled", out wsw)
-                    && wsw.Length > 0 && wsw.ToLowerInvariant() != "off")
+                string warehouseEnabled;
+                if (values.TryGetValue("Warehouse.Enabled", out warehouseEnabled)
+                    && warehouseEnabled.Length > 0 && warehouseEnabled.ToLowerInvariant() != "off")
                     return JsonError("Warehouse.Enabled is empty (on) or off.");
                 string perfSrc;
                 if (values.TryGetValue("Perf.Source", out perfSrc)
@@ -346,13 +346,13 @@ namespace Pulse.Web.Controllers
                 }
                 // 255 is taken out of the operator list before validation and is never stored in
                 // it.
-                states.RemoveAll(v => v == 255);
+                states.RemoveAll(v => v == AlertWriteRules.Closed);
                 int defaultState;
                 // When the same save has no acknowledge state, the stored one is used (249 if none
                 // is set), so the operator states are always checked against the default that will
                 // be in force.
                 if (!values.ContainsKey("Alert.AckResolutionState") || !int.TryParse(values["Alert.AckResolutionState"], out defaultState))
-                    defaultState = SettingsRepository.GetInt("Alert.AckResolutionState", 249);
+                    defaultState = SettingsRepository.GetInt("Alert.AckResolutionState", AlertWriteRules.DefaultAck);
                 var err = AlertWriteRules.ValidateOperatorStates(states, defaultState);
                 if (err != null) return JsonError("Resolution states people may set: " + err);
                 // The list is stored without duplicates and in ascending order. Example: "250;
