@@ -1,391 +1,300 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using Pulse.Data;
+using Pulse.Web.Models;
 
 namespace Pulse.Web.Infrastructure
 {
-    /// <summary>
-    /// One folder in the sidebar. Folders are not dashboards: they are identified by their own
-    /// token in <see cref="SidebarLayout.Order"/> and named in the document itself. A dashboard
-    /// therefore keeps its id no matter which folder holds it.
-    /// </summary>
-    public sealed class SidebarFolder
+    /// <summary>The dashboard sidebar — your starred dashboards above, your folders below.</summary>
+    /// <remarks>
+    /// The sidebar is kept per user in two preferences. The ORDER lives in <c>dash.pinned</c> (an
+    /// ordered, comma-separated token list). The folders live as a JSON array in
+    /// <c>dash.folders</c>. Each folder has a name, an open/closed state, an icon and member ids.
+    /// A free-text name cannot safely share a comma-list.
+    /// </remarks>
+    public static class DashboardSidebar
     {
-        public SidebarFolder()
+        public const string PinnedPref = "dash.pinned";
+        public const string FoldersPref = "dash.folders";
+        public const int MaxNameLength = 60;
+
+        /// <summary>Reads the layout the sidebar renders: the ordered token list and the folders.</summary>
+        public static SidebarLayout Load(string principal)
         {
-            Open = true;
-            // Set here so a folder deserialized without Items still has a list to work with.
-            Items = new List<long>();
-            Icon = "";
+            // Load is lenient: blank, zero, negative, unparsable and duplicate ids in the pinned
+            // list are dropped, so a damaged preference still renders a sidebar.
+            var l = new SidebarLayout();
+
+            foreach (var raw in UserRepository.GetPref(principal, PinnedPref, "")
+                                              .Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                var t = raw.Trim();
+                // Folder and nav tokens carry a two-character prefix, so a token of length two or
+                // less names nothing and is skipped; these tokens are kept even when repeated, and
+                // only Normalize can settle them.
+                if (SidebarLayout.IsFolderToken(t) || SidebarLayout.IsNavToken(t)) { if (t.Length > 2) l.Order.Add(t); }
+                else if (long.TryParse(t, out var did) && did > 0 && !l.Order.Contains(SidebarLayout.DashToken(did))) l.Order.Add(SidebarLayout.DashToken(did));
+            }
+
+            var folders = UserRepository.GetPref(principal, FoldersPref, "");
+            if (!string.IsNullOrWhiteSpace(folders))
+            {
+                try
+                {
+                    // A JSON null deserializes to null here; the fallback turns it into no folders
+                    // instead of a NullReferenceException.
+                    foreach (var f in PulseJson.Deserialize<List<Dictionary<string, object>>>(folders) ?? new List<Dictionary<string, object>>())
+                    {
+                        var folder = new SidebarFolder
+                        {
+                            Id = PulseJson.Str(f, "id", ""),
+                            Name = PulseJson.Str(f, "name", ""),
+                            Open = PulseJson.Bool(f, "open", true),
+                            Icon = CleanIcon(PulseJson.Str(f, "icon", "")) ?? ""
+                        };
+                        // Folders without an id, and any later folder that reuses an id, are
+                        // dropped, so folder ids stay unique.
+                        if (folder.Id.Length == 0 || l.Folder(folder.Id) != null) continue;
+                        // InSidebar is checked against what has already been loaded, so an id
+                        // pinned at the top level or held by an earlier folder is never added
+                        // again. A dashboard keeps its first place, order first and then earlier
+                        // folders.
+                        foreach (var item in PulseJson.Array(f, "items"))
+                            if (item != null && long.TryParse(item.ToString(), out var did) && did > 0 && !l.InSidebar(did)) folder.Items.Add(did);
+                        l.Folders.Add(folder);
+                    }
+                }
+                catch { /* a corrupt folders pref renders as no further folders rather than a broken page */ }
+            }
+
+            // Normalize runs after both preferences are read, so the order tokens and the folders
+            // are reconciled before anything renders.
+            l.Normalize();
+            return l;
         }
 
-        public string Id { get; set; }
+        public static void Save(string principal, SidebarLayout l)
+        {
+            // Normalize runs before writing, so a layout a caller has edited is reconciled before
+            // it is persisted.
+            l.Normalize();
+            // Write the ORDER (with its folder/nav tokens) unconditionally, and clear the folders
+            // pref when no folder is left.
+            UserRepository.SetPref(principal, PinnedPref, string.Join(",", l.Order));
+            // These keys match what Load reads back: id, name, open, icon and items.
+            var rows = l.Folders.Select(f => new Dictionary<string, object>
+                    { { "id", f.Id }, { "name", f.Name }, { "open", f.Open }, { "icon", f.Icon ?? "" },
+                      { "items", f.Items } })
+                .ToList();
+            // An empty string, not "[]", marks no folders; Load treats blank as none.
+            UserRepository.SetPref(principal, FoldersPref, rows.Count == 0 ? "" : PulseJson.Serialize(rows));
+        }
 
-        /// <summary>Free text.</summary>
-        public string Name { get; set; }
+        /// <summary>Adds a dashboard to the top of the sidebar — the "Star" action.
+        /// Already-placed dashboards are left where the user put them.</summary>
+        public static void PinNew(string principal, long id)
+        {
+            // Ids of zero or below are never stored, which matches Load dropping them.
+            if (id <= 0) return;
+            var l = Load(principal);
+            // The user's placement is kept: an id already at the top level or in a folder is not
+            // moved.
+            if (l.InSidebar(id)) return;
+            l.Place(id, "top");
+            Save(principal, l);
+        }
 
-        /// <summary>Collapsed state, so it survives a reload.</summary>
-        public bool Open { get; set; }
+        public static string CleanName(string name)
+        {
+            name = (name ?? "").Trim();
+            // Null means the name is unusable, so callers can refuse it. A name made only of
+            // whitespace also becomes null.
+            if (name.Length == 0) return null;
+            // Longer names are cut to MaxNameLength, not refused. With 60, a name of 75 characters
+            // keeps its first 60.
+            return name.Length <= MaxNameLength ? name : name.Substring(0, MaxNameLength);
+        }
 
-        /// <summary>Member dashboard ids. A dashboard is in at most one folder; this is the authority.</summary>
-        public List<long> Items { get; set; }
+        public static string CleanIcon(string icon) => DashboardVm.CleanIcon(icon ?? "");
 
-        /// <summary>Optional folder icon.</summary>
-        public string Icon { get; set; }
+        /// <summary>Shared shape the controller hands to the JS: the pinned ids and ordered
+        /// tokens plus the folders.</summary>
+        public static object Vm(SidebarLayout l) => new
+        {
+            pinned = l.Pinned,
+            order = l.Order,
+            folders = l.Folders.Select(f => new { id = f.Id, name = f.Name, open = f.Open, icon = f.Icon ?? "", items = f.Items }).ToList()
+        };
     }
 
-    /// <summary>
-    /// Everything the custom sidebar knows about one user's layout.
-    ///
-    /// <see cref="Order"/> holds tokens: a bare number is a dashboard, <c>f:</c> a folder and
-    /// <c>n:</c> a built-in destination. <see cref="Pinned"/> answers "which dashboards are in the
-    /// top-level list" for every caller that has no reason to care about folders.
-    ///
-    /// This class is a pure value. Membership, locking and persistence stay in
-    /// <see cref="DashboardSidebar"/>, which is why this half needs no database to test.
-    /// </summary>
-    public sealed class SidebarLayout
+    /// <summary>The built-in sidebar slots, in their default order — a starting point the user
+    /// can rearrange, rename or empty.</summary>
+    public static class DefaultSidebar
     {
-        public SidebarLayout()
+        private static Entry Dash(string kind) => new Entry { Kind = kind };
+        private static Entry Nav(string key) => new Entry { Nav = key };
+        private static Entry Folder(string name, string icon, params string[] kinds)
+            => new Entry { FolderName = name, FolderIcon = icon, FolderKinds = kinds };
+
+        private sealed class Entry
         {
-            Order = new List<string>();
-            Folders = new List<SidebarFolder>();
+            public string Kind;        // a built-in single-monitor dashboard…
+            public string Nav;         // …a core nav entry…
+            public string FolderName;  // …or a built-in folder, with its default icon
+            public string FolderIcon;
+            public string[] FolderKinds;
+
+            public bool IsFolder => FolderName != null;
         }
 
-        public List<string> Order { get; set; }
-        public List<SidebarFolder> Folders { get; set; }
-
-        /// <summary>
-        /// Every dashboard token in <see cref="Order"/>, in display order.
-        /// </summary>
-        public IReadOnlyList<long> Pinned =>
-            Order.Where(IsDashToken).Select(ParseDash).ToList();
-
-        // --- tokens ------------------------------------------------------------------------
-
-        public static string DashToken(long id) { return id.ToString(CultureInfo.InvariantCulture); }
-        public static string FolderToken(string folderId) { return "f:" + folderId; }
-        public static string NavToken(string key) { return "n:" + key; }
-
-        public static bool IsFolderToken(string token)
+        /// <summary>The slots in default sidebar order: dashboards, nav entries and folders
+        /// interleaved. A dashboard kind listed in a folder belongs inside that folder.</summary>
+        private static readonly Entry[] Spec = new[]
         {
-            return token != null && token.StartsWith("f:", StringComparison.Ordinal);
-        }
-
-        public static bool IsNavToken(string token)
-        {
-            return token != null && token.StartsWith("n:", StringComparison.Ordinal);
-        }
-
-        /// <summary>
-        /// Strictly positive: a token that is zero, negative or not a number is no dashboard.
-        /// </summary>
-        public static bool IsDashToken(string token)
-        {
-            // Folder and nav prefixes are tested first; an id of 0 or below is never a dashboard.
-            return !IsFolderToken(token) && !IsNavToken(token) && ParseDash(token) > 0;
-        }
-
-        // The id a token names, or 0 when it is not a number.
-        private static long ParseDash(string token)
-        {
-            long id;
-            return long.TryParse(token, NumberStyles.Integer, CultureInfo.InvariantCulture, out id) ? id : 0L;
-        }
-
-        /// <summary>
-        /// The key an <c>n:</c> token names, or null if it names nothing a client may place.
-        /// </summary>
-        public static string NavKeyOf(string token)
-        {
-            if (!IsNavToken(token)) return null;
-            // Case and surrounding spaces are ignored, so "n: Admin " names "admin".
-            string key = token.Substring(2).Trim().ToLowerInvariant();
-            return NavKeys.Contains(key) ? key : null;
-        }
-
-        /// <summary>
-        /// Every built-in sidebar destination a client may place.
-        /// </summary>
-        public static readonly string[] NavKeys = new[]
-        {
-            // Missing destinations are appended to a layout in this order.
-            "objects", "maintenance", "notifications", "rules", "overrides", "dashboards", "admin"
+            Dash("health"), Dash("alerts"), Dash("mp-windows"),
+            Nav("maintenance"), Nav("objects"), Dash("mp-winperf"), Dash("mp-winhost"),
+            Folder("Active Directory", "ad", "mp-ad", "mp-adperf"),
+            Folder("DNS", "network", "mp-dns", "mp-dnsperf"),
+            Folder("SQL", "database", "mp-sqlperf", "mp-sql"),
+            Folder("IIS", "iis", "mp-iis", "mp-iisperf"),
+            Folder("Linux/Unix", "linux", "mp-unix", "mp-unixperf", "mp-unixhost"),
+            Folder("SCOM", "scom", "mp-scommgmt", "mp-mgperf", "mp-mg"),
+            Nav("notifications"), Nav("rules"),
+            Nav("overrides"), Nav("dashboards"), Nav("admin")
         };
 
-        // --- queries -----------------------------------------------------------------------
+        /// <summary>Every built-in nav key in default order.</summary>
+        public static IEnumerable<string> NavOrder => Spec.Where(e => e.Nav != null).Select(e => e.Nav);
 
-        public bool InSidebar(long id)
+        /// <summary>The built-in folders, for re-creating a deleted one in place.</summary>
+        public static IEnumerable<KeyValuePair<string, string>> Folders =>
+            Spec.Where(e => e.IsFolder).Select(e => new KeyValuePair<string, string>(e.FolderName, e.FolderIcon));
+
+        /// <summary>A fresh user's sidebar: just the built-in nav entries, top-level, in default
+        /// order.</summary>
+        public static SidebarLayout Initial()
         {
-            // Checks both places because a dashboard may sit at top level or inside a folder.
-            return Order.Contains(DashToken(id)) || Folders.Any(f => f.Items.Contains(id));
+            var l = new SidebarLayout();
+            l.Order.AddRange(NavOrder.Select(SidebarLayout.NavToken));
+            l.Normalize();
+            return l;
         }
 
-        /// <summary>The folder a dashboard lives in, or null if it sits at top level (or is absent).</summary>
-        public SidebarFolder FolderOf(long id)
-        {
-            return Folders.FirstOrDefault(f => f.Items.Contains(id));
-        }
+        /// <summary>True when a dashboard <paramref name="kind"/> belongs somewhere in the
+        /// sidebar's default model: its own slot or one of a folder's kinds.</summary>
+        public static bool HasSlot(string kind) => IndexOfKind(kind) >= 0;
 
-        public SidebarFolder Folder(string id)
+        /// <summary>Index of the default slot a dashboard <paramref name="kind"/> belongs in
+        /// (its own slot, or a folder slot naming it), or -1.</summary>
+        private static int IndexOfKind(string kind)
         {
-            return string.IsNullOrEmpty(id) ? null : Folders.FirstOrDefault(f => f.Id == id);
-        }
-
-        // --- mutation (assumes the per-user lock; see DashboardSidebar) ---------------------
-
-        /// <summary>Removes a dashboard from the structure entirely.</summary>
-        public void Remove(long id)
-        {
-            string token = DashToken(id);
-            Order.RemoveAll(x => x == token);
-            foreach (var f in Folders) f.Items.RemoveAll(i => i == id);
-        }
-
-        /// <summary>
-        /// Moves a dashboard to a target: "top" for the top list, f:&lt;id&gt; for a folder.
-        /// Returns false when the folder does not exist. Placing into a folder removes the
-        /// top-level token; placing at top removes the folder membership. Any other target
-        /// removes the dashboard from the sidebar.
-        /// </summary>
-        public bool Place(long id, string target)
-        {
-            target = target ?? "";
-            string token = DashToken(id);
-            if (target == "top")
+            if (string.IsNullOrEmpty(kind)) return -1;
+            for (var i = 0; i < Spec.Length; i++)
             {
-                // A dashboard ALREADY at the top stays exactly where it is rather than moving
-                // to the bottom.
-                if (Order.Contains(token))
-                {
-                    // Also drops any stray folder membership, leaving the dashboard in exactly one
-                    // place.
-                    foreach (var f in Folders) f.Items.RemoveAll(i => i == id);
-                    return true;
-                }
-                Remove(id);
-                Order.Add(token);
+                var e = Spec[i];
+                // A folder slot matches any kind in its FolderKinds, so a kind listed there
+                // resolves to the folder's index and not to a slot of its own. The first match in
+                // Spec wins.
+                if (e.Kind == kind || (e.IsFolder && e.FolderKinds.Contains(kind))) return i;
+            }
+            return -1;
+        }
+
+        private static int IndexOfFolderName(string name)
+        {
+            for (var i = 0; i < Spec.Length; i++)
+                if (Spec[i].IsFolder && string.Equals(Spec[i].FolderName, name, StringComparison.OrdinalIgnoreCase)) return i;
+            return -1;
+        }
+
+        /// <summary>Places a dashboard per the default order: its own slot lands before the first
+        /// higher-ranked top-level entry; a kind that belongs in a built-in folder goes inside that
+        /// folder — the folder is created in place, closed, if it is missing — before the first
+        /// member that ranks higher. Returns false for a kind with no default slot.</summary>
+        public static bool Place(SidebarLayout l, long id, string kind, Func<long, string> kindOf)
+        {
+            var at = IndexOfKind(kind);
+            // Any previous copy of the id is removed first, so placing it again moves it and never
+            // duplicates it.
+            if (at < 0 || id <= 0) return false;
+            l.Remove(id);
+            var entry = Spec[at];
+
+            if (!entry.IsFolder)
+            {
+                l.Order.Insert(InsertionPoint(l, at, kindOf), SidebarLayout.DashToken(id));
                 return true;
             }
-            if (target.StartsWith("f:", StringComparison.Ordinal))
+            else
             {
-                var f = Folder(target.Substring(2));
-                // An unknown folder changes nothing.
-                if (f == null) return false;
-                // Already here: leave its position inside the folder untouched, so a repeated
-                // move does not send it to the end of the folder.
-                if (f.Items.Contains(id))
+                // The folder is found by name, ignoring case. If the user has two folders with the
+                // same name, the first one wins.
+                var folder = l.Folders.FirstOrDefault(f => string.Equals(f.Name, entry.FolderName, StringComparison.OrdinalIgnoreCase));
+                if (folder == null)
                 {
-                    Order.RemoveAll(x => x == token); // tidy: it is not a top-level dash
-                    foreach (var other in Folders) if (!object.ReferenceEquals(other, f))
-                            other.Items.RemoveAll(i => i == id);
-                    return true;
+                    // The insertion point is worked out before CreateFolder, so the new folder's
+                    // own token does not change the ranks.
+                    var slot = InsertionPoint(l, at, kindOf);
+                    folder = l.CreateFolder(entry.FolderName, entry.FolderIcon);
+                    folder.Open = false;
+                    var token = SidebarLayout.FolderToken(folder.Id);
+                    // CreateFolder may already have added the token, so it is removed and inserted
+                    // again at the chosen slot. The slot is clamped because the order can be
+                    // shorter after the removal.
+                    l.Order.Remove(token);
+                    l.Order.Insert(Math.Min(slot, l.Order.Count), token);
                 }
-                Remove(id);
-                f.Items.Add(id);
-                return true;
+                var mine = Array.IndexOf(entry.FolderKinds, kind);
+                // Members are ranked by their kind's position inside the folder; a kind that is
+                // unknown or not in this folder inherits the rank of its right-hand neighbour
+                // through Ranks.
+                var member = Ranks(folder.Items.Select(i => Array.IndexOf(entry.FolderKinds, kindOf(i) ?? "")).ToList())
+                    .FindIndex(r => r > mine);
+                folder.Items.Insert(member < 0 ? folder.Items.Count : member, id);
             }
-            // Any other target, including an empty or null one, unpins the dashboard.
-            Remove(id);
+            l.Normalize();
             return true;
         }
 
-        /// <summary>
-        /// Inserts a dashboard after the <paramref name="at"/>-th dashboard token of the top list,
-        /// at the very start when <paramref name="at"/> is zero or less, and at the end when there
-        /// are fewer dashboards.
-        /// </summary>
-        public void InsertPin(int at, long id)
+        /// <summary>The order index for a new default slot: before the first top-level entry with
+        /// a higher rank — a dashboard card by its kind, a nav or folder by its slot — else the
+        /// end.</summary>
+        private static int InsertionPoint(SidebarLayout l, int at, Func<long, string> kindOf)
         {
-            Remove(id);
-            // For example, at 2 with top-level tokens "5", "f:f1", "7", "9" inserts after "7";
-            // folder and nav tokens are not counted.
-            if (at <= 0) { Order.Insert(0, DashToken(id)); return; }
-            int pin = 0;
-            for (int i = 0; i < Order.Count; i++) if (IsDashToken(Order[i]))
-            { if (++pin == at) { Order.Insert(i + 1, DashToken(id)); return; } }
-            // Reached when there are fewer than at dashboard tokens.
-            Order.Add(DashToken(id));
-        }
-
-        /// <summary>
-        /// The drag-and-drop order of the top-level dashboards: they take this order within the slots they
-        /// already hold. Ids not at top level are ignored; top-level ones left out follow in their old order.
-        /// </summary>
-        public void SetPinnedOrder(List<long> order)
-        {
-            var now = Pinned;
-            var next = (order ?? new List<long>()).Where(now.Contains).Distinct().Concat(now.Where(id => order == null || !order.Contains(id))).ToList();
-            for (int i = 0, k = 0; i < Order.Count; i++) if (IsDashToken(Order[i])) Order[i] = DashToken(next[k++]);
-        }
-
-        public SidebarFolder CreateFolder(string name, string icon = "")
-        {
-            int n = 0;
-            // Ids follow the pattern f<n>; with folders f1 and f3 the next is f4. Ids that do not
-            // fit the pattern are ignored, and the counter never reuses a gap below the maximum.
-            foreach (var f in Folders) { int k; if (f.Id.StartsWith("f", StringComparison.Ordinal)
-                                                   && int.TryParse(f.Id.Substring(1), out k) && k > n) n = k; }
-            var folder = new SidebarFolder { Id = "f" + (n + 1), Name = name, Open = true, Icon = icon ?? "" };
-            Folders.Add(folder);
-            Order.Add(FolderToken(folder.Id));
-            return folder;
-        }
-
-        /// <summary>
-        /// Deletes a folder. Its dashboards are NOT deleted: with <paramref name="keepItems"/> they
-        /// fall back to top level at the folder's slot, in the folder's order; otherwise they
-        /// simply stop being in the sidebar.
-        /// </summary>
-        public bool DeleteFolder(string id, bool keepItems)
-        {
-            var folder = Folder(id);
-            if (folder == null) return false;
-            string token = FolderToken(id);
-            int at = Order.IndexOf(token);
-            Order.RemoveAll(x => x == token);
-            Folders.Remove(folder);
-            if (keepItems)
+            var ranks = new List<int>();
+            foreach (var t in l.Order)
             {
-                // An index of -1 means the folder had no token in Order; its items go to the end.
-                if (at < 0 || at > Order.Count) at = Order.Count;
-                // Items already elsewhere in the sidebar are not re-added, and duplicate ids
-                // inside the folder collapse.
-                Order.InsertRange(at, folder.Items.Where(i => !InSidebar(i)).Distinct()
-                    .Select(DashToken));
-            }
-            return true;
-        }
-
-        /// <summary>
-        /// The flat id-list shape: the given dashboards first, then every folder and destination
-        /// in its current order.
-        /// </summary>
-        public void Rearrange(List<long> pinned, List<KeyValuePair<string, List<long>>> folders)
-        {
-            var sequence = new List<string>();
-            foreach (long id in pinned ?? new List<long>()) sequence.Add(DashToken(id));
-            // Dashboards left out of pinned still come back after these tokens through the
-            // omitted-items pass of the other overload.
-            foreach (string tok in Order) if (!IsDashToken(tok)) sequence.Add(tok); // keep folders and navs placed
-            Rearrange(sequence, folders);
-        }
-
-        /// <summary>
-        /// The full-fidelity shape: tokens in board order, with a position for every member of each
-        /// posted folder. Only dashboards already in the layout are accepted, none twice, and
-        /// anything the client omitted is kept, so a stale page can neither unpin nor duplicate.
-        /// </summary>
-        public void Rearrange(List<string> order, List<KeyValuePair<string, List<long>>> folders)
-        {
-            // Only ids already in the layout count, whatever the request names.
-            var known = new HashSet<long>(Pinned.Concat(Folders.SelectMany(f => f.Items)));
-
-            var placed = new HashSet<long>();
-            // Folder and nav tokens share one set because their prefixes can never collide.
-            var seenFolders = new HashSet<string>(StringComparer.Ordinal);
-
-            var next = new List<string>();
-            foreach (string tok in order ?? new List<string>())
-            {
-                if (IsFolderToken(tok))
+                // A nav token ranks at the index of its own Spec slot, which is -1 for a key that
+                // is not built in.
+                if (SidebarLayout.IsNavToken(t)) ranks.Add(Array.FindIndex(Spec, e => e.Nav == SidebarLayout.NavKeyOf(t)));
+                else if (SidebarLayout.IsFolderToken(t))
                 {
-                    var f = Folder(tok.Substring(2));
-                    if (f != null && seenFolders.Add(FolderToken(f.Id))) next.Add(FolderToken(f.Id));
+                    var f = l.Folder(t.Substring(2));
+                    // A folder ranks at its built-in slot; a user folder or a missing folder ranks
+                    // -1 and so takes its neighbour's rank.
+                    ranks.Add(f == null ? -1 : IndexOfFolderName(f.Name));
                 }
-                else if (IsNavToken(tok))
-                {
-                    string key = NavKeyOf(tok);
-                    if (key != null && seenFolders.Add(NavToken(key))) next.Add(NavToken(key));
-                }
-                else
-                {
-                    long id = ParseDash(tok);
-                    // Unknown ids are dropped, and so is a second copy of one, so a request can
-                    // never add a dashboard.
-                    if (id > 0 && known.Contains(id) && placed.Add(id)) next.Add(DashToken(id));
-                }
+                else ranks.Add(long.TryParse(t, out var id) ? IndexOfKind(kindOf(id) ?? "") : -1);
             }
-
-            // Each posted folder with the members it held before the request.
-            var postedFolders = new Dictionary<SidebarFolder, List<long>>();
-            foreach (var pair in folders ?? new List<KeyValuePair<string, List<long>>>())
-            {
-                var f = Folder(pair.Key);
-                // Each folder is taken from its first posting only; an id already placed at top
-                // level is not also added to a folder.
-                if (f == null || postedFolders.ContainsKey(f)) continue;
-                postedFolders[f] = f.Items;
-                var items = new List<long>();
-                foreach (long id in pair.Value ?? new List<long>())
-                    if (known.Contains(id) && placed.Add(id)) items.Add(id);
-                f.Items = items;
-            }
-            // Members a posted folder left out, and the request placed nowhere else, stay in it
-            // after the posted ones, in their previous order.
-            foreach (var pf in postedFolders)
-                foreach (long id in pf.Value) if (placed.Add(id)) pf.Key.Items.Add(id);
-            // A folder the client omitted keeps its contents but loses duplicates,
-            // so an id cannot appear twice in the document however the page was assembled.
-            foreach (var f in Folders)
-            {
-                if (postedFolders.ContainsKey(f)) continue;
-                var kept = new List<long>();
-                // Ids placed earlier in the request win over the same ids still listed in an
-                // omitted folder.
-                foreach (long id in f.Items) if (placed.Add(id)) kept.Add(id);
-                f.Items = kept;
-            }
-
-            foreach (string kept in Order)
-            {
-                // Anything the client omitted follows what it posted, in its previous order.
-                if (IsDashToken(kept)) { long id = ParseDash(kept); if (placed.Add(id)) next.Add(kept); continue; }
-                // Omitted folder and nav tokens keep their old relative order after the posted
-                // ones.
-                if (seenFolders.Add(kept)) next.Add(kept);
-            }
-
-            Order = next;
-            // Normalize also adds any folder or nav token that is still missing.
-            Normalize();
+            // The strict > places the new entry after every entry of equal rank. With ranks
+            // [0,2,8] and at=5, the result is index 2.
+            var idx = Ranks(ranks).FindIndex(r => r > at);
+            return idx < 0 ? l.Order.Count : idx;
         }
 
-        /// <summary>
-        /// Keeps the document self-consistent however it got into this state, so a client bug
-        /// cannot write a layout the server then trusts on the next request.
-        /// </summary>
-        public void Normalize()
+        /// <summary>Unranked entries (blank/unknown) inherit the rank of the nearest ranked entry
+        /// to their RIGHT; trailing ones rank last.</summary>
+        private static List<int> Ranks(List<int> raw)
         {
-            var seenTokens = new HashSet<string>(StringComparer.Ordinal);
-            var nextOrder = new List<string>();
-            foreach (string tok in Order)
+            var next = int.MaxValue;
+            for (var i = raw.Count - 1; i >= 0; i--)
             {
-                // Dashboard tokens are rewritten to their canonical number, so "007" and "7" count
-                // as one token. Folder tokens that point at no folder are dropped.
-                string canonical = IsFolderToken(tok) ? (Folder(tok.Substring(2)) != null ? tok : null)
-                    : IsNavToken(tok) ? (NavKeyOf(tok) != null ? NavToken(NavKeyOf(tok)) : null)
-                    : (ParseDash(tok) > 0 ? DashToken(ParseDash(tok)) : null);
-                if (canonical != null && seenTokens.Add(canonical)) nextOrder.Add(canonical);
+                // The list is changed in place and returned. For example, [-1,3,-1,7,-1] becomes
+                // [3,3,7,7,MaxValue].
+                if (raw[i] < 0) raw[i] = next; else next = raw[i];
             }
-            // Every folder needs a position, or it exists but the sidebar never draws it.
-            foreach (var f in Folders)
-            {
-                string tok = FolderToken(f.Id);
-                if (seenTokens.Add(tok)) nextOrder.Add(tok);
-            }
-            // Built-in destinations are not user content, so a layout written before they existed
-            // simply gains them at the end.
-            foreach (string key in NavKeys)
-            {
-                string tok = NavToken(key);
-                if (seenTokens.Add(tok)) nextOrder.Add(tok);
-            }
-            Order = nextOrder;
-            // Folders in document order of their token.
-            Folders = Folders.OrderBy(f => Order.IndexOf(FolderToken(f.Id))).ToList();
+            return raw;
         }
     }
 }
