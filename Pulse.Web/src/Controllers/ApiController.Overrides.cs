@@ -136,8 +136,7 @@ namespace Pulse.Web.Controllers
                     if (contextKind == "class" && WriteScope(ScomTier.CustomOverride, "User_IsAuthor__Check", "ManagementPack__Set") != null)
                         return JsonError("Your scope only allows overrides on specific objects or groups, not on a whole class.", 403);
                     // The value goes into manifest XML - a value that does not fit the
-                    // parameter's type is refused here, explaining what the parameter takes
-                    // (RF-OVR-17).
+                    // parameter's type is refused here, explaining what the parameter takes.
                     var valueError = ValueTypeError(wf.Id, PulseJson.Str(body, "property", "Enabled"), PulseJson.Str(body, "value", ""));
                     if (valueError != null) return JsonError(valueError, 400);
                     var create = new Dictionary<string, object>
@@ -192,7 +191,7 @@ namespace Pulse.Web.Controllers
                     if (body.ContainsKey("value"))
                     {
                         // Same validation as create - the new value against the override's
-                        // parameter (RF-OVR-17).
+                        // parameter.
                         var updateError = ValueTypeError(uov.WorkflowId, uov.Property, PulseJson.Str(body, "value", ""));
                         if (updateError != null) return JsonError(updateError, 400);
                     }
@@ -213,7 +212,7 @@ namespace Pulse.Web.Controllers
             return PulseJson.Serialize(new { enable = enabled, contextKind = ov.ContextKind });
         }
 
-        // The new values to write into an override's MP element (RF-OVR-10): only the
+        // The new values to write into an override's MP element: only the
         // fields the request actually carried, plus the override's own scope kind.
         internal static string OverrideUpdatePayload(OverrideInfo ov, Dictionary<string, object> body)
         {
@@ -229,7 +228,7 @@ namespace Pulse.Web.Controllers
             return PulseJson.Serialize(update);
         }
 
-        // ---------------------------------------------------------------- subscriptions (RF-SCT-04)
+        // ---------------------------------------------------------------- subscriptions
 
         private bool ReachesAllSubscriptions(params string[] operations)
         {
@@ -244,8 +243,8 @@ namespace Pulse.Web.Controllers
             // Operator profile and up reach every action there is - the whole store.
             if (ReachesAllSubscriptions("NotificationSubscription__Get"))
                 return JsonOk(SubscriptionRepository.All().Select(SubscriptionVm.From).ToList());
-            // A Delegated Administrator with Notification Management sees exactly their own
-            // (RF-SCT-04) - filtered by the subscription owner.
+            // A Delegated Administrator with Notification Management sees exactly their own,
+            // filtered by the subscription owner.
             if (CurrentUser.Grants("NotificationSubscription__Set"))
                 return JsonOk(SubscriptionOwnership.Own(CurrentUser.Name).Select(SubscriptionVm.From).ToList());
             return JsonError("Notification subscriptions need a SCOM user role that grants managing "
@@ -267,7 +266,7 @@ namespace Pulse.Web.Controllers
             }
             else
             {
-                // targetClassId makes the picker targeted (RF-OVR-13).
+                // targetClassId makes the picker targeted.
                 rows = OverrideRepository.SearchWorkflows(q, type,
                     Math.Max(1, Math.Min(limit, MinPointsPerSeries)), targetClassId, offset);
             }
@@ -298,12 +297,12 @@ namespace Pulse.Web.Controllers
                 mp = w.ManagementPack,
                 mpName = w.MpName,
                 category = w.Category,
-                // The workflow's parameters, for the override wizard (RF-LH-28).
+                // The workflow's parameters, for the override wizard.
                 parameters = ParamList(w.ParametersJson)
             }));
         }
 
-        // Destination management packs the "New override" wizard offers (RF-QER-13).
+        // Destination management packs the "New override" wizard offers.
         // A workflow in an unsealed pack is recommended its own pack; for a sealed pack the
         // ranked destinations are offered, the recommended ones first.
         [HttpGet]
@@ -355,7 +354,7 @@ namespace Pulse.Web.Controllers
         // ---------------------------------------------------------------- parameters
 
         /// <summary>
-        /// A workflow's parameters for the override wizard (RF-LH-28); an empty list when
+        /// A workflow's parameters for the override wizard; an empty list when
         /// there are none or they cannot be read.
         /// </summary>
         private static object ParamList(string json)
@@ -368,8 +367,8 @@ namespace Pulse.Web.Controllers
         }
 
         /// <summary>
-        /// Override values go into manifest XML, so a wrong-typed value is refused
-        /// (RF-OVR-17). Boolean parameters take true/false, integer ones a whole number and
+        /// Override values go into manifest XML, so a wrong-typed value is refused.
+        /// Boolean parameters take true/false, integer ones a whole number and
         /// floating-point ones a finite number; anything else is passed through untouched.
         /// Returns the error message, or null when the value is acceptable.
         /// </summary>
@@ -430,7 +429,7 @@ namespace Pulse.Web.Controllers
             return null;
         }
 
-        // ---------------------------------------------------------------- assignment targets (RF-OVR-12)
+        // ---------------------------------------------------------------- assignment targets
 
         // The groups the signed-in user can see, for the Create Override wizard's group targets.
         [HttpGet]
@@ -470,7 +469,7 @@ namespace Pulse.Web.Controllers
             var denied = RequireMonitoringAccess();
             if (denied != null) return denied;
             if (CatalogRepository.GetClass(id) == null) return JsonError("Class not found.", 404);
-            // The non-abstract classes derived from this one (RF-LH-27), for the wizard's
+            // The non-abstract classes derived from this one, for the wizard's
             // drill-down per target.
             var direct = CatalogRepository.DerivedClassIds(id).Where(x => x != id).Select(CatalogRepository.GetClass).Where(x => x != null && !x.IsAbstract).OrderBy(x => x.Name).ToList();
             return JsonOk(direct.Select(x => new { id = x.Id, name = x.Name, displayName = x.DisplayName, mp = x.ManagementPack }));

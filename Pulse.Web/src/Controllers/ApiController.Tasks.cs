@@ -9,11 +9,11 @@ using Pulse.Web.Models;
 
 namespace Pulse.Web.Controllers {
     public partial class ApiController : PulseController {
-        // ---- health reset (Operator+, ADR-012 §4) -----------------------------------------------
+        // ---- health reset (Operator+) -----------------------------------------------
 
         /// <summary>Reset monitoring-method health for selected monitor alerts. Two-step: the preview
         /// snapshots the alerts and mints a server-side token; this burns it exactly once before
-        /// enacting against the exact preview set (ADR-012 §4.2).</summary>
+        /// enacting against the exact preview set.</summary>
         [HttpPost]
         public ActionResult ResetAlertHealth() {
             var denied = RequireOperator();
@@ -91,8 +91,7 @@ namespace Pulse.Web.Controllers {
 
         // ---- monitor history / actions ------------------------------------------------------------
 
-        /// <summary>State-change timeline + recorded actions + action catalog for "Check status"
-        /// (ADR-012 §5).</summary>
+        /// <summary>State-change timeline + recorded actions + action catalog for "Check status".</summary>
         [HttpGet]
         public ActionResult MonitorHistory(string objectId, string monitorId) {
             if (ObjectRepository.Get(objectId) == null) return JsonError("Object not found.", 404);
@@ -133,7 +132,7 @@ namespace Pulse.Web.Controllers {
             });
         }
 
-        /// <summary>Run one catalog diagnostic or recovery for one monitor's object (ADR-012 §5.3).
+        /// <summary>Run one catalog diagnostic or recovery for one monitor's object.
         /// Server-side re-verification: the action must belong to the named monitor. Queued.</summary>
         [HttpPost]
         public ActionResult RunMonitorAction() {
