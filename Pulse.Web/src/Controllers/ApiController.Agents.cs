@@ -98,9 +98,9 @@ namespace Pulse.Web.Controllers
                 }
                 case "RepairAgent":
                 {
-                    // Repair reads up to ApiController.MinPointsPerSeries ids, the same batch cap
+                    // Repair reads up to 200 ids, the same batch cap
                     // that AgentPushServers reports.
-                    var repairIds = AgentLifecycle.DedupeIds(IdList(body, "ids", ApiController.MinPointsPerSeries));
+                    var repairIds = AgentLifecycle.DedupeIds(IdList(body, "ids", 200));
                     if (repairIds.Count == 0 && id.Length > 0) repairIds.Add(id);
                     // Ids that do not resolve are dropped without an error; 404 only when none
                     // resolve.
@@ -227,7 +227,7 @@ namespace Pulse.Web.Controllers
             return JsonOk(new
             {
                 servers,
-                batchCap = ApiController.MinPointsPerSeries,
+                batchCap = 200,
                 autoBatch = 5,
                 canPush = CanPushAgents(CurrentUser),
                 serviceState = svc.State,
@@ -244,14 +244,14 @@ namespace Pulse.Web.Controllers
             if (blocked != null) return blocked;
             var names = AgentPushInput.Parse(PulseJson.Str(ReadBodyObject(), "text"));
             // Input over the cap is cut short and flagged as capped, not rejected.
-            var capped = names.Count > ApiController.MinPointsPerSeries;
-            if (capped) names = names.Take(ApiController.MinPointsPerSeries).ToList();
+            var capped = names.Count > 200;
+            if (capped) names = names.Take(200).ToList();
             var rows = names.Select(n =>
             {
                 var t = Preflight(n);
                 return new { input = n, preflight = t.Preflight, summary = t.Summary, detail = t.Detail, name = t.Name };
             }).ToList();
-            return JsonOk(new { targets = rows, capped, batchCap = ApiController.MinPointsPerSeries, autoBatch = 5 });
+            return JsonOk(new { targets = rows, capped, batchCap = 200, autoBatch = 5 });
         }
 
         // A pending entry names a computer; the agent it refers to is found by its full name

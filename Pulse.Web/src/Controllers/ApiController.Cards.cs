@@ -35,7 +35,7 @@ namespace Pulse.Web.Controllers
                     // total are read from this search.
                     var page = AlertRepository.Search(new AlertQuery { GroupId = NullIfEmpty(groupId), Scope = scope, Limit = 1 });
                     return JsonOk(new { critical = page.Critical, warning = page.Warning, information = page.Information, total = page.Total,
-                        volume = AlertRepository.VolumeByHour(MaxSeriesPerCard, scope).Select(v => new { date = v.Key, n = v.Count, critical = v.Count2 }) });
+                        volume = AlertRepository.VolumeByHour(24, scope).Select(v => new { date = v.Key, n = v.Count, critical = v.Count2 }) });
                 }
 
                 case "alert-list":
@@ -114,16 +114,16 @@ namespace Pulse.Web.Controllers
                     if (kind != "apps")
                     {
                         var keys = SettingsRepository.GetList("Health.KeyGroups");
-                        // When no key groups are configured, the first MaxSeriesPerCard groups are
+                        // When no key groups are configured, the first 24 groups are
                         // used instead. Either way the list is cut down to the groups this viewer
                         // may see.
                         var keyed = keys.Count > 0
                             ? ObjectRepository.ByIds(keys)
-                            : ObjectRepository.Groups(true).Take(MaxSeriesPerCard).ToList();
+                            : ObjectRepository.Groups(true).Take(24).ToList();
                         searched.AddRange(VisibleGroups(keyed));
                     }
                     if (kind != "groups")
-                        searched.AddRange(ObjectRepository.Search(new ObjectQuery { Kind = "da", Sort = "health", Limit = MaxSeriesPerCard, Scope = scope }, out long _));
+                        searched.AddRange(ObjectRepository.Search(new ObjectQuery { Kind = "da", Sort = "health", Limit = 24, Scope = scope }, out long _));
                     // One GROUP BY for the whole key-system row instead of one query per tile.
                     var batched = HomeController.BatchSummaries
                         ? ObjectRepository.SummariesByGroup(searched, scope)
@@ -203,7 +203,7 @@ namespace Pulse.Web.Controllers
                     {
                         // Hours are clamped to 1..336. For example, 0 becomes 1 and 500 becomes
                         // 336.
-                        int vHours = Math.Max(1, Math.Min(PulseJson.Int(cfg, "hours", MaxSeriesPerCard), 336));
+                        int vHours = Math.Max(1, Math.Min(PulseJson.Int(cfg, "hours", 24), 336));
                         var vRows = AlertRepository.VolumeByHour(vHours, scope);
                         return JsonOk(new
                         {
@@ -236,7 +236,7 @@ namespace Pulse.Web.Controllers
                     {
                         int nLimit = Math.Max(3, Math.Min(PulseJson.Int(cfg, "limit", 10), 50));
                         // Hours here have a floor of 1 but no upper bound, unlike the volume card.
-                        int nHours = Math.Max(1, PulseJson.Int(cfg, "hours", MaxSeriesPerCard));
+                        int nHours = Math.Max(1, PulseJson.Int(cfg, "hours", 24));
                         return JsonOk(new
                         {
                             items = AlertRepository.NoisiestRules(nLimit, nHours, scope).Select(n => new { ruleId = n.Key, name = n.Name, n = n.Count, critical = n.Count2 }),
@@ -261,7 +261,7 @@ namespace Pulse.Web.Controllers
                         int classified = comps.Healthy + linux.Healthy;
                         int unmonitored = comps.Unmonitored + linux.Unmonitored;
                         int monitored = capable - unmonitored;
-                        var hourly = AlertRepository.VolumeByHour(MaxSeriesPerCard, scope);
+                        var hourly = AlertRepository.VolumeByHour(24, scope);
                         // The hourly series is assumed to end at the latest hour. An empty series
                         // reports zero for the last hour.
                         var latestHour = hourly.LastOrDefault();
@@ -440,7 +440,7 @@ namespace Pulse.Web.Controllers
                         NullIfEmpty(groupId), PulseJson.Str(cfg, "counter", ""),
                         profileOid,
                         Math.Max(3, Math.Min(PulseJson.Int(cfg, "limit", 15), 30)),
-                        Math.Max(1, Math.Min(PulseJson.Int(cfg, "hours", MaxSeriesPerCard), 168)),
+                        Math.Max(1, Math.Min(PulseJson.Int(cfg, "hours", 24), 168)),
                         scope));
                 }
 
@@ -477,7 +477,7 @@ namespace Pulse.Web.Controllers
                         PulseJson.Str(cfg, "dir", "desc") == "asc",
                         Math.Max(3, Math.Min(PulseJson.Int(cfg, "limit", 10), 50)),
                         PulseJson.Bool(cfg, "spark", true),
-                        Math.Max(1, Math.Min(PulseJson.Int(cfg, "hours", MaxSeriesPerCard), 168)),
+                        Math.Max(1, Math.Min(PulseJson.Int(cfg, "hours", 24), 168)),
                         PulseJson.Bool(cfg, "byInstance", false), scope));
 
                 case "sql":

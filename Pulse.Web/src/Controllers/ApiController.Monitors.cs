@@ -72,7 +72,7 @@ namespace Pulse.Web.Controllers
                 : ObjectRepository.TopByCounter(q, counter, asc, limit);
             long examined, withSamples;
             ObjectRepository.CounterCoverage(q, counter, out examined, out withSamples, out long uniqueSeries);
-            var missing = ObjectRepository.ObjectsMissingCounter(q, counter, ApiController.MinPointsPerSeries);
+            var missing = ObjectRepository.ObjectsMissingCounter(q, counter, 200);
             var missingNames = missing.Take(2).Select(mid => {
                 var mo = ObjectRepository.Get(mid);
                 return mo == null ? null : mo.DisplayName;
@@ -178,7 +178,7 @@ namespace Pulse.Web.Controllers
             long total;
             var overrides = OverrideRepository.Search(new OverrideQuery
             {
-                ObjectId = objectId, Enabled = true, Limit = ApiController.MinPointsPerSeries
+                ObjectId = objectId, Enabled = true, Limit = 200
             }, out total);
             return JsonOk(new
             {
@@ -255,7 +255,7 @@ namespace Pulse.Web.Controllers
                 var key = oid + ":" + mid;
                 if (active.Contains(key)) throw new InvalidOperationException("A monitor dependency cycle prevents a safe reset.");
                 if (visited.Contains(key)) return;
-                if (depth > 20 || visited.Count >= ApiController.MinPointsPerSeries) throw new InvalidOperationException("This monitor tree is too large. Select a smaller branch in Health Explorer.");
+                if (depth > 20 || visited.Count >= 200) throw new InvalidOperationException("This monitor tree is too large. Select a smaller branch in Health Explorer.");
                 if (!available(oid)) throw new InvalidOperationException("A reset target is unavailable or outside your scope. No monitors were reset.");
                 var all = read(oid);
                 var current = all.FirstOrDefault(m => string.Equals(m.MonitorId, mid, StringComparison.OrdinalIgnoreCase));

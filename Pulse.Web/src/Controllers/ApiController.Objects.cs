@@ -427,9 +427,9 @@ namespace Pulse.Web.Controllers
             // add the series of objects hosted on this one, labelled with their names
             if (o != null && !string.IsNullOrEmpty(o.Name))
             {
-                // Hosted objects are looked up by the host's name, with the host's own id and the
-                // minimum point count also passed.
-                var kids = ObjectRepository.HostedOn(o.Name, objectId, MinPointsPerSeries);
+                // Hosted objects are looked up by the host's name, leaving out the host itself,
+                // at most 200 of them.
+                var kids = ObjectRepository.HostedOn(o.Name, objectId, 200);
                 if (kids.Count > 0)
                 {
                     var names = kids.ToDictionary(k => k.Id, k => k.DisplayName);

@@ -268,7 +268,7 @@ namespace Pulse.Web.Controllers
             {
                 // targetClassId makes the picker targeted.
                 rows = OverrideRepository.SearchWorkflows(q, type,
-                    Math.Max(1, Math.Min(limit, MinPointsPerSeries)), targetClassId, offset);
+                    Math.Max(1, Math.Min(limit, 200)), targetClassId, offset);
             }
             // The wizard passes the selected target; workflows on that class or its
             // ancestors sort to the front.

@@ -262,7 +262,7 @@ namespace Pulse.Web.Controllers
                 if (members.Count == 0) return JsonError("None of the named objects are in the cache (or in your scope).", 400);
 
                 int hoursG = Pulse.Data.PulseJson.Int(body, "hours",
-                                                      SettingsRepository.GetInt("Perf.DefaultHours", MaxSeriesPerCard));
+                                                      SettingsRepository.GetInt("Perf.DefaultHours", 24));
                 long firstG = 0;
                 int childCount = 0;
                 var children = new List<long>();
@@ -294,7 +294,7 @@ namespace Pulse.Web.Controllers
             if (obj == null) return JsonError("Object not found.", 404);
             if (!InScope(objectId)) return OutOfScope();
 
-            int hours = PulseJson.Int(body, "hours", SettingsRepository.GetInt("Perf.DefaultHours", MaxSeriesPerCard));
+            int hours = PulseJson.Int(body, "hours", SettingsRepository.GetInt("Perf.DefaultHours", 24));
 
             // ------------------------------------------------------------- the data source
             string source = PulseJson.Str(body, "source", "sdk").ToLowerInvariant();
@@ -313,7 +313,7 @@ namespace Pulse.Web.Controllers
                 var nowUtc = DateTime.UtcNow;
                 var windowTo = to.HasValue && to.Value < nowUtc ? to.Value : nowUtc;
                 var windowFrom = from ?? windowTo.AddHours(-Math.Max(1, hours));
-                int maxHours = MaxSeriesPerCard * SettingsRepository.GetInt("Warehouse.RetentionDays", 400);
+                int maxHours = 24 * SettingsRepository.GetInt("Warehouse.RetentionDays", 400);
                 if (windowFrom < nowUtc.AddHours(-maxHours)) windowFrom = nowUtc.AddHours(-maxHours);
                 // An inverted or empty window is an error here, not widened as it is when charts
                 // are drawn.

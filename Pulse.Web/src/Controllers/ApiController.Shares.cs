@@ -36,7 +36,7 @@ namespace Pulse.Web.Controllers {
         public ActionResult ShareAlerts(string text, string sev, string state, string sort, int limit = 200, int offset = 0, string objectId = null, string computer = null, string groupId = null, string ruleId = null, string owner = null, bool unowned = false, string since = null, string states = null, string kind = null, string age = null, string classId = null, string className = null, bool classExact = false, bool hideMaint = false, string pri = null, string mp = null, string classLikes = null) {
             string drill = Bound().Problem(groupId, objectId, computer);
             return drill != null ? JsonError(drill, 403)
-                : Alerts(text, sev, state, sort, Math.Min(limit, MinPointsPerSeries), offset, objectId, computer, groupId, ruleId, owner, unowned, since, states, kind, age, classId, className, classExact, hideMaint, pri, mp, classLikes);
+                : Alerts(text, sev, state, sort, Math.Min(limit, 200), offset, objectId, computer, groupId, ruleId, owner, unowned, since, states, kind, age, classId, className, classExact, hideMaint, pri, mp, classLikes);
         }
         [ShareSafe, HttpGet]
         public ActionResult ShareAlertFacets(string groupBy, string text, string sev, string state, string sort, string objectId = null, string computer = null, string groupId = null, string ruleId = null, string owner = null, bool unowned = false, string since = null, string states = null, string kind = null, string age = null, string classId = null, string className = null, bool classExact = false, bool hideMaint = false, int limit = 300, string pri = null, string mp = null, string classLikes = null) {
@@ -55,7 +55,7 @@ namespace Pulse.Web.Controllers {
             string kinds = null, string classLike = null, string classId = null, bool classExact = false, bool includeUntracked = false, bool hideMaint = false, bool withCounts = false, bool agents = false) {
             string scope = Bound().Problem(groupId);
             return scope != null ? JsonError(scope, 403)
-                : Objects(text, kind, className, health, groupId, unhealthy, maint, sort, Math.Min(limit, MinPointsPerSeries), offset, kinds, classLike, classId, classExact, includeUntracked, hideMaint, withCounts, agents, false);
+                : Objects(text, kind, className, health, groupId, unhealthy, maint, sort, Math.Min(limit, 200), offset, kinds, classLike, classId, classExact, includeUntracked, hideMaint, withCounts, agents, false);
         }
         [ShareSafe, HttpGet]
         public ActionResult ShareAlert(string id) { return CurrentShare.Interaction ? Alert(id) : JsonError("Drill-down is turned off for this shared view.", 403); }
@@ -300,7 +300,7 @@ namespace Pulse.Web.Controllers {
             List<ScomAgentInfo> rows = string.IsNullOrWhiteSpace(ids)
                 // Paginated from server.
                 ? AdminRepository.Agents(text, limit, offset, out total, sort, viewer)
-                : AdminRepository.AgentsByIds(AgentLifecycle.DedupeIds(ids.Split(',')).Take(MinPointsPerSeries), out total);
+                : AdminRepository.AgentsByIds(AgentLifecycle.DedupeIds(ids.Split(',')).Take(200), out total);
             // Restricted viewers can prove host containment, and only rows with a host identity are
             // eligible. A full viewer keeps the overview totals through viewer == null.
             if (viewer != null && !string.IsNullOrWhiteSpace(ids))

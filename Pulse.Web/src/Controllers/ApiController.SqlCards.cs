@@ -143,7 +143,7 @@ namespace Pulse.Web.Controllers
                     return new {
                         counter, mode, suffixes = new object[0],
                         totalObjects = total, overflowCount = total - withCtr,
-                        missingNames = ObjectRepository.ObjectsMissingCounter(q, counter, MinPointsPerSeries)
+                        missingNames = ObjectRepository.ObjectsMissingCounter(q, counter, 200)
                     };
                 }
                 o = ObjectRepository.Get(top.ObjectId);

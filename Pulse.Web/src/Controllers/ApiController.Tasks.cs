@@ -321,7 +321,7 @@ namespace Pulse.Web.Controllers {
             if (CurrentUser.TaskIds != null && !CurrentUser.TaskIds.Contains(task.Id))
                 return JsonError("This task is outside your SCOM user role's task scope.", 403);
             List<string> ids;
-            var badIds = IdListExact(body, "objectIds", MinPointsPerSeries, out ids);
+            var badIds = IdListExact(body, "objectIds", 200, out ids);
             if (badIds != null) return badIds;
             if (ids.Count == 0) return JsonError("No target objects.", 400);
             if (!ObjectsInScope(ids)) return JsonError("One or more objects are outside your scope.", 403);
