@@ -257,7 +257,7 @@ namespace Pulse.Web.Controllers
             {
                 ok = true,
                 pinned = layout.InSidebar(id),
-                topPinned = Enumerable.Contains(layout.Pinned, id),
+                topPinned = layout.Pinned.Contains(id),
                 folder = folder != null ? folder.Id : "",
                 folderName = folder != null ? folder.Name : "",
                 home = UserRepository.GetPref(CurrentUser.Name, "dash.home", "") == token
@@ -331,11 +331,11 @@ namespace Pulse.Web.Controllers
                     var folders = new List<KeyValuePair<string, List<long>>>();
                     // Non-object entries in `folders` are skipped. Items that are null, unparsable
                     // or not above zero are dropped.
-                    foreach (var f in (List<object>)PulseJson.Array(body, "folders"))
+                    foreach (var f in PulseJson.Array(body, "folders"))
                         if (f is Dictionary<string, object> fd)
                             folders.Add(new KeyValuePair<string, List<long>>(
                                 PulseJson.Str(fd, "id", ""),
-                                ((List<object>)PulseJson.Array(fd, "items")).Select(x => x != null && long.TryParse(x.ToString(), out var v) ? v : 0L).Where(v => v > 0).ToList()));
+                                PulseJson.Array(fd, "items").Select(x => x != null && long.TryParse(x.ToString(), out var v) ? v : 0L).Where(v => v > 0).ToList()));
                     // A full `order` may hold folder tokens as well as ids, so it allows 600
                     // entries. The `pinned` fallback holds ids only, up to 500, with non-positive
                     // and unparsable entries dropped.
@@ -350,9 +350,9 @@ namespace Pulse.Web.Controllers
                 case "save":
                     // Ownership is checked against the caller's own dashboards only. Shared
                     // dashboards from others cannot be placed through this op.
-                    var own = new HashSet<long>(Enumerable.Select(UserRepository.Dashboards(CurrentUser.Name), (d) => d.Id));
+                    var own = new HashSet<long>(UserRepository.Dashboards(CurrentUser.Name).Select(d => d.Id));
                     var next = new SidebarLayout();
-                    var ids = new HashSet<string>(Enumerable.Select(layout.Folders, (f) => f.Id));
+                    var ids = new HashSet<string>(layout.Folders.Select(f => f.Id));
                     var seq = 0;
                     // The highest numeric suffix among the caller's existing "f" ids seeds new
                     // ids. With "f3" and "f12" present, the next fresh folder is "f13", so no id
@@ -364,7 +364,7 @@ namespace Pulse.Web.Controllers
                     var keep = new Dictionary<string, string>(StringComparer.Ordinal);
                     // Each folder's posted members, added once the order is in.
                     var contents = new List<KeyValuePair<SidebarFolder, List<long>>>();
-                    foreach (var o in (List<object>)PulseJson.Array(body, "folders"))
+                    foreach (var o in PulseJson.Array(body, "folders"))
                     {
                         if (!(o is Dictionary<string, object> f)) continue;
                         var fname = DashboardSidebar.CleanName(PulseJson.Str(f, "name", ""));
@@ -383,7 +383,7 @@ namespace Pulse.Web.Controllers
                         if (folderIcon == null) return JsonError(BadFolderIcon, 400);
                         var folder = new SidebarFolder { Id = theId, Name = fname, Open = PulseJson.Bool(f, "open", true), Icon = folderIcon };
                         next.Folders.Add(folder);
-                        contents.Add(new KeyValuePair<SidebarFolder, List<long>>(folder, ((List<object>)PulseJson.Array(f, "items")).Select(x => x != null && long.TryParse(x.ToString(), out var v) ? v : 0L).Where(v => v > 0).ToList()));
+                        contents.Add(new KeyValuePair<SidebarFolder, List<long>>(folder, PulseJson.Array(f, "items").Select(x => x != null && long.TryParse(x.ToString(), out var v) ? v : 0L).Where(v => v > 0).ToList()));
                     }
                     // The order is the canonical list: the sidebar is rebuilt from exactly what it names.
                     foreach (var t in body.ContainsKey("order") ? IdList(body, "order", 600) : IdList(body, "pinned", 500))
@@ -515,7 +515,7 @@ namespace Pulse.Web.Controllers
             // A non-array `columns`, or a missing one, saves an empty list, which reads back as ""
             // so the page uses its default.
             if (body.TryGetValue("columns", out var raw) && raw is IEnumerable && !(raw is string))
-                keys = Enumerable.Cast<object>((IEnumerable)raw).Select(Convert.ToString).Where(s =>
+                keys = ((IEnumerable)raw).Cast<object>().Select(Convert.ToString).Where(s =>
                         !string.IsNullOrEmpty(s) && s.Length <= 32 && s.All(c => char.IsLetterOrDigit(c) || c == '_')
                     ).Distinct(StringComparer.Ordinal).Take(40).ToList();
 

@@ -400,7 +400,7 @@ namespace Pulse.Web.Controllers
             // With recursive set, only fetches whose payload recursive flag matches are reused; a
             // missing flag counts as false.
             if (recursive.HasValue)
-                matching = matching.Where(a => PulseJson.Bool((Dictionary<string, object>)PulseJson.Object(a.Payload), "recursive", false) == recursive.Value);
+                matching = matching.Where(a => PulseJson.Bool(PulseJson.Object(a.Payload), "recursive", false) == recursive.Value);
             if (monitorId != null)
             {
                 Guid wanted;
@@ -408,7 +408,7 @@ namespace Pulse.Web.Controllers
                 if (!Guid.TryParse(monitorId, out wanted)) return state;
                 matching = matching.Where(a => {
                     Guid got;
-                    return Guid.TryParse(PulseJson.Str((Dictionary<string, object>)PulseJson.Object(a.Payload), "monitorId"), out got) && got == wanted;
+                    return Guid.TryParse(PulseJson.Str(PulseJson.Object(a.Payload), "monitorId"), out got) && got == wanted;
                 });
             }
             var newestFirst = matching.OrderByDescending(a => a.Id).ToList();
@@ -445,9 +445,9 @@ namespace Pulse.Web.Controllers
 
         private ActionResult FetchOnce(string type, string targetId, string targetName, string payload, bool retry = false, bool refresh = false)
         {
-            var monitorId = type == "FetchMonitorHistory" ? PulseJson.Str((Dictionary<string, object>)PulseJson.Object(payload), "monitorId") : null;
+            var monitorId = type == "FetchMonitorHistory" ? PulseJson.Str(PulseJson.Object(payload), "monitorId") : null;
             bool? recursive = type == "FetchEffectiveConfig"
-                ? (bool?)PulseJson.Bool((Dictionary<string, object>)PulseJson.Object(payload), "recursive", false)
+                ? (bool?)PulseJson.Bool(PulseJson.Object(payload), "recursive", false)
                 : null;
             var state = FetchStateOf(targetId, type, monitorId, retry, recursive);
             // Refresh skips reuse of a finished fetch but never queues a duplicate of a pending

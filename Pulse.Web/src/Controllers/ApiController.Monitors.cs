@@ -205,7 +205,7 @@ namespace Pulse.Web.Controllers
             var config = Cfg(json);
             if (!config.ContainsKey("dependencies")) return config;
             var visible = new List<object>();
-            foreach (var raw in (List<object>)PulseJson.Array(config, "dependencies"))
+            foreach (var raw in PulseJson.Array(config, "dependencies"))
             {
                 var dependency = raw as Dictionary<string, object>;
                 if (dependency == null) continue;
@@ -260,7 +260,7 @@ namespace Pulse.Web.Controllers
                 var all = read(oid);
                 var current = all.FirstOrDefault(m => string.Equals(m.MonitorId, mid, StringComparison.OrdinalIgnoreCase));
                 if (current == null) throw new InvalidOperationException("The selected monitor is no longer present. Refresh Health Explorer.");
-                var cfg = (Dictionary<string, object>)PulseJson.Object(current.ConfigJson) ?? new Dictionary<string, object>();
+                var cfg = PulseJson.Object(current.ConfigJson) ?? new Dictionary<string, object>();
                 var kind = PulseJson.Str(cfg, "resetKind", "");
                 if (kind.Length == 0) throw new ResetSnapshotNeeded(oid);
                 visited.Add(key);

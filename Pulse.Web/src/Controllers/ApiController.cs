@@ -169,11 +169,10 @@ namespace Pulse.Web.Controllers
             }
 
             int renderedSeries = picked.Count;
-            const int seriesCap = MaxSeriesPerCard;
             // Series past the cap are dropped in pick order, so later hosts lose their series
             // first; the dropped count is returned as truncated.
-            int truncated = Math.Max(0, renderedSeries - seriesCap);
-            if (truncated > 0) picked = picked.Take(seriesCap).ToList();
+            int truncated = Math.Max(0, renderedSeries - MaxSeriesPerCard);
+            if (truncated > 0) picked = picked.Take(MaxSeriesPerCard).ToList();
 
             // One batched touch for every series the card renders.
             PerfRepository.Touch(picked.Select(p => p.Value.Id));
