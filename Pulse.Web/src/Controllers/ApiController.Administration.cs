@@ -276,9 +276,9 @@ namespace Pulse.Web.Controllers
                 {
                     // The explicit members currently stored: for a brand-new group there are none, so every posted
                     // member is new; for an existing one a re-save of the stored ids is not mistaken for an addition.
-                    var created = existing == null ? null : CatalogRepository.GetClassByName(existing.ClassName);
+                    var existingClass = existing == null ? null : CatalogRepository.GetClassByName(existing.ClassName);
                     if (!AddedMembersInScope(memberIds,
-                            created == null ? "" : created.GroupRulesJson, memberScope))
+                            existingClass == null ? "" : existingClass.GroupRulesJson, memberScope))
                         return JsonError("One or more members are outside your scope.", 403);
                 }
             }

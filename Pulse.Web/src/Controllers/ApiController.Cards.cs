@@ -92,15 +92,15 @@ namespace Pulse.Web.Controllers
                         return JsonOk(new { config = (object)null, series = new object[0] });
                     PerfRepository.Touch(new long[] { seriesId });
                     var obj = ObjectRepository.Get(series.ObjectId);
-                    Pulse.Data.PerfStitch.Plan preStitch;
-                    var preSeries = StitchedPoints(series, ChartHours(cfg), null, null, out preStitch);
-                    return JsonOk(PerfAnswer(series, obj != null ? obj.DisplayName : "", preSeries, preStitch));
+                    Pulse.Data.PerfStitch.Plan plan;
+                    var points = StitchedPoints(series, ChartHours(cfg), null, null, out plan);
+                    return JsonOk(PerfAnswer(series, obj != null ? obj.DisplayName : "", points, plan));
                 }
 
                 case "host-chart":
                 {
-                    var preHosts = HostScope.Resolve(HostScope.ChipsFrom(cfg), scope, 20);
-                    return JsonOk(HostChartCard(preHosts, PulseJson.Str(cfg, "counter", ""),
+                    var hosts = HostScope.Resolve(HostScope.ChipsFrom(cfg), scope, 20);
+                    return JsonOk(HostChartCard(hosts, PulseJson.Str(cfg, "counter", ""),
                         PulseJson.Str(cfg, "instances", "total") == "all", ChartHours(cfg)));
                 }
 
@@ -176,13 +176,13 @@ namespace Pulse.Web.Controllers
                             unhealthy += s.Critical + s.Warning; total += s.Total; inMaint += s.InMaintenance;
                         }
                     }
-                    long noms = lastVisit.HasValue ? AlertRepository.CountRaisedSince(lastVisit.Value, scope) : 0;
+                    long raisedSinceVisit = lastVisit.HasValue ? AlertRepository.CountRaisedSince(lastVisit.Value, scope) : 0;
                     return JsonOk(new
                     {
                         openCritical = critical, openWarning = warning,
                         unhealthy, total, inMaintenance = inMaint,
                         upcomingMaintenance = MaintenanceRepository.NativeUpcomingCount(),
-                        sinceLastVisit = noms,
+                        sinceLastVisit = raisedSinceVisit,
                         objects = ObjectRepository.Count(),
                         groupId = groupId ?? "",
                         service = new { state = service.State, isHealthy = service.IsHealthy, detail = service.Detail,

@@ -40,7 +40,7 @@ namespace Pulse.Web.Controllers
             // roughly one every 30 minutes.
             var sparks = PerfRepository.SamplesFor(allSeries.Select(s => s.Id), DateTime.UtcNow.AddHours(-24));
             var gcs = ObjectRepository.WithClassLike(ids, "%GlobalCatalog%");
-            var dcs2 = dcs.Select(o =>
+            var dcRows = dcs.Select(o =>
             {
                 // Component rollup is keyed by host path; objects with an empty path never match,
                 // so their comp stays null rather than showing zero counts.
@@ -73,7 +73,7 @@ namespace Pulse.Web.Controllers
             // An object counts as missing only when it has no series for any requested counter;
             // one present counter is enough to leave it off this list.
             var missing = dcs.Where(o => counters.All(c => !byCounter[c].ContainsKey(o.Id))).Select(o => o.Id).ToList();
-            return new { counters = counters.Select(BareCounter).ToList(), dcs = dcs2, total = total, missing = missing };
+            return new { counters = counters.Select(BareCounter).ToList(), dcs = dcRows, total = total, missing = missing };
         }
 
         /// <summary>
@@ -133,7 +133,7 @@ namespace Pulse.Web.Controllers
             var allSeries = byCounter.Values.SelectMany(m => m.Values).ToList();
             PerfRepository.Touch(allSeries.Select(s => s.Id));
             var sparks = PerfRepository.SamplesFor(allSeries.Select(s => s.Id), DateTime.UtcNow.AddHours(-24));
-            var servers2 = servers.Select(o =>
+            var serverRows = servers.Select(o =>
             {
                 // Zone rollup arrays are read as [ok, warn, crit].
                 var zone = showZones && o.Path.Length > 0 && zoneRollup.ContainsKey(o.Path) ? zoneRollup[o.Path] : null;
@@ -157,7 +157,7 @@ namespace Pulse.Web.Controllers
                 };
             }).ToList();
             var missing = servers.Where(o => counters.All(c => !byCounter[c].ContainsKey(o.Id))).Select(o => o.Id).ToList();
-            return new { counters = counters.Select(BareCounter).ToList(), servers = servers2, total = total, missing = missing };
+            return new { counters = counters.Select(BareCounter).ToList(), servers = serverRows, total = total, missing = missing };
         }
 
         // ---------- IIS card (Microsoft.Windows.InternetInformationServices monitoring pack) ----------

@@ -185,8 +185,8 @@ namespace Pulse.Web.Controllers
             var agents  = ObjectRepository.SummaryByClass(MgmtAgentClass, "Agents", scope);
             var servers = ObjectRepository.SummaryByClass(MgmtServerClass, "Management servers", scope);
             // version currency — coverage and value distribution of the agents' AgentVersion property
-            long agentsMain, agentsAll; DateTime? verAsOf;
-            ObjectRepository.PropCoverage(agentQ, "AgentVersion", out agentsMain, out agentsAll, out verAsOf);
+            long agentsCovered, agentsAll; DateTime? verAsOf;
+            ObjectRepository.PropCoverage(agentQ, "AgentVersion", out agentsCovered, out agentsAll, out verAsOf);
             var dist   = ObjectRepository.PropValueCounts(agentQ, "AgentVersion", null, 40);
             // The sort is by Version, not string, so 10.19.x ranks above 10.2.x. Buckets that fail
             // to parse are dropped from this ranking but still count toward distinct.
@@ -208,8 +208,8 @@ namespace Pulse.Web.Controllers
             int certUnknown = rows.Count(x => !x.d.HasValue);
             var certSoonest = rows.Where(x => x.d.HasValue).OrderBy(x => x.d.Value).FirstOrDefault();
             // security posture
-            long tlsEnforced, tlsAll; DateTime? tlsAsOf;
-            ObjectRepository.PropCoverage(serverQ, "TLS12Enforced", out tlsEnforced, out tlsAll, out tlsAsOf);
+            long tlsCovered, tlsAll; DateTime? tlsAsOf;
+            ObjectRepository.PropCoverage(serverQ, "TLS12Enforced", out tlsCovered, out tlsAll, out tlsAsOf);
             long tlsTrue   = ObjectRepository.CountPropWhere(serverQ, "TLS12Enforced", "eq", "True");
             long adInt     = ObjectRepository.CountPropWhere(agentQ, "ADIntEnabled", "eq", "True");
             long failAll; DateTime? failAsOf;
@@ -226,11 +226,11 @@ namespace Pulse.Web.Controllers
                 // framework tile shapes — shared with refresh + custom tiles
                 agents = HealthTileVm.From(agents), managementServers = HealthTileVm.From(servers),
                 versionDate = Db.Fmt(verAsOf),
-                agentVersion = new { total = agentsAll, covered = agentsMain, distinct = dist.Count, onNewest,
+                agentVersion = new { total = agentsAll, covered = agentsCovered, distinct = dist.Count, onNewest,
                                      newest = newest == null ? null : newest.b.Value },
                 certs = new { total = rows.Count, expired = certExpired, soon = certSoon, unknown = certUnknown,
                               soonest = certSoonest == null ? null : new { agent = certSoonest.r.Name, objectId = certSoonest.r.ObjectId, date = Db.Fmt(certSoonest.d.Value), daysOut = (int)(certSoonest.d.Value - today).TotalDays } },
-                security = new { tlsEnforced = tlsTrue, tlsSetting = tlsAll, coverage = tlsEnforced },
+                security = new { tlsEnforced = tlsTrue, tlsSetting = tlsAll, coverage = tlsCovered },
                 adDiscovery = new { enabled = adInt, total = failAll },
                 failover = new { withFailover = failSet, coverage = failAll, blocked },
                 spotlight = new { total = hc.Total, grey = hc.Grey, pending = hc.Pending },
@@ -245,18 +245,18 @@ namespace Pulse.Web.Controllers
             if (string.IsNullOrWhiteSpace(prop)) return new { blank = "Configure this card: pick a property to roll up." };
             var q = MgmtQuery(cls, scope);
             // coverage first; nothing covered AND the pack not imported → install steer card
-            long apply, all; DateTime? asOf;
-            ObjectRepository.PropCoverage(q, prop, out apply, out all, out asOf);
+            long covered, all; DateTime? asOf;
+            ObjectRepository.PropCoverage(q, prop, out covered, out all, out asOf);
             // The install steer is shown only when nothing is covered. If some objects already
             // carry the property, the breakdown is returned even if the pack check fails.
-            if (apply == 0 && !CatalogRepository.HasManagementPack("SCOM.Management"))
+            if (covered == 0 && !CatalogRepository.HasManagementPack("SCOM.Management"))
                 return new { notInstalled = true, github = MgmtGitHub };
             // The limit is clamped to between 3 and 50. For example, 0 becomes 3 and 200 becomes
             // 50.
             var top = ObjectRepository.PropValueCounts(q, prop, string.IsNullOrWhiteSpace(prop2) ? null : prop2, Math.Max(3, Math.Min(limit, 50)));
             return new { cls, prop, prop2,
                 items = top.Select(b => new { value = b.Value, count = b.Count }).ToList(),
-                coverage = apply, total = all, date = Db.Fmt(asOf) };
+                coverage = covered, total = all, date = Db.Fmt(asOf) };
         }
 
         // ───────────── helpers ─────────────

@@ -218,8 +218,8 @@ namespace Pulse.Web.Controllers {
                 if (stray.Count > 0) return JsonError("A share can only be narrowed to groups you can see yourself (" + stray.Count + " of the groups picked are outside your scope).", 403);
             }
             string problem = ShareRules.Problem(s); if (problem != null) return JsonError(problem, 400);
-            PulseUser build = ShareContext.BuildUser(new ShareInfo { Kind = s.Kind, DashboardId = s.DashboardId, FolderId = s.FolderId, Publisher = s.Publisher, PublisherPrincipals = s.PublisherPrincipals, ScopeGroupIds = s.ScopeGroupIds, WholeGroupAcknowledged = true });
-            s.WholeGroupAcknowledged = build != null && build.Scope == null;
+            PulseUser reader = ShareContext.BuildUser(new ShareInfo { Kind = s.Kind, DashboardId = s.DashboardId, FolderId = s.FolderId, Publisher = s.Publisher, PublisherPrincipals = s.PublisherPrincipals, ScopeGroupIds = s.ScopeGroupIds, WholeGroupAcknowledged = true });
+            s.WholeGroupAcknowledged = reader != null && reader.Scope == null;
 
             if (id == 0) s.Id = ShareRepository.Insert(s);
             else

@@ -136,12 +136,12 @@ namespace Pulse.Web.Controllers {
           status = 400; return "Enter the e-mail address SCOM should notify you at.";
         }
         var scope = WriteScope(ScomTier.Control, new[] { "NotificationSubscription__Set" });
-        var sGroups = scope != null;
+        var scopeBounded = scope != null;
         // Chosen groups count only when a write scope exists. With no scope, the list is treated
         // as empty.
-        var groupIds = sGroups ? IdList(body, "groupIds", 500) : new List<string>();
+        var groupIds = scopeBounded ? IdList(body, "groupIds", 500) : new List<string>();
         // ReachProblem sets the status through its out parameter, replacing the 403 default.
-        var problem = SubscriptionOwnership.ReachProblem(sGroups, groupIds.Count, sGroups && groupIds.Count > 0 && GroupsCoveredBy(groupIds, scope), out status);
+        var problem = SubscriptionOwnership.ReachProblem(scopeBounded, groupIds.Count, scopeBounded && groupIds.Count > 0 && GroupsCoveredBy(groupIds, scope), out status);
         if (problem != null) return problem;
       }
       return null;

@@ -105,7 +105,7 @@ namespace Pulse.Web.Controllers {
             var st = FetchStateOf(objectId, "FetchMonitorHistory", monitorId);
             // Pending and failure flags only matter once the data is stale (no fetch yet, or older
             // than ten minutes). neverFetched means no fetch is pending and none has failed.
-            bool pending = stale && st.Pending, failed = stale && !st.Pending && st.Failed == null;
+            bool pending = stale && st.Pending, neverFetched = stale && !st.Pending && st.Failed == null;
 
             var runs = MonitorRepository.ActionRuns(objectId, monitorId, 10);
             var actions = MonitorRepository.ActionsForMonitor(monitorId);
@@ -123,7 +123,7 @@ namespace Pulse.Web.Controllers {
                     oldState = c.OldState, newState = c.NewState,
                     oldOperational = c.OldOperationalState, newOperational = c.NewOperationalState,
                     context = MonitorContext.Summarise(c.Context) }),
-                fetchedUtc = Db.Fmt(fetched), fetching = pending, neverFetched = failed,
+                fetchedUtc = Db.Fmt(fetched), fetching = pending, neverFetched,
                 fetchFailed = stale && st.Failed != null ? st.Failed.Result : null,
                 actions = actions.Select(a => new { id = a.Id, kind = a.Kind, label = a.Label,
                     description = a.Description, pack = a.ManagementPack,
@@ -178,14 +178,14 @@ namespace Pulse.Web.Controllers {
             var st = FetchStateOf(objectId, "FetchObjectDetail");
             // Here neverFetched is true whenever the data is stale and no fetch is pending,
             // whether or not an earlier fetch failed.
-            bool pending = stale && st.Pending, failed = stale && !st.Pending;
+            bool pending = stale && st.Pending, neverFetched = stale && !st.Pending;
             // The internal "_fetched" entry is dropped from the key/value list; its time is
             // reported separately as fetchedUtc.
             detail.Remove("_fetched");
             return JsonOk(new {
                 detail = detail.Select(kv => new { key = kv.Key, value = kv.Value }),
                 fetchedUtc = Db.Fmt(fetched),
-                fetching = pending, neverFetched = failed
+                fetching = pending, neverFetched
             });
         }
 
@@ -403,8 +403,8 @@ namespace Pulse.Web.Controllers {
             var items = new List<object>();
             foreach (var oid in ids) {
                 // An id with no matching object falls back to the raw id as its display name.
-                ScomObject o; string actionName = byObject.TryGetValue(oid, out o) ? o.DisplayName : oid;
-                long runId = TaskRepository.CreateRun(task.Id, task.DisplayName, oid, actionName,
+                ScomObject o; string objectName = byObject.TryGetValue(oid, out o) ? o.DisplayName : oid;
+                long runId = TaskRepository.CreateRun(task.Id, task.DisplayName, oid, objectName,
                                                       batch, CurrentUser.Name, PulseJson.Serialize(parameters));
                 runIds.Add(runId);
                 items.Add(new { runId = runId, objectId = oid });

@@ -261,16 +261,16 @@ namespace Pulse.Web.Controllers
 
             var insts   = ObjectRepository.SummaryByClass(DeepSqlClass, "Deep-monitored instances", scope);
             var pg      = AlertRepository.Search(new AlertQuery { State = "open", ManagementPack = DeepSqlMp, Scope = scope, Limit = 1 });
-            var qgClause = new ObjectQuery { ClassName = DeepSqlClass, Scope = scope };
+            var instanceQuery = new ObjectQuery { ClassName = DeepSqlClass, Scope = scope };
 
-            var wait1    = ObjectRepository.TopByCounterInstances(qgClause, "Wait Time ms/sec/core", false, 1).FirstOrDefault();
+            var wait1    = ObjectRepository.TopByCounterInstances(instanceQuery, "Wait Time ms/sec/core", false, 1).FirstOrDefault();
             // With no ranked wait value yet, up to 40 not-yet-fetched wait series are touched so a
             // later visit has data to rank.
-            if (wait1 == null) { PerfRepository.Touch(ObjectRepository.UnfetchedSeriesIds(qgClause, "Wait Time ms/sec/core", 40)); }  // first visit touches the unfetched series
-            var blocked1 = ObjectRepository.TopByCounter(qgClause, "Blocked Session Count", false, 1).FirstOrDefault();
-            var longest1 = ObjectRepository.TopByCounter(qgClause, "Max Blocked Seconds", false, 1).FirstOrDefault();
-            var query1   = ObjectRepository.TopByCounter(qgClause, "Longest Running Query Sec", false, 1).FirstOrDefault();
-            var writes1  = ObjectRepository.TopByCounter(qgClause, "Worst Write Latency ms", false, 1).FirstOrDefault();
+            if (wait1 == null) { PerfRepository.Touch(ObjectRepository.UnfetchedSeriesIds(instanceQuery, "Wait Time ms/sec/core", 40)); }  // first visit touches the unfetched series
+            var blocked1 = ObjectRepository.TopByCounter(instanceQuery, "Blocked Session Count", false, 1).FirstOrDefault();
+            var longest1 = ObjectRepository.TopByCounter(instanceQuery, "Max Blocked Seconds", false, 1).FirstOrDefault();
+            var query1   = ObjectRepository.TopByCounter(instanceQuery, "Longest Running Query Sec", false, 1).FirstOrDefault();
+            var writes1  = ObjectRepository.TopByCounter(instanceQuery, "Worst Write Latency ms", false, 1).FirstOrDefault();
 
             // Rows without a value map to null just like missing rows, so the tile shows empty
             // instead of zero.

@@ -297,7 +297,7 @@ namespace Pulse.Web.Controllers
                     .Where(i => string.Equals(i.ClassName, w.ClassName, StringComparison.OrdinalIgnoreCase)
                              && string.Equals(i.DisplayName, w.Name, StringComparison.OrdinalIgnoreCase))
                     .ToList();
-                List<WatcherInstanceRow> healthyOrUnknown = all.Where(i => !i.IsDeleted).ToList();
+                List<WatcherInstanceRow> live = all.Where(i => !i.IsDeleted).ToList();
                 List<WatcherInstanceRow> deleted = all.Where(i => i.IsDeleted).ToList();
 
                 // A blank target mode means "computers".
@@ -309,7 +309,7 @@ namespace Pulse.Web.Controllers
                 // An expected target total exists only for non-service watchers aimed at computers
                 // with at least one group entry; otherwise it is null.
                 int? totalObjs = (w.Kind != "service" && mode == "computers" && groupCount > 0) ? (int?)groupCount : null;
-                int maintCount = healthyOrUnknown.Count(i => i.InMaintenance);
+                int maintCount = live.Count(i => i.InMaintenance);
                 return new
                 {
                     id = w.Id,
@@ -330,18 +330,18 @@ namespace Pulse.Web.Controllers
                     createdUtc = w.CreatedUtc,
                     groupCount,
                     totalObjs,
-                    instanceCount = healthyOrUnknown.Count,
-                    worstHealth = healthyOrUnknown.Count == 0 ? -1 : healthyOrUnknown.Max(i => i.HealthState),
-                    healthy = healthyOrUnknown.Count(i => i.HealthState == 0),
+                    instanceCount = live.Count,
+                    worstHealth = live.Count == 0 ? -1 : live.Max(i => i.HealthState),
+                    healthy = live.Count(i => i.HealthState == 0),
                     inMaintenance = maintCount > 0,
                     maintenanceMinutes = maintCount,
-                    allInMaintenance = healthyOrUnknown.Count > 0 && maintCount == healthyOrUnknown.Count,
+                    allInMaintenance = live.Count > 0 && maintCount == live.Count,
                     tracked = w.ClassName.Length > 0 && tracked.Contains(w.ClassName),
-                    lastCheckedUtc = healthyOrUnknown.Count == 0 ? "" : healthyOrUnknown.Max(i => i.LastSeenUtc ?? ""),
+                    lastCheckedUtc = live.Count == 0 ? "" : live.Max(i => i.LastSeenUtc ?? ""),
                     // Deleted instances are counted separately from the rollup above.
                     deletedCount = deleted.Count,
                     deletedLastCheckedUtc = deleted.Count == 0 ? "" : deleted.Max(i => i.LastSeenUtc ?? ""),
-                    hosts = healthyOrUnknown.Select(i => new
+                    hosts = live.Select(i => new
                     {
                         id = i.Id, host = i.Host, health = i.HealthState,
                         maintenance = i.InMaintenance, lastCheckedUtc = i.LastSeenUtc

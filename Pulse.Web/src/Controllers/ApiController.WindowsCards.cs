@@ -35,9 +35,9 @@ namespace Pulse.Web.Controllers
         internal static object ScomMgmtCertsCard(int limit, ScopeFilter scope)
         {
             var q = MgmtQuery("both", scope);
-            long covered, uncovered;
+            long covered, total;
             DateTime? oldest;
-            ObjectRepository.PropCoverage(q, "CertLoaded", out covered, out uncovered, out oldest);
+            ObjectRepository.PropCoverage(q, "CertLoaded", out covered, out total, out oldest);
             // The card reads "not collected" only when no object reports CertLoaded and the pack
             // isn't in the catalog. An imported pack with no samples yet still renders an empty
             // grid.
@@ -71,7 +71,7 @@ namespace Pulse.Web.Controllers
                 with_expiry = rows.Count,
                 unloaded = unloaded,
                 covered = covered,
-                uncovered = uncovered,
+                uncovered = total,
                 oldest_sample_local = Db.Fmt(oldest)
             };
         }
@@ -83,10 +83,10 @@ namespace Pulse.Web.Controllers
         /// </summary>
         internal static object ScomMgmtFleetCard(int limit, ScopeFilter scope)
         {
-            long ttl, tta;
-            var srv = ObjectRepository.Search(new ObjectQuery { ClassName = MgmtServerClass, Scope = scope, Sort = "health", Limit = limit }, out ttl);
-            var agt = ObjectRepository.Search(new ObjectQuery { ClassName = MgmtAgentClass, Scope = scope, Sort = "health", Limit = limit }, out tta);
-            if (ttl == 0 && tta == 0 && !CatalogRepository.HasManagementPack("SCOM.Management")) return new { not_collected = true, github = MgmtGitHub };
+            long serverTotal, agentTotal;
+            var srv = ObjectRepository.Search(new ObjectQuery { ClassName = MgmtServerClass, Scope = scope, Sort = "health", Limit = limit }, out serverTotal);
+            var agt = ObjectRepository.Search(new ObjectQuery { ClassName = MgmtAgentClass, Scope = scope, Sort = "health", Limit = limit }, out agentTotal);
+            if (serverTotal == 0 && agentTotal == 0 && !CatalogRepository.HasManagementPack("SCOM.Management")) return new { not_collected = true, github = MgmtGitHub };
             // Servers are concatenated ahead of agents before the cut, so when the limit is small,
             // agents are the ones dropped. The limit is held to at least 1 here, even though each
             // search got the raw limit.
@@ -118,7 +118,7 @@ namespace Pulse.Web.Controllers
                         has_props = p != null && p.Count > 0
                     };
                 }).ToList(),
-                total_servers = ttl, total_agents = tta
+                total_servers = serverTotal, total_agents = agentTotal
             };
         }
 
