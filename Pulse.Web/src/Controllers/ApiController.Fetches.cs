@@ -40,7 +40,7 @@ namespace Pulse.Web.Controllers
             string objectId = PulseJson.Str(b, "objectId");
             var obj = ObjectRepository.Get(objectId);
             if (obj == null) return JsonError("Object not found.", 404);
-            // inventory banks scope one level down: allowed objects count, and their monitors/events too
+            // scope reaches one level down: an object in scope counts, and so do its monitors and events
             if (!InScope(objectId)) return OutOfScope();
             // builtin fetches need a real payload — the browser can't know the limit or the typeIds, the server can
             if (payload == null)
@@ -103,7 +103,7 @@ namespace Pulse.Web.Controllers
             string alertId = PulseJson.Str(ReadBodyObject(), "id");
             var alert = AlertRepository.Get(alertId);
             if (alert == null) return JsonError("Alert not found in the cache.", 404);
-            // the alert must touch an object inside the caller's banks, or there's nothing for it to expose
+            // the alert must touch an object inside the caller's scope, or there's nothing for it to expose
             if (!AlertInScope(alertId)) return OutOfScope();
             return FetchOnce("FetchAlertHistory", alertId, alert.Name, "{}", false, false);
         }
