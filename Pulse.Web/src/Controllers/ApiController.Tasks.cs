@@ -9,11 +9,11 @@ using Pulse.Web.Models;
 
 namespace Pulse.Web.Controllers {
     public partial class ApiController : PulseController {
-        // ---- health reset (Operator+, ADR-012 §4) -----------------------------------------------
+        // ---- health reset (Operator+) -----------------------------------------------
 
         /// <summary>Reset monitoring-method health for selected monitor alerts. Two-step: the preview
         /// snapshots the alerts and mints a server-side token; this burns it exactly once before
-        /// enacting against the exact preview set (ADR-012 §4.2).</summary>
+        /// enacting against the exact preview set.</summary>
         [HttpPost]
         public ActionResult ResetAlertHealth() {
             var denied = RequireOperator();
@@ -91,8 +91,7 @@ namespace Pulse.Web.Controllers {
 
         // ---- monitor history / actions ------------------------------------------------------------
 
-        /// <summary>State-change timeline + recorded actions + action catalog for "Check status"
-        /// (ADR-012 §5).</summary>
+        /// <summary>State-change timeline + recorded actions + action catalog for "Check status".</summary>
         [HttpGet]
         public ActionResult MonitorHistory(string objectId, string monitorId) {
             if (ObjectRepository.Get(objectId) == null) return JsonError("Object not found.", 404);
@@ -106,7 +105,7 @@ namespace Pulse.Web.Controllers {
             var st = FetchStateOf(objectId, "FetchMonitorHistory", monitorId);
             // Pending and failure flags only matter once the data is stale (no fetch yet, or older
             // than ten minutes). neverFetched means no fetch is pending and none has failed.
-            bool pending = stale && st.Pending, failed = stale && !st.Pending && st.Failed == null;
+            bool pending = stale && st.Pending, neverFetched = stale && !st.Pending && st.Failed == null;
 
             var runs = MonitorRepository.ActionRuns(objectId, monitorId, 10);
             var actions = MonitorRepository.ActionsForMonitor(monitorId);
@@ -124,7 +123,7 @@ namespace Pulse.Web.Controllers {
                     oldState = c.OldState, newState = c.NewState,
                     oldOperational = c.OldOperationalState, newOperational = c.NewOperationalState,
                     context = MonitorContext.Summarise(c.Context) }),
-                fetchedUtc = Db.Fmt(fetched), fetching = pending, neverFetched = failed,
+                fetchedUtc = Db.Fmt(fetched), fetching = pending, neverFetched,
                 fetchFailed = stale && st.Failed != null ? st.Failed.Result : null,
                 actions = actions.Select(a => new { id = a.Id, kind = a.Kind, label = a.Label,
                     description = a.Description, pack = a.ManagementPack,
@@ -133,7 +132,7 @@ namespace Pulse.Web.Controllers {
             });
         }
 
-        /// <summary>Run one catalog diagnostic or recovery for one monitor's object (ADR-012 §5.3).
+        /// <summary>Run one catalog diagnostic or recovery for one monitor's object.
         /// Server-side re-verification: the action must belong to the named monitor. Queued.</summary>
         [HttpPost]
         public ActionResult RunMonitorAction() {
@@ -179,14 +178,14 @@ namespace Pulse.Web.Controllers {
             var st = FetchStateOf(objectId, "FetchObjectDetail");
             // Here neverFetched is true whenever the data is stale and no fetch is pending,
             // whether or not an earlier fetch failed.
-            bool pending = stale && st.Pending, failed = stale && !st.Pending;
+            bool pending = stale && st.Pending, neverFetched = stale && !st.Pending;
             // The internal "_fetched" entry is dropped from the key/value list; its time is
             // reported separately as fetchedUtc.
             detail.Remove("_fetched");
             return JsonOk(new {
                 detail = detail.Select(kv => new { key = kv.Key, value = kv.Value }),
                 fetchedUtc = Db.Fmt(fetched),
-                fetching = pending, neverFetched = failed
+                fetching = pending, neverFetched
             });
         }
 
@@ -322,7 +321,7 @@ namespace Pulse.Web.Controllers {
             if (CurrentUser.TaskIds != null && !CurrentUser.TaskIds.Contains(task.Id))
                 return JsonError("This task is outside your SCOM user role's task scope.", 403);
             List<string> ids;
-            var badIds = IdListExact(body, "objectIds", MinPointsPerSeries, out ids);
+            var badIds = IdListExact(body, "objectIds", 200, out ids);
             if (badIds != null) return badIds;
             if (ids.Count == 0) return JsonError("No target objects.", 400);
             if (!ObjectsInScope(ids)) return JsonError("One or more objects are outside your scope.", 403);
@@ -404,8 +403,8 @@ namespace Pulse.Web.Controllers {
             var items = new List<object>();
             foreach (var oid in ids) {
                 // An id with no matching object falls back to the raw id as its display name.
-                ScomObject o; string actionName = byObject.TryGetValue(oid, out o) ? o.DisplayName : oid;
-                long runId = TaskRepository.CreateRun(task.Id, task.DisplayName, oid, actionName,
+                ScomObject o; string objectName = byObject.TryGetValue(oid, out o) ? o.DisplayName : oid;
+                long runId = TaskRepository.CreateRun(task.Id, task.DisplayName, oid, objectName,
                                                       batch, CurrentUser.Name, PulseJson.Serialize(parameters));
                 runIds.Add(runId);
                 items.Add(new { runId = runId, objectId = oid });
