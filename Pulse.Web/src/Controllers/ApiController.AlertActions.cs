@@ -39,12 +39,12 @@ namespace Pulse.Web.Controllers
             }
 
             var health = new List<object>();
-            DateTime? hf = null;
+            DateTime? healthFetched = null;
             int? rootHealth = null;
             if (mo != null)
             {
                 var states = MonitorRepository.ForObject(mo.Id);
-                hf = MonitorRepository.LastFetched(mo.Id);
+                healthFetched = MonitorRepository.LastFetched(mo.Id);
                 // The shallowest aggregate monitor gives the overall health state.
                 var root = states.Where(m => m.IsAggregate).OrderBy(m => m.Depth).FirstOrDefault();
                 if (root != null) rootHealth = root.HealthState;
@@ -74,7 +74,7 @@ namespace Pulse.Web.Controllers
                 monitoringObject = mo == null ? null : ObjectVm.From(mo),
                 hostComputer = host == null ? null : ObjectVm.From(host),
                 healthRoot = health,
-                healthFetched = Db.Fmt(hf),
+                healthFetched = Db.Fmt(healthFetched),
                 healthState = rootHealth,
                 groups = mo == null ? new object[0] : ObjectRepository.GroupsContaining(mo.Id).Select(g => (object)new { id = g.Id, name = g.DisplayName }).ToArray(),
                 rule = rule == null ? null : new { name = rule.Name, type = rule.Type, mp = rule.ManagementPack, cls = rule.ClassName, category = rule.Category, description = rule.Description },
